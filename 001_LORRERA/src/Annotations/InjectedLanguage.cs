@@ -1,0 +1,12 @@
+namespace LORRERA.Annotations {
+    public enum InjectedLanguage {
+        /// <summary>
+        /// Names languages embedded in strings.
+        /// </summary>
+        CSS,
+        HTML,
+        JAVASCRIPT,
+        JSON,
+        XML
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Reactive;
+using ReactiveUI;
+using Splat;
+using LORRERA.ViewModels.DistribuirPageModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Xamvvm;
+
+namespace LORRERA
+{
+	[XamlFilePath("Pages\\DistributePage.xaml")]
+	public partial class DistributePage : ContentPage, IBasePage<DistributePageModel>, IViewFor<DistributePageModel>
+	{
+		class CellSelector : DataTemplateSelector
+		{
+			public DataTemplate NormalContent { get; set; }
+			public DataTemplate EmNegociacaoContent { get; set; }
+			public DataTemplate EmergencialContent { get; set; }
+
+			protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
+			{
+				// Every list item must implement DistributeItemInterface; any other item type ends
+				// in a null dereference here.
+				var itemAsEntity = item as Interface.DistributeItemInterface;
+
+				// Emergency is checked first, so an item that is both emergency and awaiting
+				// distribution gets the emergency template.
+				return itemAsEntity.IsEmergencial ? EmergencialContent : (
+						itemAsEntity.IsAwaitingDistribution ? EmNegociacaoContent : NormalContent);
+			}
+
+		}
+
+		DistributePageModel _ViewModel;
+		CellSelector Selector;
+
+		public DistributePage()
+		{
+			NavigationPage.SetHasNavigationBar(this, false);
+			InitializeComponent();
+		
+			Selector = new CellSelector()
+			{
+				EmNegociacaoContent = Resources["EmNegociacao"] as DataTemplate,
+				NormalContent = Resources["ADistribuir"] as DataTemplate,
+				EmergencialContent = FeatureFlags.Current.Emergencial ? Resources["Emergencial"] as DataTemplate : Resources["ADistribuir"] as DataTemplate,
+			};
+
+			MainList.ItemTemplate = Selector;
+
+		}
+
+		public DistributePageModel ViewModel
+		{
+			get => _ViewModel;
+			set
+			{
+				_ViewModel = value;
+				// Handlers are registered on each newly assigned model, so the value must not be
+				// null.
+				Configure();
+			}
+		}
+
+		object IViewFor.ViewModel { get; set; }
+
+		void Handle_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+		{
+			MainList.SelectedItem = null;
+		}
+
+		void Configure()
+		{
+			ViewModel.OfflineInteraction.RegisterHandler(async (r) =>
+			{
+				await DisplayAlert("Distribuir", r.Input, "OK");
+				// Setting the output completes the interaction, letting the view model continue
+				// after the alert is dismissed.
+				r.SetOutput(Unit.Default);
+			});
+			ViewModel.ConnectionErrorInteraction.RegisterHandler(async (r) =>
+			{
+				await DisplayAlert("Distribuir", r.Input, "OK");
+				r.SetOutput(Unit.Default);
+			});
+			ViewModel.StaleDataInteraction.RegisterHandler(async (r) =>
+			{
+				await DisplayAlert("Distribuir", r.Input, "OK");
+				r.SetOutput(Unit.Default);
+			});
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace LORRERA.Effects {
+    public enum BadgeColor {
+        /// <summary>
+        /// None means no badge color.
+        /// </summary>
+        Gray, Black, Cyan, Orange, None
+    }
+
+    public enum BadgeHeight {
+        Ground, Above
+    }
+}

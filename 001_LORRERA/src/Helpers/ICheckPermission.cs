@@ -1,0 +1,8 @@
+namespace LORRERA.Helpers {
+    public interface ICheckPermission {
+        /// <summary>
+        /// Whether posting notifications is currently allowed.
+        /// </summary>
+        bool PostNotificationsGranted();
+    }
+}

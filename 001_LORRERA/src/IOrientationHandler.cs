@@ -1,0 +1,6 @@
+namespace LORRERA {
+    public interface IOrientationHandler {
+        void ForceLandscape();
+        void ForcePortrait();
+    }
+}

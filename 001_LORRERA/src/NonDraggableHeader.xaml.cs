@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace LORRERA
+{
+	[XamlFilePath("Custom Elements\\NonDraggableHeader.xaml")]
+	public partial class NonDraggableHeader : ContentView
+	{
+		/// <summary>
+		/// Badge and title bind Count and Key from the inherited context.
+		/// </summary>
+		public NonDraggableHeader()
+		{
+			InitializeComponent();
+		}
+	}
+}

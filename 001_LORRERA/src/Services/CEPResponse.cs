@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+namespace LORRERA.Services {
+    public class CEPResponse : BasicResponse {
+        [JsonProperty("CEP")]
+        public EnderecoType Endereco {
+            get;
+            set;
+        }
+    }
+}

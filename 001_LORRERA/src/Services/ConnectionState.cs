@@ -1,0 +1,8 @@
+namespace LORRERA.Services {
+    public enum ConnectionState {
+        /// <summary>
+        /// Offline, WiFi, or Cellular data.
+        /// </summary>
+        Offline, WiFi, Cellular
+    }
+}

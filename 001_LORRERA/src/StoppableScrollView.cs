@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace LORRERA
+{
+    /// <summary>
+    /// Adds no members, so every behaviour comes from ScrollView.
+    /// </summary>
+    public class StoppableScrollView : ScrollView
+    {
+        public StoppableScrollView()
+        {
+        }
+    }
+}

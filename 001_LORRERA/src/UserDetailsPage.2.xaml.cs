@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+using Xamarin.Forms;
+
+namespace LORRERA
+{
+    public partial class UserDetailsPage
+    {
+    }
+}
