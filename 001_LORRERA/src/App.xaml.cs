@@ -8,8 +8,6 @@ using LORRERA.Connectivity;
 using LORRERA.PageModels;
 using LORRERA.Pages;
 using LORRERA.Services;
-using LORRERA.Validators;
-using LORRERA.Contracts;
 using FFImageLoading;
 using FFImageLoading.Config;
 using LORRERA.API;
@@ -166,9 +164,9 @@ namespace LORRERA
 				{
 					Settings.ContinueWithoutInternetConn = false;
 
-					await Xamvvm.ApplicationExtensions
-						.GetPageFromCache<SignupPageModelNavigator>(this, null, null)
-						.GetPageModel().CleanSessionAsync();
+					await ((CheckCPFPage)((NavigationPage)Xamvvm.ApplicationExtensions
+						.GetPageFromCache<SignupPageModelNavigator>(this, null, null)).RootPage)
+						.ViewModel.CleanSessionAsync();
 				}
 
 			}).ConfigureAwait (false);

@@ -15,16 +15,12 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using LORRERA.API;
 using LORRERA.Custom_Elements;
-using LORRERA.DataAccess;
-using LORRERA.Extensions;
 using LORRERA.FirebaseAnalytics;
 using LORRERA.Models;
 using LORRERA.Notifications;
 using LORRERA.Pages;
 using LORRERA.Services;
 using LORRERA.Services.Extras;
-using LORRERA.Services.JsonModels;
-using LORRERA.Services.Requests;
 using LORRERA.Services.Responses;
 using PCLStorage;
 using LORRERA.Helpers;
@@ -925,10 +921,10 @@ namespace LORRERA
             if (location == null)
                 return;
 
-            // Updates are dropped while the connection state is Unknown. They are also dropped
+            // Updates are dropped while offline. They are also dropped
             // when no user is signed in, which is checked after reading the visit in progress;
             // that visit may be null.
-            if (location != null && Service.CurrentConnectionState != NetworkAccess.Unknown)
+            if (location != null && Service.CurrentConnectionState != ConnectionState.Offline)
             {
                 var visita = CurrentStats.ChamadoEmAndamento;
                 if (CurrentUser == null)
@@ -943,6 +939,8 @@ namespace LORRERA
                     });
             }
         }
+
+        public Connectivity.NetworkManager NetworkManager { get; } = new Connectivity.NetworkManager();
 
         public static WebService Service
         {

@@ -46,9 +46,9 @@ namespace LORRERA
         public IList<VisitaPrestador> Visitas { get; }
         public IList<PrestadorTecnico> Prestadores { get; }
         public IList<Questionario> Questionarios { get; }
-        public ReactiveCommand LoadVisitas { get; }
-        public ReactiveCommand LoadPrestadores { get; }
-        public ReactiveCommand LoadQuestionarios { get; }
+        public ReactiveCommand<Unit, Unit> LoadVisitas { get; }
+        public ReactiveCommand<Unit, Unit> LoadPrestadores { get; }
+        public ReactiveCommand<Unit, Unit> LoadQuestionarios { get; }
         public IList<VisitaPrestador> VisitasEmAndamento { get; }
     }
 }

@@ -116,6 +116,16 @@ namespace LORRERA
             set { this.RaiseAndSetIfChanged(ref _CPF, value); }
         }
 
+        /// <summary>
+        /// Clears what was typed and shown on the page, so a new sign-in starts from an empty CPF.
+        /// </summary>
+        public System.Threading.Tasks.Task CleanSessionAsync()
+        {
+            CPF = null;
+            ServerMessage = null;
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+
         ObservableAsPropertyHelper<bool> _IsValidCPF;
         public bool IsValidCPF => _IsValidCPF.Value;
     }

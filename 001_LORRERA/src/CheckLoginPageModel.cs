@@ -17,7 +17,7 @@ namespace LORRERA
         {
 
             //Primeiro vejo se tem conexão
-            if (Service.CurrentConnectionState == WebService.ConnectionState.Disconnected)
+            if (Service.CurrentConnectionState == ConnectionState.Offline)
             {
                 //Caso desconectado, vejo se tem o CPF salvo
                 if (string.IsNullOrEmpty(Settings.Login))
@@ -93,7 +93,7 @@ namespace LORRERA
             Services.Responses.PrestadorTecnico user = null;
 
             // State is checked again because it can change between the constructor and this call.
-            if (Service.CurrentConnectionState != WebService.ConnectionState.Disconnected)
+            if (Service.CurrentConnectionState != ConnectionState.Offline)
             {
                 var ret = await Service.LoginTecnico(CPF, Password, true);
                 // Only MessageCode 1 counts as success; a null response or any other code falls

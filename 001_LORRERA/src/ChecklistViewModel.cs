@@ -173,12 +173,12 @@ namespace LORRERA
                     await ShowLoadingModal(async () => {
                         //AND SAVE FILES LOCALLY
                         var fileService = DependencyService.Get<IFileService>();
-                        var IFolder = await (await Service.CurrentSyncManager.GetRootFolder()).CreateFolderAsync("Contents", CreationCollisionOption.OpenIfExists);
+                        var IFolder = await (await CurrentSyncManager.GetRootFolder()).CreateFolderAsync("Contents", CreationCollisionOption.OpenIfExists);
                         var path = await fileService.SplitFile(1, PathVideo, IFolder.Path);
 
                         //TO SYNC
                         foreach (var file in path)
-                            await Service.CurrentSyncManager.CacheRequestVideo(file, Visita.ID_VISITA_TAKI);
+                            await CurrentSyncManager.CacheRequestVideo(file, Visita.ID_VISITA_TAKI);
                     });
                 }
 

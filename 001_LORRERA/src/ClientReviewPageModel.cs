@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using LORRERA.API;
 using LORRERA.API.Models;
 using LORRERA.API.ResponseTypes;
-using LORRERA.API.Xamarin;
 using LORRERA.Custom_Elements;
 using LORRERA.Helpers;
 using LORRERA.Services;

@@ -15,8 +15,6 @@ using LORRERA.Custom_Elements;
 using LORRERA.Services.Responses;
 using SignaturePad.Forms;
 using Xamarin.CommunityToolkit.Effects;
-using LORRERA.Services.Helpers;
-using LORRERA.Extensions;
 using LORRERA.CustomElements.Tasks;
 using LORRERA.CustomElements.Materials;
 

@@ -2,14 +2,12 @@ using System;
 using System.Reactive;
 using ReactiveUI;
 using Splat;
-using LORRERA.ViewModels.DistribuirPageModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamvvm;
 
 namespace LORRERA
 {
-	[XamlFilePath("Pages\\DistributePage.xaml")]
 	public partial class DistributePage : ContentPage, IBasePage<DistributePageModel>, IViewFor<DistributePageModel>
 	{
 		class CellSelector : DataTemplateSelector
@@ -20,14 +18,20 @@ namespace LORRERA
 
 			protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
 			{
-				// Every list item must implement DistributeItemInterface; any other item type ends
-				// in a null dereference here.
-				var itemAsEntity = item as Interface.DistributeItemInterface;
+				// A null item or one that is not a VisitaPrestador throws on the status check
+				// below. Negotiation status is checked first, so a visit that is both under
+				// negotiation and emergency gets the negotiation style.
+				var visitaPrestador = (item as LORRERA.Services.Responses.VisitaPrestador);
 
-				// Emergency is checked first, so an item that is both emergency and awaiting
-				// distribution gets the emergency template.
-				return itemAsEntity.IsEmergencial ? EmergencialContent : (
-						itemAsEntity.IsAwaitingDistribution ? EmNegociacaoContent : NormalContent);
+				if (visitaPrestador.ID_STATUS_MOBILE == LORRERA.API.StatusMobile.EM_NEGOCIACAO)
+				{
+					return EmNegociacaoContent;
+				}
+				else if (visitaPrestador.TIPO_VISITA.FL_EMERGENCIAL == 1)
+				{
+					return EmergencialContent;
+				}
+				return NormalContent;
 			}
 
 		}

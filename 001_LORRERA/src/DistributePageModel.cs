@@ -20,9 +20,7 @@ using System.Reactive.Subjects;
 using LORRERA.Models;
 using System.Reactive.Disposables;
 using FFImageLoading;
-using LORRERA.Extensions;
-using LORRERA.Services.Requests;
-using LORRERA.Settings;
+using static LORRERA.Settings;
 using Diacritics.Extensions;
 using LORRERA.Custom_Elements.StopWatchControl;
 
@@ -297,7 +295,7 @@ namespace LORRERA {
                 return Unit.Default;
             }
 
-            if (Service.CurrentConnectionState == LORRERA.Services.CurrentConnectionState.Offline) {
+            if (Service.CurrentConnectionState == ConnectionState.Offline) {
                 await OfflineInteraction.Handle(DefaultOfflineMessage);
                 return Unit.Default;
             }
@@ -326,7 +324,7 @@ namespace LORRERA {
                 return Unit.Default;
             }
 
-            if (Service.CurrentConnectionState == LORRERA.Services.CurrentConnectionState.Offline) {
+            if (Service.CurrentConnectionState == ConnectionState.Offline) {
                 await OfflineInteraction.Handle(DefaultOfflineMessage);
                 return Unit.Default;
             }
@@ -359,7 +357,7 @@ namespace LORRERA {
         /// </summary>
         public async void Update(DateTime date) {
             // When there is no connection it returns early without touching IsBusy.
-            if (Service.CurrentConnectionState == CurrentConnectionState.Offline) {
+            if (Service.CurrentConnectionState == ConnectionState.Offline) {
                 return;
             }
 

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
 using LORRERA.Services.Responses;
-using LORRERA.Utils;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;

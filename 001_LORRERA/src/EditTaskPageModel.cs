@@ -8,7 +8,8 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using LORRERA.Services;
-using LORRERA.Services.Responses.VisitaPrestador;
+using LORRERA.Services.Responses;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.Forms;
 using Xamvvm;
 

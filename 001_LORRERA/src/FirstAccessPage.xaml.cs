@@ -7,7 +7,6 @@ using Xamvvm;
 using ReactiveUI.XamForms;
 using ReactiveUI;
 using System.Reactive.Linq;
-using DorvoLio.Repositories;
 using DorvoLio.Utils;
 
 namespace LORRERA

@@ -14,7 +14,7 @@ using LORRERA.Custom_Elements.StopWatchControl;
 using LORRERA.Helpers;
 using LORRERA.Services;
 using LORRERA.Services.Responses;
-using LORRERA.Services.WebService;
+using static LORRERA.Services.WebService;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamvvm;

@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 namespace LORRERA
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Custom Elements\\LORRERAButton.xaml")]
     public partial class LORRERAButton : ContentView
     {
         /// <summary>

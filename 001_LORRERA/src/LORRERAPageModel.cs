@@ -7,7 +7,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Akavache;
-using LORRERA.Api;
 using LORRERA.CustomElements;
 using LORRERA.Pages;
 using LORRERA.PageModels;
@@ -35,6 +34,7 @@ namespace LORRERA
         public WebService Service => (Application.Current as App).Service;
         public AppData AppData => (Application.Current as App).Data;
         public SyncManager CurrentSyncManager => (Application.Current as App).CurrentSyncManaer;
+        public Page CurrentPage => this.GetCurrentPage();
 
         // Reactive properties
         public static string DefaultOfflineMessage = "Você precisa de acesso a internet para continuar.";

@@ -119,7 +119,7 @@ namespace LORRERA
             this.Status = "Autenticando…";
             try
             {
-                var result = await this.ShowLoadingModal(async () => await Service.LoginTecnico(CPF.RemoveFormatting(), Password));
+                var result = await this.ShowLoadingModal<TecnicoResponse>(async () => await Service.LoginTecnico(CPF.RemoveFormatting(), Password));
 
                 if (result?.MessageCode == 1)
                 {

@@ -12,6 +12,7 @@ using System.Linq;
 using ReactiveUI;
 using ReactiveUI.XamForms;
 using Xamarin.Forms.Maps;
+using Position = Xamarin.Forms.Maps.Position;
 using PanCardView.Extensions;
 
 namespace LORRERA

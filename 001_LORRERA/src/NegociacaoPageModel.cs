@@ -8,7 +8,6 @@ using System.Windows.Input;
 using ReactiveUI;
 using Splat;
 using LORRERA.API;
-using LORRERA.Classes;
 using LORRERA.Services;
 using LORRERA.Services.Responses;
 using Xamarin.Forms;
@@ -199,7 +198,7 @@ namespace LORRERA
                 {
                     // A failed status change is shown to the user, but the modal is still closed
                     // and the completion handler still runs afterwards.
-                    await(GetCurrentPage() as ContentPage).DisplayAlert("Ops!", "Problemas na alteração de dados de visita", "Ok");
+                    await(this.GetCurrentPage() as ContentPage).DisplayAlert("Ops!", "Problemas na alteração de dados de visita", "Ok");
                 }
             });
             AppData.DateEventHappened(Visita.Date);

@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace LORRERA
 {
-	[XamlFilePath("Custom Elements\\NonDraggableHeader.xaml")]
 	public partial class NonDraggableHeader : ContentView
 	{
 		/// <summary>

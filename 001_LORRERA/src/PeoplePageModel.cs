@@ -15,8 +15,6 @@ using LORRERA.API;
 using LORRERA.Custom_Elements.StopWatchControl;
 using LORRERA.Models;
 using LORRERA.Services;
-using LORRERA.Services.RequestsExternos;
-using LORRERA.Services.Requests.Lembretes;
 using LORRERA.Services.Responses;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Essentials;

@@ -2,7 +2,6 @@ using System;
 using ReactiveUI;
 using System.Windows.Input;
 using LORRERA.Services.Responses;
-using LORRERA.Services.Requests;
 using System.Linq;
 using Splat;
 using Xamarin.Forms;

@@ -1,6 +1,6 @@
 using System.Globalization;
 using Xamarin.Forms;
-using LORRERA.Settings;
+using static LORRERA.Settings;
 
 namespace LORRERA
 {

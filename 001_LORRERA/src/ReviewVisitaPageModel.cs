@@ -14,7 +14,6 @@ using Flurl.Http;
 using LORRERA.Services.Responses;
 using System.Reactive.Subjects;
 using Rg.Plugins.Popup.Extensions;
-using LORRERA.Custom_Elements.Popups;
 using SkiaSharp;
 using System.Linq;
 using Newtonsoft.Json;

@@ -5,8 +5,6 @@ using LORRERA.API;
 
 using FFImageLoading;
 using Rg.Plugins.Popup.Extensions;
-using LORRERA.Params.Model;
-using LORRERA.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamvvm;

@@ -56,6 +56,18 @@ namespace LORRERA
 			}
 		}
 
+		/// <summary>
+		/// True while no login is stored, that is on the first run and after a logout.
+		/// </summary>
+		public static bool FirstRun => string.IsNullOrEmpty(Login);
+
+		private const string ContinueWithoutInternetConnKey = "continue_without_internet_conn";
+		public static bool ContinueWithoutInternetConn
+		{
+			get { return AppSettings.GetValueOrDefault<bool>(ContinueWithoutInternetConnKey, false); }
+			set { AppSettings.AddOrUpdateValue<bool>(ContinueWithoutInternetConnKey, value); }
+		}
+
 		public static string Password
 		{ 
 			get

@@ -5,8 +5,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using LORRERA.NotificationHub;
-using LORRERA.NotificationHub.Types;
 using LORRERA.Pages;
 using LORRERA.PageModels;
 using Xamarin.Forms;

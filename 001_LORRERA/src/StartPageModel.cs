@@ -293,7 +293,7 @@ namespace LORRERA
         {
             return await Task.Run(() =>
             {
-                if (Service.CurrentConnectionState == ConnectionChangeState.NoConnection)
+                if (Service.CurrentConnectionState == ConnectionState.Offline)
                     return false;
 
                 Task.Run(() => { JSONServices.Current.RequestVisitasUpdate(); }).ConfigureAwait(false);

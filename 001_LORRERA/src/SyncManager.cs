@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using LORRERA.Services;
-using LORRERA.Services.Requests;
 using Xamarin.Forms;
 
 namespace LORRERA
@@ -104,7 +103,7 @@ namespace LORRERA
                     {
                         // Connection state is read per item, so a drop mid-loop stops the
                         // remaining items from being attempted without ending the loop.
-                        if (!request.Completed && !isSyncRunning && Service.CurrentConnectionState != ConnectionState.NotConnected)
+                        if (!request.Completed && !isSyncRunning && Service.CurrentConnectionState != ConnectionState.Offline)
                         {
                             if (Settings.UploadPhotosOnlyOnWiFi && Service.CurrentConnectionState != ConnectionState.WiFi && type == CacheRequestType.Photo)
                             {
@@ -116,7 +115,7 @@ namespace LORRERA
                                 {
                                     var file = await LoadFileStream(request.File);
                                     var result = await Service.UploadVideo(request.File, file, request.VisitaID);
-                                    if (result.State == Services.RequestState.Ok)
+                                    if (result.State == RequestResultState.Completed)
                                     {
                                         request.Completed = true;
                                         await Database.SaveItemAsync(request);
@@ -149,7 +148,7 @@ namespace LORRERA
                                     // RequestConfig.OnlyOnline is passed so the replayed request
                                     // is sent rather than cached again.
                                     var result = await Service.ReplayRequest<BasicResponse>(json, RequestConfig.OnlyOnline);
-                                    if ((result).State == Services.RequestState.Ok)
+                                    if ((result).State == RequestResultState.Completed)
                                     {
                                         request.Completed = true;
                                         await Database.SaveItemAsync(request);
@@ -219,7 +218,7 @@ namespace LORRERA
                             AppendSyncLog($"Enviando {type} - {request.File}");
                             // Going offline skips each remaining item with a log line instead of
                             // stopping the sync, so every pending item is still listed.
-                            if (Service.CurrentConnectionState == ConnectionState.NotConnected)
+                            if (Service.CurrentConnectionState == ConnectionState.Offline)
                             {
                                 AppendSyncLog("Conexão offline, cancelando envio.");
                                 continue;
@@ -230,7 +229,7 @@ namespace LORRERA
                                 {
                                     var file = await LoadFileStream(request.File);
                                     var result = await Service.UploadVideo(request.File, file, request.VisitaID);
-                                    if (result.State == RequestState.Ok)
+                                    if (result.State == RequestResultState.Completed)
                                     {
                                         request.Completed = true;
                                         completedRequests++;
@@ -264,7 +263,7 @@ namespace LORRERA
                                     AppendSyncLog($"<= TransactionCode : {result.Result.TransactionCode}");
                                     AppendSyncLog($"<= MessageCode : {result.Result.MessageCode}");
                                     AppendSyncLog($"<= Message : {result.Result.Message}");
-                                    if (result.State == RequestState.Ok)
+                                    if (result.State == RequestResultState.Completed)
                                     {
                                         completedRequests++;
                                         AppendSyncLog($"Requisição foi completada, marcando item como enviado.");
@@ -328,7 +327,7 @@ namespace LORRERA
                 {
                     var pedido = requestList.Value.First();
                     var result = await Service.CompleteUploadVideo(pedido.File, pedido.VisitaID);
-                    if (result.State == RequestState.Ok)
+                    if (result.State == RequestResultState.Completed)
                     {
                         foreach (var request in requestList.Value)
                         {

@@ -8,10 +8,11 @@ using System.Threading.Tasks;
 using FFImageLoading.Forms;
 using ReactiveUI;
 using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using LORRERA.API;
 using LORRERA.CustomElements;
-using LORRERA.CustomElements.UpdateStatusComponent;
+using static LORRERA.CustomElements.UpdateStatusComponent;
 using LORRERA.Models;
 using LORRERA.PageModels;
 using LORRERA.Services;
@@ -107,7 +108,7 @@ namespace LORRERA
 
             // When connected, the status update is sent again after the estimate is posted, so it
             // runs twice: once here and once unconditionally below.
-            if (Service.CurrentConnectionState != ConnectionState.Disconnected) {
+            if (Service.CurrentConnectionState != ConnectionState.Offline) {
                 JSONServices.Current.EnviarEstimativaTempo(
                     Visita, $"Tempo estimado: {estimatedTime / 60:D2}h{estimatedTime % 60:D2}min"
                 ).Subscribe(async (response) => {
@@ -194,7 +195,7 @@ namespace LORRERA
             var (waitingState, date, mobile, isClientButton) = x;
             if (date == DateTime.Today) {
                 if (mobile == StatusMobile.EM_ESPERA_NO_CLIENTE) {
-                    IsStatusEditable = waitingState != UpdateStatusWaitingStateEnum.NONE;
+                    IsStatusEditable = waitingState != UpdateStatusWaitingStateEnum.WAITING;
                 }
                 else if (AppData.CurrentStats.ChamadoEmAndamento != null && !isClientButton) {
                     IsStatusEditable = false;
@@ -204,6 +205,19 @@ namespace LORRERA
             }
             else
                 IsStatusEditable = false;
+        }
+
+        private void React_WhenVisitaChanged(VisitaPrestador visita) {
+            UpdateHasTaskDone(visita);
+        }
+
+        private void React_WhenChamadoEmAndamentoStatusMobileChanged(StatusMobile status) {
+            SetCurrentStatus(status);
+            SetChecklistVisita(status);
+        }
+
+        private void React_WhenStatusStatusChanged(StatusMobile status) {
+            SetEditableTasks(status);
         }
 
         private void SetCurrentStatus(StatusMobile x) {
@@ -280,27 +294,57 @@ namespace LORRERA
         }
 
         private async void RemoveTaskError() {
-            await (GetCurrentPage() as ContentPage).DisplayAlert(
+            await (this.GetCurrentPage() as ContentPage).DisplayAlert(
                 "Error ao remover tarefa",
                 $"Não foi possível remover a tarefa",
                 "Ok");
         }
 
+        /// <summary>
+        /// Shows the selection page as a popup, paired with its page model by Xamvvm.
+        /// </summary>
+        private async Task<Unit> PushPageModel(SelectItemsPageModel pageModel) {
+            await PopupNavigation.Instance.PushAsync((PopupPage) this.GetPageAsNewInstance(pageModel));
+            return Unit.Default;
+        }
+
+        /// <summary>
+        /// Runs the save handler for kind. The selection page hands over its {id: quantity} choice:
+        /// for a removal it is closed here, as the add handlers close it, and the choice is read as
+        /// the visit's task type or material of that id.
+        /// </summary>
+        private async Task<Unit> TrySave(object item, string kind) {
+            var selected = item as Dictionary<int, int>;
+            if (selected != null && kind.StartsWith("remove"))
+                await PopupNavigation.Instance.PopAsync();
+
+            switch (kind) {
+                case "addtask":
+                    return await SaveAddTaskCommandExecute(selected);
+                case "addmaterial":
+                    return await SaveAddMaterialCommandExecute(selected);
+                case "removetask":
+                    return await RemoveTaskCommandExecute(item as VisitaPrestador.Tarefa ?? Visita.LISTA_TAREFAS.First(x => selected.ContainsKey(x.ID_TIPO_TAREFA)));
+                case "removematerial":
+                    return await SaveRemoveMaterialCommandExecute(item as VisitaPrestador.Material ?? Visita.LISTA_MATERIAIS.First(x => selected.ContainsKey(x.ID_MATERIAL)));
+                default:
+                    throw new ArgumentException(kind, nameof(kind));
+            }
+        }
+
         private async Task<Unit> AddTaskCommandExecute(VisitaPrestador.Tarefa task) {
             if (EditableTask) {
-                await this.ShowLoadingModal(async () => await PopupNavigation.Instance.PushAsync(new EditTaskPopup() {
-                    BindingContext = new EditTaskPageModel {
-                        Task = task,
-                        Visita = Visita,
-                        SaveRemoveTaskCommand = SaveRemoveTaskCommand,
-                        ConfirmDeleteInteraction = ConfirmDeleteInteraction
-                    }
+                await this.ShowLoadingModal(async () => await PushModal<EditTaskPageModel>(x => {
+                    x.Task = task;
+                    x.Visita = Visita;
+                    x.SaveRemoveTaskCommand = SaveRemoveTaskCommand;
+                    x.ConfirmDeleteInteraction = ConfirmDeleteInteraction;
                 }));
             }
             else {
                 await this.ShowLoadingModal(async () => await PushModal<PhotosSchedulePageModel>(x => {
                     x.TaskType = task.ID_TIPO_TAREFA;
-                    x.Description = task.DsObs;
+                    x.Description = task.MOTIVO;
                     x.ID_VISITA_TAKI = Visita.ID_VISITA_TAKI;
                 }));
             }
@@ -327,7 +371,7 @@ namespace LORRERA
                     Visita.LISTA_TAREFAS.Add(response ?? created);
                 }
                 catch (Exception ex) {
-                    await(GetCurrentPage() as ContentPage)
+                    await(this.GetCurrentPage() as ContentPage)
                     .DisplayAlert("Error ao salvar tarefa", ex.Message, "Ok");
                 }
                 
@@ -393,7 +437,7 @@ namespace LORRERA
                     Visita.LISTA_MATERIAIS.Add(response ?? created);
                 }
                 catch (Exception ex) {
-                    await(GetCurrentPage() as ContentPage)
+                    await(this.GetCurrentPage() as ContentPage)
                     .DisplayAlert("Error ao salvar material", ex.Message, "Ok");
                 }
             }
@@ -459,7 +503,7 @@ namespace LORRERA
                 }
             }
             catch {
-                await(GetCurrentPage() as ContentPage)
+                await(this.GetCurrentPage() as ContentPage)
                 .DisplayAlert("Error ao remover material",
                     $"Não foi possível remover o material",
                     "Ok");

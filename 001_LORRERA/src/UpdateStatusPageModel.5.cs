@@ -6,17 +6,21 @@ using LORRERA.Services;
 using System.Threading.Tasks;
 using System.Linq;
 using LORRERA.Services.Responses;
-using LORRERA.Services.Extensions;
+using LORRERA.Services.Extras;
 using LORRERA.API;
 using LORRERA.API.Models;
-using LORRERA.Constants;
 using Newtonsoft.Json;
 using System.Reactive;
+using System.Reactive.Linq;
+using Plugin.Geolocator;
 
 namespace LORRERA
 {
     public partial class UpdateStatusPageModel : LORRERAPageModel
     {
+        // These helpers were written against a `dev` receiver; it is this page model.
+        private UpdateStatusPageModel dev => this;
+
         private async Task CheckIfDeslocamentoEvaluate()
         {
             // The remote estimate is requested once; the flag is then cleared, and the returned
@@ -30,7 +34,7 @@ namespace LORRERA
 
         private async Task ChangeStatusACaminho(int? estimatedTime)
         {
-            await dev.ChangeStatusToACaminho(estimatedTime);
+            await dev.ChangeStatusToACaminho(estimatedTime ?? -1);
             await CacheManager.CacheChamado(dev.Visita);
         }
 
@@ -53,7 +57,7 @@ namespace LORRERA
 
             Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{dev.Visita.ID_CHAMADO}][ID-VISITA:{dev.Visita.ID_VISITA_TAKI}] CLICK DESTINATARIO AUSENTE -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
 
-            await dev.ShowLoadingModal(doJustBeforeGoingBack: async () => {
+            await dev.ShowLoadingModal(async () => {
 
                 // Visits other than the current one that share the client's CPFCNPJ and the same
                 // address fields (CEP, number, complement, coordinates) are grouped, and only
@@ -126,7 +130,7 @@ namespace LORRERA
 
             Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{dev.Visita.ID_CHAMADO}][ID-VISITA:{dev.Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
 
-            await dev.ShowLoadingModal(doJustBeforeGoingBack: async () => {
+            await dev.ShowLoadingModal(async () => {
 
                 await Task.WhenAll(new Task[]
                 {
@@ -138,6 +142,71 @@ namespace LORRERA
                 await CacheManager.CacheChamado(dev.Visita);
 
             });
+        }
+
+        /// <summary>
+        /// Sends the finish together with its checklist and photos, as ServicoIniciado does for the
+        /// start, then clears the call in progress.
+        /// </summary>
+        private async Task Send_STATUS_MOBILE_ID_VISITAFINALIZADAAsync()
+        {
+            await Task.WhenAll(new Task[]
+            {
+                Service.SendChecklist(Visita, StatusMobile.SERVICO_FINALIZADO),
+                Service.SendPhotos(Visita, StatusMobile.SERVICO_FINALIZADO),
+                Service.UpdateStatusMobile(Visita, StatusMobile.SERVICO_FINALIZADO, DateTime.Now, RequestConfig.ThruSyncManager)
+            });
+
+            await CacheManager.CacheChamado(Visita);
+            AppData.CurrentStats.ChamadoEmAndamento = null;
+        }
+
+        /// <summary>
+        /// Sends the status alone, dated now, and caches the visit. The visit's local status is
+        /// left as the caller set it.
+        /// </summary>
+        private async Task<Unit> UpdateVisita(StatusMobile status)
+        {
+            await Service.UpdateStatusMobile(Visita, status, DateTime.Now, RequestConfig.ThruSyncManager);
+            await CacheManager.CacheChamado(Visita);
+            return Unit.Default;
+        }
+
+        /// <summary>
+        /// Puts on the way, too, the other visits grouped with this one (same client and address,
+        /// the key JSONServices.SetGroupedTasks groups by) that are still DISTRIBUIDO: A_CAMINHO is
+        /// sent for each and then set on them. A failed send throws to the caller.
+        /// </summary>
+        private async Task CompleteGroupedTask()
+        {
+            object Key(VisitaPrestador v) => new { v.CHAMADO.CPFCNPJ, v.ENDERECO_VISITA.CEP, v.ENDERECO_VISITA.NUMERO,
+                v.ENDERECO_VISITA.COMPLEMENTO, v.ENDERECO_VISITA.NR_LATITUDE, v.ENDERECO_VISITA.NR_LONGITUDE };
+
+            var grouped = AppData.AllItems?.Where(x => x.IsGroupedTask && x.ID_STATUS_MOBILE == StatusMobile.DISTRIBUIDO
+                                                       && !x.Equals(Visita) && Key(x).Equals(Key(Visita))).ToList()
+                          ?? new List<VisitaPrestador>();
+
+            await Task.WhenAll(grouped.Select(x => Service.UpdateStatusMobile(x, StatusMobile.A_CAMINHO, DateTime.Now, RequestConfig.ThruSyncManager)));
+            grouped.ForEach(x => x.ID_STATUS_MOBILE = StatusMobile.A_CAMINHO);
+        }
+
+        /// <summary>
+        /// Arrival estimate in minutes from the ticket server for the last known position, while
+        /// the page shows its "estimating" overlay; null without a position or an answer.
+        /// </summary>
+        private async Task<int?> EstimateTime()
+        {
+            await TimeEstimateInteraction.Handle(EstimateInteractionStep.RemoteEstimateStart);
+            try
+            {
+                var position = await CrossGeolocator.Current.GetLastKnownLocationAsync();
+                return position == null ? null
+                    : await TicketRequest.EstimateArrivalInMinutes(Visita, Tuple.Create(position.Latitude, position.Longitude), AppData.CurrentUser);
+            }
+            finally
+            {
+                await TimeEstimateInteraction.Handle(EstimateInteractionStep.RemoteEstimateEnd);
+            }
         }
     }
 }

@@ -20,16 +20,14 @@ using LORRERA.Services.Requests;
 using LORRERA.Services.Responses;
 using LORRERA.Helpers;
 using LORRERA.CustomElements;
-using LORRERA.Services.Types;
-using static LORRERA.API;
-using static LORRERA.AppConstants;
+using LORRERA.API;
 
 namespace LORRERA
 {
         [DisableCache]
         public partial class UpdateStatusPageModel : LORRERAPageModel
         {
-            private async Task<Unit> UpdateStatusAsync(string newStatus)
+            private async Task<Unit> SetStatus(string newStatus)
             {
                 // Another visit is already marked in progress. If the technician accepts, the page
                 // switches to that visit. Either way the method returns without changing any
@@ -144,7 +142,7 @@ namespace LORRERA
                     {
                         case StatusMobile.A_CAMINHO:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK ACAMINHO");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK ACAMINHO");
 
                             // Deixo nulo para pegar o default. (-1)
                             int? time = null;
@@ -154,7 +152,7 @@ namespace LORRERA
                             // Without a photo the change stops here.
                             if (NeedRemoteEstimate && Visita != null && string.Equals(Visita.ID_CLIENTE_CORPORATIVO, ID_CORPORATE_CLIENT_MUST_HAVE_PICTURE))
                             {
-                                Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK ACAMINHO - FOTO PRESTADOR");
+                                Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK ACAMINHO - FOTO PRESTADOR");
 
                                 var photo = await LorreraMediaPicker.GetPhotoAsync();
 
@@ -166,7 +164,7 @@ namespace LORRERA
 
                                 await ShowLoadingModal(async () =>
                                 {
-                                    await LorreraApiClient.PostFotoAsync(new EtapasFotosRequest { fotoPrestadorBase64 = photo, IdVisitaLorrera = Visita.ID_VISITA_VELRETRA });
+                                    await LorreraApiClient.PostFotoAsync(new EtapasFotosRequest { fotoPrestadorBase64 = DependencyService.Get<DorvoLio.Base64Utils.IBase64Converter>().ToBase64(photo), IdVisitaLorrera = Visita.ID_VISITA_TAKI });
                                 });
                             }
 
@@ -191,12 +189,12 @@ namespace LORRERA
                             if (NeedRemoteEstimate)
                             {
                                 await ShowLoadingModal(async () => {
-                                    await RemoteEstimate();
+                                    await CheckIfDeslocamentoEvaluate();
                                 });
                             }
 
                             // time is still null here, so estimatedTime always takes Minutes. For
-                            // example, Minutes = 25 takes the location path, and Minutes = -1
+                            // example, Minutes = 25 takes the estimate path, and Minutes = -1
                             // calls UpdateVisita.
                             var estimatedTime = time ?? -1;
 
@@ -213,21 +211,21 @@ namespace LORRERA
                             }
                             else
                             {
-                                Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK ACAMINHO -> TEMPO ESTIMADO");
+                                Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK ACAMINHO -> TEMPO ESTIMADO");
 
                                 AnalyticsService.LogAlteracaoStatus(nextStatus, StatusMobile.A_CAMINHO);
                                 this.CurrentStatus = StatusMobile.A_CAMINHO;
 
 
-                                // The A_CAMINHO status goes out together with the location.
-                                await ShowLoadingModal(async () => { await SendLocationA_CAMINHO(); });
+                                // The A_CAMINHO status goes out together with the time estimate.
+                                await ShowLoadingModal(async () => { await ChangeStatusACaminho(estimatedTime); });
                             }
-                            // Falls through to the final return after the location is sent.
+                            // Falls through to the final return after the estimate is sent.
                             break;
                         
                         case StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK DESTINATARIO AUSENTE");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK DESTINATARIO AUSENTE");
 
                             // Confirmation, the attachment date and UpdateVisita happen only when
                             // coming from A_CAMINHO. From DISTRIBUIDO or EM_ESPERA_NO_CLIENTE the
@@ -246,7 +244,7 @@ namespace LORRERA
                                 });
                             }
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK DESTINATARIO AUSENTE -> ACEITOU");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK DESTINATARIO AUSENTE -> ACEITOU");
 
                             // Sets the status on both the in-progress copy and Visita before
                             // reassigning, so both hold the same value even if they are different
@@ -256,12 +254,12 @@ namespace LORRERA
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
                             CurrentStatus = Visita.ID_STATUS_MOBILE;
 
-                            await ShowLoadingModal(async () => { await Send_STATUS_MOBILE_ID_VISITAPERDIDA_DESTINATARIO_AUSENTEAsync(); });
+                            await NaoLocalizarChecklist(anexo);
                             return Unit.Default;
                         
                         case StatusMobile.SERVICO_INICIADO:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK SERVICO INICIADO");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO");
 
                             // Confirmation and UpdateVisita run only from A_CAMINHO. From
                             // DISTRIBUIDO or EM_ESPERA_NO_CLIENTE the start is applied without
@@ -281,7 +279,7 @@ namespace LORRERA
                                 });
                             }
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK SERVICO INICIADO -> ACEITOU");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU");
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
                             // The local status becomes ENVIOU_MENSAGEM, not SERVICO_INICIADO.
                             // Later transitions are computed from this value.
@@ -292,16 +290,13 @@ namespace LORRERA
                             if (stopWatch.IsRunning())
                                 stopWatch.Stop();
 
-                            await ShowLoadingModal(async () =>
-                            {
-                                await Send_STATUS_MOBILE_ID_VISITAINICIADAAsync();
-                            });
+                            await ServicoIniciado(anexo);
 
                             return Unit.Default;
                         
                         case StatusMobile.SERVICO_FINALIZADO:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK SERVICO FINALIZADO");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO FINALIZADO");
 
                             // Checks run only when leaving SERVICO_INICIADO. The photo check
                             // applies only to visits with tasks, and a failed check cancels before
@@ -326,7 +321,7 @@ namespace LORRERA
                                     return Unit.Default;
                                 }
                             }
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK SERVICO FINALIZADO -> ACEITOU");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO FINALIZADO -> ACEITOU");
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
 
                             AnalyticsService.LogAlteracaoStatus(nextStatus, StatusMobile.SERVICO_FINALIZADO);
@@ -342,7 +337,7 @@ namespace LORRERA
                         
                         case StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK PRODUTO DEFEITO");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK PRODUTO DEFEITO");
 
                             // Asks for confirmation only from SERVICO_INICIADO. Unlike the other
                             // cases, the attachment Date is not stamped here.
@@ -354,7 +349,7 @@ namespace LORRERA
                                 }
                             }
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK PRODUTO DEFEITO -> ACEITOU");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK PRODUTO DEFEITO -> ACEITOU");
                             AnalyticsService.LogAlteracaoStatus(nextStatus, StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO);
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
 
@@ -369,7 +364,7 @@ namespace LORRERA
 
                         case StatusMobile.EM_ESPERA_NO_CLIENTE:
 
-                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_VELRETRA}] CLICK EM ESPERA");
+                            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK EM ESPERA");
 
                             AnalyticsService.LogAlteracaoStatus(nextStatus, StatusMobile.EM_ESPERA_NO_CLIENTE);
                             // The attachment entry and anexo get the same timestamp. The cache
@@ -378,7 +373,7 @@ namespace LORRERA
 
                             CacheManager.CacheDataInicioTempEspera(new VisitaTempoEspera
                             {
-                                IdVisitaLorreRa = Visita.ID_VISITA_VELRETRA,
+                                IdVisitaLorreRa = Visita.ID_VISITA_TAKI,
                                 DataInicioTempEspera = anexo.Date
                             });
 
@@ -397,7 +392,7 @@ namespace LORRERA
                             return Unit.Default;
                     }
 
-                    // Reached after the A_CAMINHO location path, or for a target the switch does
+                    // Reached after the A_CAMINHO estimate path, or for a target the switch does
                     // not handle.
                     return Unit.Default;
                 }

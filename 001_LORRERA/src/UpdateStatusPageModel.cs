@@ -7,7 +7,7 @@ using FFImageLoading.Forms;
 using ReactiveUI;
 using Rg.Plugins.Popup.Extensions;
 using LORRERA.API;
-using LORRERA.CustomElements.UpdateStatusComponent;
+using static LORRERA.CustomElements.UpdateStatusComponent;
 using LORRERA.Services;
 using LORRERA.Services.Responses;
 using Xamarin.Forms;
@@ -18,8 +18,6 @@ using System.Reactive.Linq;
 using System.Linq;
 using Plugin.Connectivity;
 using Service = LORRERA.Services.JSONServices;
-using InputView = LORRERA.CustomElements.Input.InputView;
-using LORRERA.Services.Workers;
 using LORRERA.Helpers;
 using System.Reactive.Disposables;
 using LORRERA.Models;
@@ -27,7 +25,6 @@ using Xamarin.Essentials;
 using System.Reactive.Threading.Tasks;
 using PCLStorage;
 using File = PCLStorage.FileSystem;
-using FolderPickerPage = LORRERA.Pages.FolderPickerPage;
 using Path = System.IO.Path;
 using LORRERA.Pages;
 using LORRERA.CustomElements;
@@ -279,18 +276,13 @@ namespace LORRERA
             GoBackCommand = GoBackModalCommand;
             var _whenVisitaChanged = this.WhenAnyValue(x => x.Visita);
 
-            OpenPhotoScheduleModal = ReactiveCommand.CreateFromTask(async () =>
-            {
-                PopupStack.Add(new PhotoScheduleChecklistModalPage(new PhotoScheduleChecklistViewModel(), () =>
-                {
-                }), this);
-            });
+            OpenPhotoScheduleModal = ReactiveCommand.CreateFromTask(PushToPhotos);
 
             // True only while a visit is loaded, the app has a call in progress, and both share
-            // the same Code. A null on either side yields false rather than a match.
+            // the same ID_VISITA_TAKI. A null on either side yields false rather than a match.
             _whenVisitaChanged
                 .CombineLatest(this.AppData
-                .CurrentStats.WhenAnyValue(x => x.ChamadoEmAndamento), (v, ce) => v != null && ce != null && v.Code == ce.Code)
+                .CurrentStats.WhenAnyValue(x => x.ChamadoEmAndamento), (v, ce) => v != null && ce != null && v.ID_VISITA_TAKI == ce.ID_VISITA_TAKI)
                             .ToProperty(this, x => x.IsCurrentChamado, out _IsCurrentChamado);
             this.WhenAnyValue(x => x.Visita).Where(x => x != null).Subscribe(React_WhenVisitaChanged);
 
@@ -298,6 +290,7 @@ namespace LORRERA
             this.WhenAnyValue(x => x.ClientArrived, v => v.Visita.Date, x => x.Visita.ID_STATUS_MOBILE, x => x.IsCurrentChamado)
                 .Subscribe(tuple =>
             {
+                SetIsStatusEditable(tuple.ToTuple());
                 if (!IsCurrentChamado)
                     return;
 
@@ -310,12 +303,12 @@ namespace LORRERA
                     case UpdateStatusWaitingStateEnum.WaitingForNoBeenRedirected:
                         break;
                     default:
-                    case UpdateStatusWaitingStateEnum.None:
+                    case UpdateStatusWaitingStateEnum.WAITING:
                         break;
                 }
             });
 
-            this.WhenAnyValue(x => x.Visita).Select(x => x.ID_STATUS_MOBILE).Subscribe(React_WhenChamadoEmAndamentoStatusMobileChanged);
+            this.WhenAnyValue(x => x.Visita).Where(x => x != null).Select(x => x.ID_STATUS_MOBILE).Subscribe(React_WhenChamadoEmAndamentoStatusMobileChanged);
             this.WhenAnyValue(x => x.Visita).Where(x => x != null).Subscribe(x =>
             {
             });
@@ -331,7 +324,7 @@ namespace LORRERA
             // Elsewhere the restore is awaited inside the loading modal.
             if (Device.RuntimePlatform == "iOS")
             {
-                Service.Current.RestaurarAnexosVisita(this.AppData.VisitaEmEdicao)
+                JSONServices.Current.RestaurarAnexosVisita(this.AppData.VisitaEmEdicao)
                     .Subscribe(a =>
                 {
                     this.AppData.VisitaEmEdicao = a;
@@ -346,7 +339,7 @@ namespace LORRERA
             {
                 this.ShowLoadingModal(async () =>
                 {
-                    var savedVisita = await Service.Current.RestaurarAnexosVisita(this.AppData.VisitaEmEdicao);
+                    var savedVisita = await JSONServices.Current.RestaurarAnexosVisita(this.AppData.VisitaEmEdicao);
                     // AppData.VisitaEmEdicao is replaced before the checklist request, so the
                     // checklist is asked for the restored visit rather than the one passed in.
                     this.AppData.VisitaEmEdicao = savedVisita;
@@ -357,12 +350,12 @@ namespace LORRERA
                     .ToObservable().Subscribe(a => Checklist = a);
                 });
             }
-            // Two-tap toggle. The first tap from None marks the client present, starts the reset
+            // Two-tap toggle. The first tap from WAITING marks the client present, starts the reset
             // timer and sends the two statuses. A tap while a WaitingFor state is pending only
-            // clears it back to None, and nothing is sent.
+            // clears it back to WAITING, and nothing is sent.
             ClientArrivedCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                if (ClientArrived == UpdateStatusWaitingStateEnum.None)
+                if (ClientArrived == UpdateStatusWaitingStateEnum.WAITING)
                 {
                     ClientArrived = UpdateStatusWaitingStateEnum.WaitingForYes;
 
@@ -373,7 +366,7 @@ namespace LORRERA
                     Device.StartTimer(TimeSpan.FromSeconds(20), () =>
                    {
                        if (ClientArrived == UpdateStatusWaitingStateEnum.WaitingForYes || ClientArrived == UpdateStatusWaitingStateEnum.WaitingForNo)
-                           ClientArrived = UpdateStatusWaitingStateEnum.None;
+                           ClientArrived = UpdateStatusWaitingStateEnum.WAITING;
 
                        return false;
                    });
@@ -386,7 +379,7 @@ namespace LORRERA
                 else
                 {
                     if (ClientArrived == UpdateStatusWaitingStateEnum.WaitingForYes || ClientArrived == UpdateStatusWaitingStateEnum.WaitingForNo)
-                        ClientArrived = UpdateStatusWaitingStateEnum.None;
+                        ClientArrived = UpdateStatusWaitingStateEnum.WAITING;
                 }
             });
 
@@ -394,14 +387,14 @@ namespace LORRERA
             // status.
             ClientNotAppearedCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                if (ClientArrived == UpdateStatusWaitingStateEnum.None)
+                if (ClientArrived == UpdateStatusWaitingStateEnum.WAITING)
                 {
                     ClientArrived = UpdateStatusWaitingStateEnum.WaitingForNo;
 
                     Device.StartTimer(TimeSpan.FromSeconds(20), () =>
                    {
                        if (ClientArrived == UpdateStatusWaitingStateEnum.WaitingForYes || ClientArrived == UpdateStatusWaitingStateEnum.WaitingForNo)
-                           ClientArrived = UpdateStatusWaitingStateEnum.None;
+                           ClientArrived = UpdateStatusWaitingStateEnum.WAITING;
 
                        return false;
                    });
@@ -411,16 +404,16 @@ namespace LORRERA
                 else
                 {
                     if (ClientArrived == UpdateStatusWaitingStateEnum.WaitingForYes || ClientArrived == UpdateStatusWaitingStateEnum.WaitingForNo)
-                        ClientArrived = UpdateStatusWaitingStateEnum.None;
+                        ClientArrived = UpdateStatusWaitingStateEnum.WAITING;
                 }
             });
 
 
             // Emits for each non-null visit assigned to Visita. Because it is combined with
             // CurrentStatus below, the status handler does not run until a visit has been loaded.
-            IObservable<IList<int>> tasksChanged = this.WhenAnyValue(x => x.Visita)
+            IObservable<IList<string>> tasksChanged = this.WhenAnyValue(x => x.Visita)
                 .Where(visita => visita != null)
-                .SelectMany(visita => visita.LST_TAREFA_PROGRAMADA);
+                .Select(visita => visita.LST_TAREFA_PROGRAMADA);
 
             this.WhenAnyValue(x => x.CurrentStatus)
                 .CombineLatest(tasksChanged, (status, _) => status)
@@ -431,7 +424,7 @@ namespace LORRERA
                     // other status passes straight through to CurrentStatus.
                     if (status == StatusMobile.DESLOCAMENTO && Visita.LST_TAREFA_PROGRAMADA != null && Visita.LST_TAREFA_PROGRAMADA.Count > 0)
                     {
-                        Visita.LISTA_TAREFAS = Visita.LISTA_TAREFAS ?? new List<VisitaPrestador.Tarefa>();
+                        Visita.LISTA_TAREFAS = Visita.LISTA_TAREFAS ?? new ObservableCollection<VisitaPrestador.Tarefa>();
 
                         // Scheduled task types that have no entry in LISTA_TAREFAS get a
                         // placeholder task with ID -1, the description "** ROTINA PADRÃO **" and
@@ -442,10 +435,10 @@ namespace LORRERA
                                                                             .ToList();
 
                         foreach (var _taskIdToDelete in _listToDelete)
-                            Visita.LISTA_TAREFAS.Add(new VisitaPrestador.Tarefa(-1,
-                                                                                "** ROTINA PADRÃO **",
-                                                                                0,
-                                                                                _taskIdToDelete.GetInt()));
+                            Visita.LISTA_TAREFAS.Add(new VisitaPrestador.Tarefa { ID_VISITA_TAKI_TAREFA = -1,
+                                                                                TIPO_TAREFA = new VisitaPrestador.TipoTarefa { DESCRICAO = "** ROTINA PADRÃO **" },
+                                                                                QUANTIDADE = 0,
+                                                                                ID_TIPO_TAREFA = _taskIdToDelete.GetInt() });
 
                         // ADICIONAL is flipped, not set: 1 becomes 0 and any other value becomes
                         // 1. If this handler fires again for the same visit, the flags flip back.
@@ -473,7 +466,7 @@ namespace LORRERA
                 var selectTask = new SelectItemsPageModel();
                 selectTask.ForceRealoadExternal = false;
                 selectTask.ItemsSource = new ObservableCollection<IList<string>>(new[] {
-                    new [] { s.ID_TIPO_TAREFA.ToString(), s.DESCR_TIPO_TAREFA, s.QTDE.ToString() } });
+                    new [] { s.ID_TIPO_TAREFA.ToString(), s.TIPO_TAREFA.DESCRICAO, s.QUANTIDADE.ToString() } });
 
                 // ConfigureAwait(true) resumes on the captured UI context, because the page
                 // model's properties are set and the page is pushed after this await.
@@ -481,7 +474,7 @@ namespace LORRERA
                     .Select(x => new[] { x.Id.ToString(), x.Name, "1" })
                     .ToList();
 
-                selectTask.InitialSelectedItem = new[] { s.ID_TIPO_TAREFA.ToString(), s.DESCR_TIPO_TAREFA, s.QTDE.ToString() };
+                selectTask.InitialSelectedItem = new[] { s.ID_TIPO_TAREFA.ToString(), s.TIPO_TAREFA.DESCRICAO, s.QUANTIDADE.ToString() };
                 selectTask.SaveCommandPage = SaveRemoveTaskCommand;
                 selectTask.SuccessText = "Salvar Alteração";
                 selectTask.AddiotionalTitle = "Alteração de Tarefas";
@@ -528,8 +521,8 @@ namespace LORRERA
 
                     // Materials already present in LISTA_MATERIAIS are filtered out, so adding
                     // cannot create a second entry for the same product.
-                    selectMaterials.AllItemsSource = (await GetSelectableMaterial().ConfigureAwait(true))
-                        .Where(x => Visita.LISTA_MATERIAIS.All(y => y.ID_PRODUTO != x.Id))
+                    selectMaterials.AllItemsSource = (await GetSelectableMaterials().ConfigureAwait(true))
+                        .Where(x => Visita.LISTA_MATERIAIS.All(y => y.ID_MATERIAL != x.Id))
                         .Select(x => new[] { x.Id.ToString(), x.Name, "1" })
                         .ToList();
                     selectMaterials.SuccessText = "Adicionar";
@@ -545,11 +538,11 @@ namespace LORRERA
 
 
 
-            SaveRemoveTaskCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Tarefa>(async r =>
+            SaveRemoveTaskCommand = ReactiveCommand.CreateFromTask<object, Unit>(async r =>
             await TrySave(r, "removetask")
             );
 
-            SaveRemoveMaterialCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Material>(async r =>
+            SaveRemoveMaterialCommand = ReactiveCommand.CreateFromTask<object, Unit>(async r =>
              await TrySave(r, "removematerial")
             );
             OpenEditMaterialCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Material, Unit>(async s =>
@@ -558,16 +551,16 @@ namespace LORRERA
                 selectMaterials.ForceRealoadExternal = false;
                 selectMaterials.foo = true;
                 selectMaterials.ItemsSource = new ObservableCollection<IList<string>>(new[] {
-                    new [] { s.ID_PRODUTO.ToString(), s.DESCRICAO_PRODUTO, s.QTDE.ToString() } });
+                    new [] { s.ID_MATERIAL.ToString(), s.DESCRICAO, s.QUANTIDADE.ToString() } });
 
                 // When editing, the selectable list is narrowed to the material's own product, so
                 // the product cannot be swapped, only its quantity changed or the item removed.
-                selectMaterials.AllItemsSource = (await GetSelectableMaterial().ConfigureAwait(true))
-                    .Where(x => x.Id == s.ID_PRODUTO)
+                selectMaterials.AllItemsSource = (await GetSelectableMaterials().ConfigureAwait(true))
+                    .Where(x => x.Id == s.ID_MATERIAL)
                     .Select(x => new[] { x.Id.ToString(), x.Name, "1" })
                     .ToList();
 
-                selectMaterials.InitialSelectedItem = new[] { s.ItemId.ToString(), s.DESCRICAO_PRODUTO, s.QTDE.ToString() };
+                selectMaterials.InitialSelectedItem = new[] { s.ID_MATERIAL.ToString(), s.DESCRICAO, s.QUANTIDADE.ToString() };
                 selectMaterials.SaveCommandPage = SaveRemoveMaterialCommand;
                 selectMaterials.SuccessText = "Salvar Alteração";
                 selectMaterials.AddiotionalTitle = "Alteração de Materiais";
@@ -593,7 +586,7 @@ namespace LORRERA
             this.Visita = visita;
             this.AppData.VisitaEmEdicao = visita;
             this.AppData.HasGroupedTaskDone = true;
-            await SetStatusOnApi("visita-perdida");
+            await SetStatus("visita-perdida");
         }
 
         /// <summary>
@@ -611,7 +604,7 @@ namespace LORRERA
             {
                 // A null response is treated as "no task types" rather than as an error, so the
                 // cached list on the visit is not used in that case.
-                ListaTipoTarefaResponse answer = await Service.GetListTipoTarefaCached(Visita.ID_VISITA_VELRETRA);
+                ListaTipoTarefaResponse answer = await Service.GetListTipoTarefaCached(Visita.ID_VISITA_TAKI);
                 _answer = answer == null ? new List<VisitaPrestador.TipoTarefa>() : answer.LST_TIPO_TAREFA;
             }
             catch (Exception)

@@ -10,12 +10,12 @@ using DorvoLio.Base64Utils;
 using DorvoLio.ImageUtils;
 using LORRERA.Helpers;
 using LORRERA.Services.Responses;
-using LORRERA.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamvvm;
 
 namespace LORRERA {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     [DisableCache]
     public partial class UserDetailsPage : ContentPage, IBasePage<UserDetailsPageModel>, IViewFor<UserDetailsPageModel> {
         UserDetailsPageModel _ViewModel;

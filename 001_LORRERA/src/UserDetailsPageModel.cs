@@ -105,7 +105,7 @@ namespace LORRERA
             var validCEP = this.WhenAnyValue(x => x.CEP).Select(cep => !string.IsNullOrWhiteSpace(cep) && DorvoLio.Utils.Utils.IsValidCEP(cep));
             // Skip(1) drops the value emitted on subscription, so an untouched field reads as
             // valid (initial true) and shows no error until the user edits it.
-            _IsValidCEP = validCEP.Skip(1).ToProperty(this, x => x.IsValidCEP, true);
+            _IsValidCEP = validCEP.Skip(1).ToProperty(this, x => x.IsValidCEP, initialValue: true);
             // Runs one second after the last CEP change, whether or not the CEP is valid;
             // UpdateAddress is called with the current CEP, including an empty or partial one.
             validCEP.Throttle(TimeSpan.FromSeconds(1)).Subscribe(x =>
@@ -114,29 +114,29 @@ namespace LORRERA
             });
 
             var validName = this.WhenAnyValue(x => x.Name).Select(x => !string.IsNullOrWhiteSpace(x));
-            _IsValidName = validName.Skip(1).ToProperty(this, x => x.IsValidName, true);
+            _IsValidName = validName.Skip(1).ToProperty(this, x => x.IsValidName, initialValue: true);
 
             var validNumber = this.WhenAnyValue(x => x.Number).Select(x => !string.IsNullOrWhiteSpace(x));
-            _IsValidNumber = validNumber.Skip(1).ToProperty(this, x => x.IsValidNumber, true);
+            _IsValidNumber = validNumber.Skip(1).ToProperty(this, x => x.IsValidNumber, initialValue: true);
 
             var validPhonePrefix = this.WhenAnyValue(x => x.PhonePrefix).Select(x => !string.IsNullOrWhiteSpace(x) && DorvoLio.Utils.Utils.IsPrefixNumber(x));
             var validPhoneNumber = this.WhenAnyValue(x => x.PhoneNumber).Select(x => !string.IsNullOrWhiteSpace(x) && DorvoLio.Utils.Utils.IsLocalPhoneNumber(x));
             var validMobileCombination = validPhonePrefix.CombineLatest(validPhoneNumber, (ddd, phone) => ddd && phone);
-            _IsValidMobileNumber = validMobileCombination.Skip(1).ToProperty(this, x => x.IsValidMobileNumber, true);
+            _IsValidMobileNumber = validMobileCombination.Skip(1).ToProperty(this, x => x.IsValidMobileNumber, initialValue: true);
 
             var validLandlinePrefix = this.WhenAnyValue(x => x.LandlinePrefix).Select(x => !string.IsNullOrWhiteSpace(x) && DorvoLio.Utils.Utils.IsPrefixNumber(x));
             var validLandLineNumber = this.WhenAnyValue(x => x.LandlineNumber).Select(x => !string.IsNullOrWhiteSpace(x) && DorvoLio.Utils.Utils.IsLocalPhoneNumber(x));
             var validPhoneCombination = validLandlinePrefix.CombineLatest(validLandLineNumber, (ddd, phone) => ddd && phone);
-            _IsValidLandlineNumber = validPhoneCombination.Skip(1).ToProperty(this, x => x.IsValidLandlineNumber, true);
+            _IsValidLandlineNumber = validPhoneCombination.Skip(1).ToProperty(this, x => x.IsValidLandlineNumber, initialValue: true);
 
             var validRG = this.WhenAnyValue(x => x.RG).Select(x => !string.IsNullOrWhiteSpace(x));
-            _IsValidRG = validRG.Skip(1).ToProperty(this, x => x.IsValidRG, true);
+            _IsValidRG = validRG.Skip(1).ToProperty(this, x => x.IsValidRG, initialValue: true);
 
             var validCNPJ = this.WhenAnyValue(x => x.CNPJ).Select(x => !string.IsNullOrWhiteSpace(x) && DorvoLio.Utils.Utils.IsValidCNPJ(x) && DorvoLio.Utils.Utils.IsCNPJ(x));
-            _IsValidCNPJ = validCNPJ.Skip(1).ToProperty(this, x => x.IsValidCNPJ, true);
+            _IsValidCNPJ = validCNPJ.Skip(1).ToProperty(this, x => x.IsValidCNPJ, initialValue: true);
 
             var validEmail = this.WhenAnyValue(x => x.Email).Select(x => !string.IsNullOrWhiteSpace(x) && x.Contains("@"));
-            _IsValidEmail = validEmail.Skip(1).ToProperty(this, x => x.IsValidEmail, true);
+            _IsValidEmail = validEmail.Skip(1).ToProperty(this, x => x.IsValidEmail, initialValue: true);
 
             // On sign-up a photo must have been picked; on update an empty PhotoBase64 still
             // counts as valid.
@@ -146,11 +146,11 @@ namespace LORRERA
             _IsValidPhoto = validPhoto.ToProperty(this, x => x.IsValidPhoto);
 
             var validPassword = this.WhenAnyValue(x => x.Password).Select(x => !string.IsNullOrWhiteSpace(x) && x.Length >= 6);
-            _IsGoodPassword = validPassword.Skip(1).ToProperty(this, x => x.IsGoodPassword, true);
+            _IsGoodPassword = validPassword.Skip(1).ToProperty(this, x => x.IsGoodPassword, initialValue: true);
             var validPasswordCompare = this.WhenAnyValue(x => x.Password, x => x.PasswordConfirmation, (pass, p) => p == pass);
             // No Skip(1) and no whitespace check: two null or two empty values compare equal and
             // count as matching.
-            _ArePasswordsEquals = validPasswordCompare.ToProperty(this, x => x.ArePasswordsEquals, true);
+            _ArePasswordsEquals = validPasswordCompare.ToProperty(this, x => x.ArePasswordsEquals, initialValue: true);
 
             // Checks that only sign-up needs: CNPJ, photo, password strength and confirmation.
             // They are ignored while IsUpdate is true.

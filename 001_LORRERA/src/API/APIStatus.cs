@@ -3,7 +3,7 @@ using System;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using LORRERA.Services;
-using LORRERA.Services.JSONServices;
+using static LORRERA.Services.JSONServices;
 using Xamarin.Forms;
 
 namespace LORRERA.API {

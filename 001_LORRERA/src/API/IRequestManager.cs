@@ -1,5 +1,5 @@
 using System;
-using LORRERA.Services.JSONServices;
+using static LORRERA.Services.JSONServices;
 
 namespace LORRERA.API {
     public interface IRequestManager {

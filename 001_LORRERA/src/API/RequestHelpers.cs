@@ -8,7 +8,7 @@ namespace LORRERA.API
     using System.Reactive.Threading.Tasks;
     using System.Text;
     using Flurl.Http;
-    using Services.JSONServices;
+    using static Services.JSONServices;
     using Newtonsoft.Json;
     using Splat;
 
@@ -112,7 +112,7 @@ namespace LORRERA.API
             {
                 // Declares a form post, which matches the transacao= field prefix in the body.
                 byteArrayConent.Headers.Add("Content-type", "application/x-www-form-urlencoded");
-                return Flurl.Http.HttpExtensions.SendAsync(address,
+                return Flurl.Http.GeneratedExtensions.SendAsync(address,
                     HttpMethod.Post,
                     byteArrayConent)
                                              .ReceiveString()

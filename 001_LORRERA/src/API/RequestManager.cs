@@ -6,7 +6,7 @@ namespace LORRERA.API
     using System.Reactive.Linq;
     using ReactiveUI;
     using Services;
-    using Services.JSONServices;
+    using static Services.JSONServices;
     using Akavache;
     using Splat;
 
@@ -18,7 +18,7 @@ namespace LORRERA.API
     {
         private readonly ObservableAsPropertyHelper<ConnectionState> _currentConnectionState;
 
-        public RequestManager(IDependencyResolver resolver = null)
+        public RequestManager(IReadonlyDependencyResolver resolver = null)
         {
             Resolver = resolver ?? Locator.Current;
             Bag = new CompositeDisposable();
@@ -32,7 +32,7 @@ namespace LORRERA.API
 
         private CompositeDisposable Bag { get; }
 
-        private IDependencyResolver Resolver { get; }
+        private IReadonlyDependencyResolver Resolver { get; }
 
         public ConnectionState CurrentConnectionState => _currentConnectionState.Value;
 

@@ -22,7 +22,19 @@ namespace LORRERA.API {
         INTERNO_ASSINATURA_OBTIDA = -1,
         INTERNO_ERRO = -999,
         EM_ESPERA_NO_CLIENTE = 15,
-        AGUARDANDO_ATENDIMENTO_AGRUPADO = 16
+        AGUARDANDO_ATENDIMENTO_AGRUPADO = 16,
+        ACEITO_TECNICO = 17,
+        TECNICO_TRANSFERIU = 18,
+        REJEITADA_MOTIVO = 19,
+        REJEITOU_CHAMADO = 20,
+        AGUARDANDO_OS = 21,
+        CONFIRMADO = 22,
+        NEGADO = 23,
+        ENVIOU_MENSAGEM = 24,
+        DESLOCAMENTO = 25,
+        // The highest value on purpose: UpdateStatusPageModel shows status updates only while
+        // CurrentStatus < ORDEM_CRIADA, so every other status, DESLOCAMENTO included, sorts below it.
+        ORDEM_CRIADA = 26
     }
 
   

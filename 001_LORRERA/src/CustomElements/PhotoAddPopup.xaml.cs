@@ -1,6 +1,6 @@
 using System.Windows.Input;
 using Rg.Plugins.Popup.Pages;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

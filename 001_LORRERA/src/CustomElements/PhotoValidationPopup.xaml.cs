@@ -6,7 +6,7 @@ using ReactiveUI;
 using ReactiveUI.XamForms;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -13,7 +13,6 @@ using LORRERA.Services;
 using ReactiveUI.XamForms;
 using LORRERA.Services.Responses;
 using LORRERA.Helpers;
-using LORRERA.ViewModels;
 using DorvoLio.Utils;
 
 namespace LORRERA.CustomElements

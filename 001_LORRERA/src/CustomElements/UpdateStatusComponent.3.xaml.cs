@@ -9,13 +9,18 @@ namespace LORRERA.CustomElements
     {
         /// <summary>
         /// The order matters: WAITING must stay first because it is the zero value that
-        /// ClientArrived falls back to.
+        /// ClientArrived falls back to. WaitingForYes and WaitingForNo are the answers that
+        /// UpdateStatusPageModel's client buttons leave pending until they reset to WAITING;
+        /// WaitingForNoBeenRedirected is only tested there, never set.
         /// </summary>
         public enum UpdateStatusWaitingStateEnum
         {
             WAITING,
             ARRIVED,
-            NOT_APPEARED
+            NOT_APPEARED,
+            WaitingForYes,
+            WaitingForNo,
+            WaitingForNoBeenRedirected
         }
 
         /// <summary>

@@ -3,7 +3,7 @@ namespace LORRERA.Effects {
         /// <summary>
         /// None means no badge color.
         /// </summary>
-        Gray, Black, Cyan, Orange, None
+        Gray, Black, Cyan, Orange, None, Red, White, RedBadge, WhiteBadge
     }
 
     public enum BadgeHeight {

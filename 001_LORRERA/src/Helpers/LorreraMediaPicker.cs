@@ -67,7 +67,7 @@ namespace LORRERA.Helpers
             }
 
             // save the file into local storage
-            var outputFile = await FileSystem.Current.LocalStorage.CreateFileAsync(photo.FileName, CreationCollisionOption.ReplaceExisting);
+            var outputFile = await PCLStorage.FileSystem.Current.LocalStorage.CreateFileAsync(photo.FileName, CreationCollisionOption.ReplaceExisting);
 
             using (var stream = await photo.OpenReadAsync())
             using (var newStream = await outputFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))

@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ReactiveUI;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 
 namespace LORRERA.PageModels
 {
@@ -42,6 +42,13 @@ namespace LORRERA.PageModels
         public ICommand _SetPosition;
         public ICommand SetPosition { get => _SetPosition; set => this.RaiseAndSetIfChanged(ref _SetPosition, value); }
         
+        /// <summary>
+        /// The task type and description of the task whose photos were asked for (set from the task
+        /// list in UpdateStatusPageModel); the page does not read them.
+        /// </summary>
+        public int TaskType { get; set; }
+        public string Description { get; set; }
+
         public bool _IsBusy;
         public bool IsBusy  { get => _IsBusy; set => this.RaiseAndSetIfChanged(ref _IsBusy, value); }
 

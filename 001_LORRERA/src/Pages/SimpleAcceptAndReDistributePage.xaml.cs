@@ -2,9 +2,6 @@ using System;
 using System.Windows.Input;
 using Rg.Plugins.Popup.Services;
 using DorvoLio.Utils;
-using DorvoLio.ViewModels;
-using LORRERA.CustomForms;
-using LORRERA.Utils;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamvvm;
@@ -75,6 +72,7 @@ namespace LORRERA.Pages
         }
 
         public SimpleAcceptAndReDistributePageModel ViewModel { get; set; }
+        object ReactiveUI.IViewFor.ViewModel { get; set; }
 
         void Handle_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {

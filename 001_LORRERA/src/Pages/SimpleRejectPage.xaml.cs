@@ -4,8 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using LORRERA.Util;
-using LORRERA.ViewModels;
 using LORRERA.Services.Responses;
 
 using ReactiveUI;

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LORRERA.Resources;
 using Xamarin.Essentials;
 
 namespace LORRERA.Pages

@@ -12,6 +12,8 @@ namespace LORRERA.Pages {
         /// Xamvvm pairs this page with ViewTaskPageModel through IBasePage; all data comes from
         /// bindings.
         /// </summary>
+        object ReactiveUI.IViewFor.ViewModel { get; set; }
+
         public ViewTaskPage() {
             // Loads the compiled XAML layout.
             InitializeComponent();

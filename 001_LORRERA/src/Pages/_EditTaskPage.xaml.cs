@@ -8,6 +8,8 @@ namespace LORRERA.Pages
         /// <summary>
         /// Xamvvm pairs this page with EditTaskPageModel through IBasePage.
         /// </summary>
+        object ReactiveUI.IViewFor.ViewModel { get; set; }
+
         public EditTaskPage()
         {
             // Builds the XAML tree; bindings resolve against EditTaskPageModel.

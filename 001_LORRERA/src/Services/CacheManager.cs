@@ -13,7 +13,6 @@ using ReactiveUI;
 using Xamarin.Forms;
 using LORRERA.Services.Responses;
 using LORRERA.Models;
-using LORRERA.Models.Events;
 using System.Linq;
 
 namespace LORRERA.Services {

@@ -3,6 +3,6 @@ namespace LORRERA.Services {
         /// <summary>
         /// Offline, WiFi, or Cellular data.
         /// </summary>
-        Offline, WiFi, Cellular
+        Offline, WiFi, Cellular, SIMULATED_NO_INTERNET
     }
 }

@@ -190,7 +190,7 @@ namespace LORRERA.Services
             var data = ((App)Application.Current).Data;
             // When offline, no request is made and an empty BasicResponse is returned, so callers
             // still get exactly one value.
-            if (service.CurrentConnectionState == WebService.ConnectionState.Offline)
+            if (service.CurrentConnectionState == ConnectionState.Offline)
             {
                 return new BasicResponse().OnceObservable();
             }
@@ -705,7 +705,7 @@ namespace LORRERA.Services
         /// </summary>
         static readonly JsonSerializerSettings JSONSettings = new JsonSerializerSettings
         {
-            NullValueHandling = NullValueHandling.Ignore
+            NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
         };
 
         // REQUEST DATA
@@ -727,6 +727,7 @@ namespace LORRERA.Services
                 public string ID_VISITA_TAKI { get; set; }
                 public string ID_PRESTADOR_TECNICO { get; set; }
                 public int NR_ORDEM_VISITA { get; set; }
+                public string HORA_INICIO { get; set; }
             }
 
             public class VisitaPrestadorDTO
@@ -787,6 +788,10 @@ namespace LORRERA.Services
             public string TOKEN { get; set; }
             public string DS_OBS { get; internal set; }
             public string ID_VISITA { get; internal set; }
+            public VisitaPrestador.Tarefa TAREFA { get; set; }
+            public VisitaPrestador.Material MATERIAL { get; set; }
+            public VisitaPrestador.TarefaImagemArquivo IMAGEM_TAREFA { get; set; }
+            public WebService.LocationRouting ORIGEM { get; set; }
         }
 
         class RequestLogger
@@ -883,7 +888,7 @@ namespace LORRERA.Services
                     {
                         // When offline, "{}" is returned without sending anything, and the retry
                         // policy does not come into play.
-                        if (AppData.Service.CurrentConnectionState == WebService.ConnectionState.Offline)
+                        if (AppData.Service.CurrentConnectionState == ConnectionState.Offline)
                         {
                             return @"{}";
                         }

@@ -3,7 +3,7 @@ using Xamvvm;
 
 namespace XFCurvedCornersLabelControl
 {
-    public class XFCurvedCornersLabel : Label
+    public class CurvedCornersLabel : Label
     {
         /// <summary>
         /// Declares a new BackgroundColor that hides Label's own; it defaults to White, not
@@ -45,6 +45,24 @@ namespace XFCurvedCornersLabelControl
         {
             get { return (Color)this.GetValue(borderColorProperty); }
             set { this.SetValue(borderColorProperty, value); }
+        }
+
+        public static readonly BindableProperty CurvedBackgroundColorProperty = BindableProperty.Create(nameof(CurvedBackgroundColor),
+            typeof(Color), typeof(CurvedCornersLabel), Color.Default);
+
+        public Color CurvedBackgroundColor
+        {
+            get { return (Color)this.GetValue(CurvedBackgroundColorProperty); }
+            set { this.SetValue(CurvedBackgroundColorProperty, value); }
+        }
+
+        public static readonly BindableProperty CurvedCornerRadiusProperty = BindableProperty.Create(nameof(CurvedCornerRadius),
+            typeof(double), typeof(CurvedCornersLabel), 0d);
+
+        public double CurvedCornerRadius
+        {
+            get { return (double)GetValue(CurvedCornerRadiusProperty); }
+            set { this.SetValue(CurvedCornerRadiusProperty, value); }
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using LORRERA.API.Models;
 using LORRERA.Converters;
 using LORRERA.Services;
-using LORRERA.Services.JSONServices;
+using static LORRERA.Services.JSONServices;
 
 namespace LORRERA.API.ResponseTypes {
 

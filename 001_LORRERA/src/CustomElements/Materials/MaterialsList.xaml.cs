@@ -1,7 +1,7 @@
 using Xamarin.Forms;
 using System.Windows.Input;
 using System.Collections.Generic;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 
 namespace LORRERA.CustomElements.Materials
 {

@@ -71,7 +71,7 @@ namespace LORRERA.CustomElements.Tasks
                     if (x.Item1 || x.Item2 > 1)
                     {
                         // A cancelled status shows the trash icon instead of the camera icon.
-                        if (x.Item2 == ((int)StatusDeTarefa.Cancelado))
+                        if (x.Item2 == ((int)StatusTaskEnum.Canceled))
                         {
                             this.TrashIcon.IsVisible = true;
                         }

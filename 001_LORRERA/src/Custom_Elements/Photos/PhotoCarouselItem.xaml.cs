@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 using Rg.Plugins.Popup.Services;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

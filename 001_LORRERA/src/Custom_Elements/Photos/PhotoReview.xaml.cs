@@ -1,7 +1,7 @@
 using System;
 using System.Reactive.Threading.Tasks;
 using ReactiveUI;
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

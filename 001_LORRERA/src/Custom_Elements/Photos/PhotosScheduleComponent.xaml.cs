@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Reactive.Linq;
 using Xamarin.Forms;
-using LORRERA.Services.Net.Responses;
-using LORRERA.Services.Responses.Schedules;
 using LORRERA.Services.Responses;
 using ReactiveUI;
 using System.Reactive;
@@ -55,7 +53,7 @@ namespace LORRERA.Custom_Elements.Photos
             // WhenAnyValue follows the Visita.QTD_IMAGENS_AGENDAMENTO chain and the OffLine flag,
             // so visibility is recomputed when either changes, including when Visita is replaced.
             this.WhenAnyValue(x => x.Visita.QTD_IMAGENS_AGENDAMENTO, x => x.OffLine)
-                .Subscribe(x => ele(x));
+                .Subscribe(x => ele(x.ToTuple()));
         }
 
         private void ele(Tuple<int, bool> x)

@@ -1,4 +1,4 @@
-using LORRERA.Services.Responses.VisitaPrestador;
+using static LORRERA.Services.Responses.VisitaPrestador;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -6,6 +6,8 @@ namespace LORRERA.Custom_Elements.Routing
 {
 	public partial class RoutingModal : Rg.Plugins.Popup.Pages.PopupPage
 	{
+		private RoutingModal @this; private ScrollView Step1; private Entry AddressEntry; private StackLayout Step2; private CheckBox SameDestination; private Xamarin.Forms.Maps.Map Map;
+
 		[System.CodeDom.Compiler.GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
 		private void InitializeComponent()
 		{
@@ -194,14 +196,7 @@ namespace LORRERA.Custom_Elements.Routing
 			});
 			var lastLocationsList = new StackLayout { Spacing = 10 };
 			lastLocationsList.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("GeneralInfoRoute.lastLocations", source: this));
-			var lastLocationsTemplate = new DataTemplate();
-			var lastLocationsTemplateLoader = new uu
-			{
-				parentValues = new object[] { lastLocationsTemplate, lastLocationsList, lastLocationsSection, step1Content, step1, mainLayout, this },
-				root = this
-			};
-			((IDataTemplate)lastLocationsTemplate).LoadTemplate = lastLocationsTemplateLoader.LoadDataTemplate;
-			BindableLayout.SetItemTemplate(lastLocationsList, lastLocationsTemplate);
+			BindableLayout.SetItemTemplate(lastLocationsList, CreateAddressItemTemplate());
 			lastLocationsSection.Children.Add(lastLocationsList);
 			step1Content.Children.Add(lastLocationsSection);
 
@@ -334,6 +329,40 @@ namespace LORRERA.Custom_Elements.Routing
 			mainLayout.Children.Add(closeButton);
 
 			Content = mainLayout;
+		}
+
+		/// <summary>
+		/// Builds the item template for the address list; the factory runs once per item, so each
+		/// label gets its own tap recognizer and bindings.
+		/// </summary>
+		private DataTemplate CreateAddressItemTemplate()
+		{
+			return new DataTemplate(() =>
+			{
+				var addressLabel = new Label
+				{
+					FontSize = 14,
+					TextColor = Color.FromHex("#0000EE"),
+					TextDecorations = TextDecorations.Underline,
+					HorizontalOptions = LayoutOptions.StartAndExpand
+				};
+				// Resolved against the item's binding context, so each item needs a full_address
+				// member.
+				addressLabel.SetBinding(Label.TextProperty, "full_address");
+
+				var tapGesture = new TapGestureRecognizer();
+				// The source is set to this page because the label's own binding context is the
+				// address item; without it the command would be looked up on the item.
+				tapGesture.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("GoToStep2Command", source: this));
+				// Left without an explicit source so the parameter is the tapped item's location
+				// rather than the page's.
+				tapGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, "location");
+				// The recognizer is attached to the label itself, so only taps on the underlined
+				// text run the command.
+				addressLabel.GestureRecognizers.Add(tapGesture);
+
+				return addressLabel;
+			});
 		}
 	}
 }

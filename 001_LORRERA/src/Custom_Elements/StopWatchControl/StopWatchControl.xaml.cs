@@ -2,7 +2,6 @@ namespace LORRERA.Custom_Elements.StopWatchControl
 {
     using System;
     using System.Windows.Input;
-    using LORRERA.Custom;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
     using Xamvvm;

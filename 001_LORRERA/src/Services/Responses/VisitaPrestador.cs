@@ -17,11 +17,9 @@ using LORRERA.API.Models;
 using LORRERA.Annotations;
 using LORRERA.Converters;
 using LORRERA.Services.Responses;
-using LORRERA.Utils;
 using LORRERA;
 using LORRERA.API;
 using LORRERA.Models;
-using LORRERA.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -820,6 +818,10 @@ namespace LORRERA.Services.Responses
 		[JsonIgnore]
 		public IList<TipoTarefa> LISTA_TIPO_TAREFAS { get; set; }
 		public ObservableCollection<Tarefa> LISTA_TAREFAS { get; set; } = new ObservableCollection<Tarefa>();
+		/// <summary>
+		/// Ids of the task types scheduled for the visit, as text; read each with GetInt().
+		/// </summary>
+		public List<string> LST_TAREFA_PROGRAMADA { get; set; }
 		public ObservableCollection<Material> LISTA_MATERIAIS { get; set; } = new ObservableCollection<Material>();
 		public IList<TarefaImagemOrientacao> LISTA_TAREFAS_IMAGENS_ORIENTACAO { get; set; }
 		public IList<TarefaImagemArquivo> LISTA_VISITA_TAKI_TAREFA_ARQUIVOS { get; set; } = new ObservableCollection<TarefaImagemArquivo>();
@@ -969,6 +971,12 @@ namespace LORRERA.Services.Responses
 			public decimal VALOR_SERVICO => (QUANTIDADE * TIPO_TAREFA.VALOR_SERVICO);
 
 			public TipoTarefa TIPO_TAREFA { get; set; }
+
+			/// <summary>
+			/// 0 or 1 (whether the task is an additional one); UpdateStatusPageModel flips it for the
+			/// scheduled task types when the status is DESLOCAMENTO.
+			/// </summary>
+			public int ADICIONAL { get; set; }
 
 			public new event PropertyChangedEventHandler PropertyChanged;
 
@@ -1219,5 +1227,13 @@ namespace LORRERA.Services.Responses
 				}
 			}
 		}
+	}
+
+	public static class TarefaProgramadaExtensions
+	{
+		/// <summary>
+		/// A scheduled task type id of LST_TAREFA_PROGRAMADA as a number; throws on text that is not one.
+		/// </summary>
+		public static int GetInt(this string idTipoTarefa) => int.Parse(idTipoTarefa);
 	}
 }

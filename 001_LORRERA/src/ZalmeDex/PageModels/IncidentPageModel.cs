@@ -7,7 +7,6 @@ using LORRERA.Services.Responses;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using static LORRERA.Services.JSONServices.Request;
-using LORRERA.Services.Models;
 using System.Windows.Input;
 using System.Linq;
 using LORRERA.ZalmeDex.Api;
@@ -53,8 +52,8 @@ namespace LORRERA.ZalmeDex.PageModels
             private set { this.RaiseAndSetIfChanged(ref _isTrackingTrip, value); }
         }
 
-        public ReactiveCommand StartTripCommand { get; }
-        public ReactiveCommand StopTripCommand { get; }
+        public ReactiveCommandBase<System.Reactive.Unit, IList<System.Reactive.Unit>> StartTripCommand { get; }
+        public ReactiveCommandBase<System.Reactive.Unit, IList<System.Reactive.Unit>> StopTripCommand { get; }
 
         private Geolocator _geolocator;
         public Geolocator Geolocator
@@ -79,7 +78,7 @@ namespace LORRERA.ZalmeDex.PageModels
             private set { this.RaiseAndSetIfChanged(ref _incidents, value); }
         }
 
-        public ReactiveCommand CheckChamadoCommand { get; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CheckChamadoCommand { get; }
 
         public ICommand ChangeTimeCommand { get; }
 

@@ -1,0 +1,36 @@
+// Stand-in for Plugin.Permissions (the phone's permission prompts; not served here): every
+// permission is granted.
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Plugin.Permissions.Abstractions;
+
+namespace Plugin.Permissions.Abstractions
+{
+    public enum Permission { LocationWhenInUse }
+
+    public enum PermissionStatus { Unknown, Granted }
+
+    public interface IPermissions
+    {
+        Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission);
+        Task<bool> ShouldShowRequestPermissionRationaleAsync(Permission permission);
+        Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions);
+    }
+}
+
+namespace Plugin.Permissions
+{
+    public static class CrossPermissions
+    {
+        public static IPermissions Current { get; } = new GrantAll();
+
+        sealed class GrantAll : IPermissions
+        {
+            public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission) => Task.FromResult(PermissionStatus.Granted);
+            public Task<bool> ShouldShowRequestPermissionRationaleAsync(Permission permission) => Task.FromResult(false);
+            public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions) =>
+                Task.FromResult(permissions.Distinct().ToDictionary(p => p, p => PermissionStatus.Granted));
+        }
+    }
+}
