@@ -103,7 +103,8 @@ namespace LORRERA
 			defaultButton.Setters.Add(new Setter { Property = Button.FontSizeProperty, Value = 14d });
 			defaultButton.Setters.Add(new Setter { Property = Button.BorderRadiusProperty, Value = 0 });
 			defaultButton.Setters.Add(new Setter { Property = VisualElement.WidthRequestProperty, Value = 120d });
-			defaultButton.Setters.Add(CreateCommonStatesSetter(Button.TextColorProperty, Color.White, Color.Gray));
+			// DefaultButton and SecondaryButton leave the CommonStates group to the pages that use
+			// them: a page's own group under the same name would clash with the style's.
 			resources.Add("DefaultButton", defaultButton);
 
 			var primaryButton = new Style(typeof(Button));
@@ -127,7 +128,6 @@ namespace LORRERA
 			secondaryButton.Setters.Add(new Setter { Property = Button.BorderColorProperty, Value = Color.Black });
 			secondaryButton.Setters.Add(new Setter { Property = Button.FontAttributesProperty, Value = FontAttributes.Bold });
 			secondaryButton.Setters.Add(new Setter { Property = Button.FontSizeProperty, Value = 14d });
-			secondaryButton.Setters.Add(CreateCommonStatesSetter(Button.TextColorProperty, Color.Black, Color.Gray));
 			resources.Add("SecondaryButton", secondaryButton);
 
 			var disabledButton = new Style(typeof(Button));

@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using Android.Terminal;
+using LORRERA.Droid;
+using Xamarin.Forms;
+using Xunit;
+
+namespace LORRERA.Tests
+{
+    /// <summary>The app started as on a phone: MainActivity under the Android host stand-in (one app per process).</summary>
+    public static class AppHost
+    {
+        public const string Collection = "Android host";
+
+        /// <summary>Starts MainActivity with a new, empty data folder (LORRERA_DATA), so nothing is stored yet.</summary>
+        public static void StartFresh()
+        {
+            Environment.SetEnvironmentVariable("LORRERA_DATA", Directory.CreateTempSubdirectory("lorrera-").FullName);
+            Host.Start<MainActivity>();
+        }
+
+        /// <summary>The page the root shows: MainPage, or the page on top of its navigation stack.</summary>
+        public static Page Root => Host.Invoke(() =>
+            Application.Current.MainPage is NavigationPage n ? n.CurrentPage : Application.Current.MainPage);
+    }
+
+    [CollectionDefinition(AppHost.Collection, DisableParallelization = true)]
+    public class AppHostCollection { }
+}
