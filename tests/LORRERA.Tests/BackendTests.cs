@@ -37,13 +37,13 @@ namespace LORRERA.Tests
         [Fact]
         public async Task StatusChangeShowsInTheNextList()
         {
-            await AppHost.Service.LoginTecnico("11144477735", "tec123");
-            var visitas = await AppHost.Service.ChamadosDisponiveis("10", "102", DateTime.Today);
+            await AppHost.Service.LoginTecnico("93541134780", "tec123");
+            var visitas = await AppHost.Service.ChamadosDisponiveis("10", "103", DateTime.Today.AddDays(1));
             var visita = visitas.First(v => v.ID_STATUS_MOBILE == StatusMobile.DISTRIBUIDO);
 
             await AppHost.Service.UpdateStatusMobile(visita, StatusMobile.A_CAMINHO, DateTime.Now, RequestConfig.ThruSyncManager);
 
-            var depois = await AppHost.Service.ChamadosDisponiveis("10", "102", DateTime.Today);
+            var depois = await AppHost.Service.ChamadosDisponiveis("10", "103", DateTime.Today.AddDays(1));
             Assert.Equal(StatusMobile.A_CAMINHO, depois.Single(v => v.ID_VISITA_TAKI == visita.ID_VISITA_TAKI).ID_STATUS_MOBILE);
         }
     }
