@@ -552,6 +552,20 @@ namespace LORRERA
         /// asset path is "file#family", while iOS uses the family name. On other platforms the font
         /// family stays null and the default font is used.
         /// </summary>
+        /// <summary>A visit status as the technician reads it; a lost visit reads as lost.</summary>
+        public static string APIStatusToString(StatusMobile status, bool isPerda)
+        {
+            if (isPerda) return "Visita perdida";
+            switch (status)
+            {
+                case StatusMobile.A_CAMINHO: return "A caminho";
+                case StatusMobile.SERVICO_INICIADO: return "Serviço iniciado";
+                case StatusMobile.SERVICO_FINALIZADO: return "Serviço finalizado";
+                case StatusMobile.EM_ESPERA_NO_CLIENTE: return "Aguardando o cliente";
+                default: return status.ToString();
+            }
+        }
+
         public static FormattedString LabelWithImage(string image, string caption, Color color, int size = 14)
         {
             string fontFamily = null;

@@ -4,6 +4,7 @@ using LORRERA.Helpers;
 using ImageCircle.Forms.Plugin.Abstractions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using CustomLabel = LORRERA.ExtendedLabel;
 
 namespace LORRERA.CustomElements
 {

@@ -595,6 +595,8 @@ namespace LORRERA.Services.Responses
 		public int? ID_VISITA_PRESTADOR { get; set; }
 
 		private StatusMobile _ID_STATUS_MOBILE { get; set; }
+		[JsonIgnore] public StatusMobile Status => ID_STATUS_MOBILE;
+		[JsonIgnore] public bool IsPerda => ID_STATUS_MOBILE == StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE || ID_STATUS_MOBILE == StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO;
 		public StatusMobile ID_STATUS_MOBILE
 		{
 			get => _ID_STATUS_MOBILE;
