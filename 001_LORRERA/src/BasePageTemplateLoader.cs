@@ -255,6 +255,11 @@ namespace LORRERA
             };
             syncLog.SetBinding(VisualElement.IsVisibleProperty, "AppData.ShowSyncLog");
 
+            // Blocking new visits while the provider is away (the absence CONFIGURAÇÕES loads first),
+            // saved on the server as soon as it changes; the provider's, so the admin's.
+            var bloquearChamados = new Custom_Elements.BloquearChamados { AutoSave = true };
+            bloquearChamados.SetBinding(VisualElement.IsVisibleProperty, "AppData.IsAdmin");
+
             var configBox = new StackLayout
             {
                 BackgroundColor = Color.White,
@@ -264,6 +269,7 @@ namespace LORRERA
                 Children =
                 {
                     wifiRow,
+                    bloquearChamados,
                     BoxButton("ButtonForceSync", "SINCRONIZAR AGORA", "AppData.ForceSyncCommand"),
                     syncLog,
                     permissionLabel,

@@ -782,6 +782,7 @@ namespace LORRERA
                 // tap with no effect.
                 switch (visita.ID_STATUS_MOBILE)
                 {
+                    case StatusMobile.DISTRIBUIDO: //Distribuído ao técnico: daqui ele sai a caminho
                     case StatusMobile.ACEITO_TECNICO: //Aceito pelo Técnico
                     case StatusMobile.EM_ESPERA_NO_CLIENTE: //Técnico em espera no cliente
                     case StatusMobile.TECNICO_TRANSFERIU: //Técnico transferiu

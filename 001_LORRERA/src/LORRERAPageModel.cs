@@ -496,6 +496,7 @@ namespace LORRERA
                 });
 
                 AppData.TextConfiguracoes = AppData.LabelWithImage("\uF013", "CONFIGURAÇÕES", Color.White, 14);
+                AppData.VerifyPermissions();
                 AppData.BoxConfigInvisible = false;
             }, CanExecuteCommand);
 

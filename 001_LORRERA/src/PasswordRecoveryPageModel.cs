@@ -243,6 +243,7 @@ namespace LORRERA
                         }
                         else
                         {
+                            Settings.Password = Password;
                             Status = "Senha alterada com sucesso!";
                         }
                         this.IsOperationComplete = true;

@@ -209,8 +209,11 @@ namespace LORRERA
                     });
 
             // Refresh is disabled while an update is in progress, so taps cannot stack requests.
+            // IsBusy is read again when the command runs: the RefreshView bound to IsBusy runs the
+            // command as IsBusy turns true, before CanExecute has seen the change, and each such
+            // run would request the next update.
             UpdateCommand = ReactiveCommand
-                .CreateFromTask(Update,
+                .CreateFromTask(() => IsBusy ? Task.FromResult(false) : Update(),
                     this.WhenAnyValue(x => x.IsBusy)
                         .Select(x => !x));
 

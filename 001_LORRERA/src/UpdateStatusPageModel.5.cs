@@ -24,10 +24,10 @@ namespace LORRERA
         private async Task CheckIfDeslocamentoEvaluate()
         {
             // The remote estimate is requested once; the flag is then cleared, and the returned
-            // time is not stored here.
+            // time, when there is one, becomes Minutes, which SetStatus sends with A_CAMINHO.
             if (dev.NeedRemoteEstimate)
             {
-                var time = await dev.EstimateTime();
+                dev.Minutes = await dev.EstimateTime() ?? dev.Minutes;
                 dev.NeedRemoteEstimate = false;
             }
         }
@@ -43,6 +43,24 @@ namespace LORRERA
             // The photo is cached before sending, so a copy exists even if the upload fails.
             await CacheManager.CacheFile(photo);
             await dev.Service.EnviarFoto(dev.Visita, photo, false);
+        }
+
+        /// <summary>
+        /// Opens the checklist of the status the visit is in; whenFilled runs once it is submitted.
+        /// </summary>
+        private Task ShowChecklist(StatusMobile status, Func<Task> whenFilled, bool needsClientReview = false, bool needCASReview = false)
+        {
+            var anexo = Visita.Anexos[status];
+            return Push<ChecklistViewModel>(vm =>
+            {
+                vm.Status = status;
+                vm.Fotos = anexo.Fotos;
+                vm.Visita = Visita;
+                vm.Questionario = anexo.Perguntas;
+                vm.NeedsClientReview = needsClientReview;
+                vm.NeedCASReview = needCASReview;
+                vm.CompletionHandler = async () => await whenFilled();
+            });
         }
 
         private async Task NaoLocalizarChecklist(LORRERA.API.Models.AnexoVisita anexo, Func<Task> doJustBeforeGoingBack = null)

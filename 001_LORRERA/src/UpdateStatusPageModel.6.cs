@@ -254,7 +254,7 @@ namespace LORRERA
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
                             CurrentStatus = Visita.ID_STATUS_MOBILE;
 
-                            await NaoLocalizarChecklist(anexo);
+                            await ShowChecklist(StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE, () => NaoLocalizarChecklist(anexo), needCASReview: true);
                             return Unit.Default;
                         
                         case StatusMobile.SERVICO_INICIADO:
@@ -281,16 +281,16 @@ namespace LORRERA
 
                             Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU");
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
-                            // The local status becomes ENVIOU_MENSAGEM, not SERVICO_INICIADO.
-                            // Later transitions are computed from this value.
-                            AppData.CurrentStats.ChamadoEmAndamento.ID_STATUS_MOBILE = Visita.ID_STATUS_MOBILE = StatusMobile.ENVIOU_MENSAGEM;
+                            // Later transitions (finish or product defect) are computed from
+                            // this local status.
+                            AppData.CurrentStats.ChamadoEmAndamento.ID_STATUS_MOBILE = Visita.ID_STATUS_MOBILE = StatusMobile.SERVICO_INICIADO;
                             CurrentStatus = Visita.ID_STATUS_MOBILE;
 
                             // Stops the wait timer that may have started in EM_ESPERA_NO_CLIENTE.
                             if (stopWatch.IsRunning())
                                 stopWatch.Stop();
 
-                            await ServicoIniciado(anexo);
+                            await ShowChecklist(StatusMobile.SERVICO_INICIADO, () => ServicoIniciado(anexo));
 
                             return Unit.Default;
                         
@@ -328,10 +328,9 @@ namespace LORRERA
 
                             Visita.ID_STATUS_MOBILE = StatusMobile.SERVICO_FINALIZADO;
                             CurrentStatus = Visita.ID_STATUS_MOBILE;
-                            await ShowLoadingModal(async () =>
-                            {
-                                await Send_STATUS_MOBILE_ID_VISITAFINALIZADAAsync();
-                            });
+                            // The finish's checklist, then the client's review and signature; the
+                            // finish is sent once the signature is taken.
+                            await ShowChecklist(StatusMobile.SERVICO_FINALIZADO, () => ShowLoadingModal(Send_STATUS_MOBILE_ID_VISITAFINALIZADAAsync), needsClientReview: true);
 
                             return Unit.Default;
                         
@@ -355,10 +354,7 @@ namespace LORRERA
 
                             Visita.ID_STATUS_MOBILE = StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO;
                             CurrentStatus = Visita.ID_STATUS_MOBILE;
-                            await ShowLoadingModal(async () =>
-                            {
-                                await UpdateVisita(StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO);
-                            });
+                            await ShowChecklist(StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO, () => ShowLoadingModal(() => UpdateVisita(StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO)), needsClientReview: true);
 
                             return Unit.Default;
 
@@ -377,13 +373,12 @@ namespace LORRERA
                                 DataInicioTempEspera = anexo.Date
                             });
 
-                            // Locally the visit moves to SERVICO_INICIADO while the server
-                            // receives EM_ESPERA_NO_CLIENTE. The allowed next steps are then
-                            // start-related (defect or finish), and ClientArrived shows the
-                            // waiting state.
-                            AppData.CurrentStats.ChamadoEmAndamento.ID_STATUS_MOBILE = Visita.ID_STATUS_MOBILE = StatusMobile.SERVICO_INICIADO;
+                            // The visit waits at the client here as on the server: the wait
+                            // stopwatch resumes from the cached start, the allowed next steps are
+                            // start or missed visit, and ClientArrived shows the waiting state.
+                            AppData.CurrentStats.ChamadoEmAndamento.ID_STATUS_MOBILE = Visita.ID_STATUS_MOBILE = StatusMobile.EM_ESPERA_NO_CLIENTE;
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
-                            this.CurrentStatus = StatusMobile.SERVICO_INICIADO;
+                            this.CurrentStatus = StatusMobile.EM_ESPERA_NO_CLIENTE;
 
                             ClientArrived = UpdateStatusComponent.UpdateStatusWaitingStateEnum.WAITING;
 

@@ -351,8 +351,9 @@ namespace LORRERA
                 });
             }
             // Two-tap toggle. The first tap from WAITING marks the client present, starts the reset
-            // timer and sends the two statuses. A tap while a WaitingFor state is pending only
-            // clears it back to WAITING, and nothing is sent.
+            // timer and sets the ARRIVED waiting state, which hides the stopwatch and offers the
+            // start of the service. A tap while a WaitingFor state is pending only clears it back
+            // to WAITING. Nothing is sent here.
             ClientArrivedCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 if (ClientArrived == UpdateStatusWaitingStateEnum.WAITING)
@@ -371,10 +372,7 @@ namespace LORRERA
                        return false;
                    });
 
-                    // The order matters: "cliente-presente" is awaited before "localizado", so the
-                    // two statuses are sent one after the other and never in parallel.
-                    Unit _ = await SetStatus("cliente-presente");
-                    _ = await SetStatus("localizado");
+                    await AddStopwatch();
                 }
                 else
                 {
@@ -383,8 +381,8 @@ namespace LORRERA
                 }
             });
 
-            // Mirrors ClientArrivedCommand, using WaitingForNo and a single "cliente-nao-apareceu"
-            // status.
+            // Mirrors ClientArrivedCommand, using WaitingForNo and the NOT_APPEARED waiting state,
+            // which offers the missed visit.
             ClientNotAppearedCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 if (ClientArrived == UpdateStatusWaitingStateEnum.WAITING)
@@ -399,7 +397,7 @@ namespace LORRERA
                        return false;
                    });
 
-                    await SetStatus("cliente-nao-apareceu");
+                    await RemoveStopwatch();
                 }
                 else
                 {
@@ -458,31 +456,10 @@ namespace LORRERA
                     // this subscription.
                     this.CurrentStatus = status;
                 });
-            // Opens the selection page in edit mode for one task. The page is preloaded with the
-            // task's current ID, description and quantity, and both saving and deleting go through
-            // SaveRemoveTaskCommand.
-            OpenEditTaskCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Tarefa, Unit>(async s =>
-            {
-                var selectTask = new SelectItemsPageModel();
-                selectTask.ForceRealoadExternal = false;
-                selectTask.ItemsSource = new ObservableCollection<IList<string>>(new[] {
-                    new [] { s.ID_TIPO_TAREFA.ToString(), s.TIPO_TAREFA.DESCRICAO, s.QUANTIDADE.ToString() } });
-
-                // ConfigureAwait(true) resumes on the captured UI context, because the page
-                // model's properties are set and the page is pushed after this await.
-                selectTask.AllItemsSource = (await GetSelectableTasks().ConfigureAwait(true))
-                    .Select(x => new[] { x.Id.ToString(), x.Name, "1" })
-                    .ToList();
-
-                selectTask.InitialSelectedItem = new[] { s.ID_TIPO_TAREFA.ToString(), s.TIPO_TAREFA.DESCRICAO, s.QUANTIDADE.ToString() };
-                selectTask.SaveCommandPage = SaveRemoveTaskCommand;
-                selectTask.SuccessText = "Salvar Alteração";
-                selectTask.AddiotionalTitle = "Alteração de Tarefas";
-                selectTask.DeleteCommand = SaveRemoveTaskCommand;
-                selectTask.DeleteButtonText = "remover";
-
-                return await PushPageModel(selectTask);
-            });
+            // Opens the task's own page once the service has started: its quantity, executed or
+            // not (with the reason), the photos its type asks for, and its removal. Before that a
+            // tap shows the task's photos.
+            OpenEditTaskCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Tarefa, Unit>(AddTaskCommandExecute);
             SaveAddTaskCommand = ReactiveCommand.CreateFromTask<Dictionary<int, int>>(async r =>
             await TrySave(r, "addtask")
             );
@@ -545,30 +522,8 @@ namespace LORRERA
             SaveRemoveMaterialCommand = ReactiveCommand.CreateFromTask<object, Unit>(async r =>
              await TrySave(r, "removematerial")
             );
-            OpenEditMaterialCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Material, Unit>(async s =>
-            {
-                var selectMaterials = new SelectItemsPageModel();
-                selectMaterials.ForceRealoadExternal = false;
-                selectMaterials.foo = true;
-                selectMaterials.ItemsSource = new ObservableCollection<IList<string>>(new[] {
-                    new [] { s.ID_MATERIAL.ToString(), s.DESCRICAO, s.QUANTIDADE.ToString() } });
-
-                // When editing, the selectable list is narrowed to the material's own product, so
-                // the product cannot be swapped, only its quantity changed or the item removed.
-                selectMaterials.AllItemsSource = (await GetSelectableMaterials().ConfigureAwait(true))
-                    .Where(x => x.Id == s.ID_MATERIAL)
-                    .Select(x => new[] { x.Id.ToString(), x.Name, "1" })
-                    .ToList();
-
-                selectMaterials.InitialSelectedItem = new[] { s.ID_MATERIAL.ToString(), s.DESCRICAO, s.QUANTIDADE.ToString() };
-                selectMaterials.SaveCommandPage = SaveRemoveMaterialCommand;
-                selectMaterials.SuccessText = "Salvar Alteração";
-                selectMaterials.AddiotionalTitle = "Alteração de Materiais";
-                selectMaterials.DeleteCommand = SaveRemoveMaterialCommand;
-                selectMaterials.DeleteButtonText = "remover";
-
-                return await PushPageModel(selectMaterials);
-            });
+            // Opens the material's edit popup (quantity, removal) once the service has started.
+            OpenEditMaterialCommand = ReactiveCommand.CreateFromTask<VisitaPrestador.Material, Unit>(RemoveMaterialCommandExecute);
         }
 
 

@@ -342,8 +342,15 @@ namespace Android.Terminal
             appeared.Clear();
             appeared.AddRange(now);
             foreach (var p in gone) p.SendDisappearing();
-            foreach (var p in come) p.SendAppearing();
+            foreach (var p in come)
+            {
+                foreach (var scroll in p.Descendants().OfType<ScrollView>()) { scroll.ScrollToRequested -= ScrollTo; scroll.ScrollToRequested += ScrollTo; }
+                p.SendAppearing();
+            }
         }
+
+        /// <summary>What Android's ScrollViewRenderer does with ScrollToAsync: scrolls (here at once) and reports it finished.</summary>
+        static void ScrollTo(object sender, ScrollToRequestedEventArgs e) => Post(() => ((IScrollViewController)sender).SendScrollFinished());
 
         /// <summary>The pages on screen: the top modal's chain, and under a popup the chains it covers.</summary>
         static List<Page> Shown(Application app)

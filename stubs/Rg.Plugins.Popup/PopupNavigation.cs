@@ -42,7 +42,20 @@ namespace Rg.Plugins.Popup.Services
                 (_hooked = app).ModalPopped += OnModalPopped;
             }
             _stack.Add(page);
-            await Navigation.PushModalAsync(page, animate);
+            // Rg shows popups in a layer above every page: a page pushed in the same turn as the popup
+            // (a page model set up before its page is shown) still goes under it, so the popup is
+            // pushed once that turn is over, unless it was closed meanwhile.
+            var shown = new TaskCompletionSource<bool>();
+            Device.BeginInvokeOnMainThread(async () =>
+            {
+                try
+                {
+                    if (_stack.Contains(page)) await Navigation.PushModalAsync(page, animate);
+                    shown.SetResult(true);
+                }
+                catch (System.Exception e) { shown.SetException(e); }
+            });
+            await shown.Task;
         }
 
         public async Task PopAsync(bool animate = true)

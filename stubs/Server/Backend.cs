@@ -30,7 +30,7 @@ public sealed class Backend
         "ALTERA_SENHA_SMS", "CONSULTA_CEP", "REMOVER_USUARIO", "ACEITAR_VISITA_NEGOCIADA", "ESTIMAR_PEDAGIO", "LISTA_VALORES_ADICIONAIS",
         "LISTA_TIPO_TAREFA", "LISTA_FOTOS_AGENDAMENTO", "COMENTARIO_FOTO_AGENDAMENTO", "ATUALIZA_ORDEM", "CONFIRMA_AGENDA",
         "ENTROU_GEOLOCALIZACAO", "SAIU_GEOLOCALIZACAO", "ROTA_DO_DIA", "ROTA_POR_UUID", "LOCALIZACAO_ENDERECO", "GERAR_ROTA", "ENVIA_VIDEO",
-        "CONCLUI_VIDEO"
+        "CONCLUI_VIDEO", "ENVIA_FOTO_PRESTADOR"
     };
     const int A_CAMINHO = 1, SERVICO_INICIADO = 3, A_DISTRIBUIR = 6, EM_NEGOCIACAO = 7, DISTRIBUIDO = 8, REJEITADO = 9,
         NEGOCIACAO_ACEITA = 10, NEGOCIACAO_REJEITADO = 11;
@@ -66,6 +66,8 @@ public sealed class Backend
         _valores = A("valoresAdicionais"); _checklistAg = A("checklistAgendamento");
         var idPrestador = S(_prestador["ID_PRESTADOR"]);
         _tecnicos = A("tecnicos").Select(t => { var o = t.AsObject(); o["ID_PRESTADOR"] ??= idPrestador; return o; }).ToList();
+        foreach (var t in _tecnicos)   // a seeded profile photo ("/files/perfil/...") is served as the grey placeholder
+            if (S(t["PERFIL_BUCKET_AWS"]) is { } foto && foto.StartsWith("/files/")) _files[foto["/files/".Length..]] = PlaceholderPng;
         _fotos = A("fotosAgendamento").Select(f => f.AsObject()).ToList();
         foreach (var f in _fotos)
         {
@@ -116,7 +118,9 @@ public sealed class Backend
             v["FL_ENCAIXE"] ??= false; v["DS_ENCAIXE"] ??= null; v["TECNICO_NO_LOCAL"] = false; v["TECNICO_SAIU_DO_LOCAL"] = false;
             foreach (var f in new[] { "FL_RSP_QUEST_PREVISITA", "FL_RSP_QUEST_POSVISITA", "FL_RSP_QUEST_VISITAPERDIDA", "FL_RSP_QUEST_DEFEITOPRODUTO" }) v[f] ??= 0;
             foreach (var l in new[] { "LISTA_TAREFAS", "LISTA_MATERIAIS", "LISTA_VISITA_TAKI_TAREFA_ARQUIVOS", "LISTA_TAREFAS_IMAGENS_ORIENTACAO" }) v[l] ??= new JsonArray();
-            v["FL_TAREFAS"] = false;
+            // A seed task names its type; the type's data goes with it as a task added later would carry it.
+            foreach (var t in Arr(v, "LISTA_TAREFAS").OfType<JsonObject>()) t["TIPO_TAREFA"] ??= _tiposTarefa.OfType<JsonObject>().FirstOrDefault(x => I(x["ID_TIPO_TAREFA"]) == I(t["ID_TIPO_TAREFA"]))?.DeepClone();
+            v["_FL_TAREFAS"] = S(v["FL_TAREFAS"]) is "true" or "1";   // the seed's FL_TAREFAS: the visit takes tasks and materials
             Recalc(v);
             _visitas.Add(v);
             AddPlace(end, S(end["TIPO_LOGRADOURO"]) + " " + S(end["LOGRADOURO"]), S(end["NUMERO"]), S(end["BAIRRO"]), S(end["MUNICIPIO"]), S(end["ESTADO"]), S(end["CEP"]), D(end["NR_LATITUDE"]), D(end["NR_LONGITUDE"]));
@@ -181,7 +185,7 @@ public sealed class Backend
     static string Iso(DateTime d) => d.ToString("yyyy-MM-ddTHH:mm:ss", Inv);
     static string LocalOffset(DateTime local) => new DateTimeOffset(local, TimeZoneInfo.Local.GetUtcOffset(local)).ToString("yyyy-MM-ddTHH:mm:sszzz", Inv);
     static string NewUuid() => Guid.NewGuid().ToString();
-    static bool IsHora(string s) => s != null && System.Text.RegularExpressions.Regex.IsMatch(s, @"^\d{1,2}:\d{2}$") && TimeSpan.TryParse(s, Inv, out var t) && t < TimeSpan.FromDays(1);
+    static bool IsHora(string s) => s != null && System.Text.RegularExpressions.Regex.IsMatch(s, @"^\d{1,2}:\d{2}(:\d{2})?$") && TimeSpan.TryParse(s, Inv, out var t) && t < TimeSpan.FromDays(1);
     static DateTime? ParseDate(string s) =>
         DateTime.TryParseExact(s, new[] { "dd/MM/yyyy", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss" }, Inv, DateTimeStyles.None, out var d) ? d.Date : null;
     static DateTime VisitDate(JsonObject v) => DateTimeOffset.TryParse(S(v["DATA_CENTRAL_VISITA"]), Inv, DateTimeStyles.None, out var d) ? d.Date : DateTime.Today;
@@ -282,7 +286,7 @@ public sealed class Backend
     {
         v["VISITA_STATUS"] = new JsonObject { ["DESCRICAO"] = S(_statusDesc[(I(v["ID_STATUS_MOBILE"]) ?? 0).ToString()]) };
         v["DS_HORARIO"] = S(v["HORA_INICIO"]);
-        v["FL_TAREFAS"] = Arr(v, "LISTA_TAREFAS").Count > 0;
+        v["FL_TAREFAS"] = v["_FL_TAREFAS"]?.GetValue<bool>() == true || Arr(v, "LISTA_TAREFAS").Count > 0;
         v["VL_TOTAL"] = Math.Round((D(v["VL_VISITA"]) ?? 0) + (D(v["QT_KM"]) ?? 0) * (D(v["VL_KM"]) ?? 0) + (D(v["_VL_ADICIONAL"]) ?? 0), 2);
         v["last_update"] = Iso(DateTime.Now);
     }
@@ -339,6 +343,7 @@ public sealed class Backend
                     "ATUALIZA_ORDEM" or "CONFIRMA_AGENDA" => Ordem(req, call == "CONFIRMA_AGENDA"),
                     "ENVIA_CHECKLIST" => EnviaChecklist(req),
                     "ENVIA_FOTO" => EnviaFoto(req),
+                    "ENVIA_FOTO_PRESTADOR" => EnviaFotoPrestador(req),
                     "ENVIA_VIDEO" => EnviaVideo(req),
                     "CONCLUI_VIDEO" => ConcluiVideo(req),
                     "LISTA_FOTOS_AGENDAMENTO" => Ok(new JsonObject { ["DADOS"] = new JsonArray(_fotos.Where(f => S(f["ID_VISITA_TAKI"]) == S(req["ID_VISITA_TAKI"])).Select(FotoOut).ToArray()) }),
@@ -694,7 +699,7 @@ public sealed class Backend
         {
             if (FindVisit(S(it["ID_VISITA_TAKI"])) == null) return Fail($"Visita {S(it["ID_VISITA_TAKI"])} não encontrada");
             var hora = S(it["HORA_INICIO"]);
-            if (confirma && !IsHora(hora)) return Fail($"Horário de início inválido para a visita {S(it["ID_VISITA_TAKI"])}");
+            if (confirma && hora != null && !IsHora(hora)) return Fail($"Horário de início inválido para a visita {S(it["ID_VISITA_TAKI"])}");
         }
         foreach (var it in items)
         {
@@ -721,6 +726,8 @@ public sealed class Backend
             ["status"] = status, ["ID_QUESTIONARIO"] = idQuest, ["TIPO_QUESTIONARIO"] = S(dto["TIPO_QUESTIONARIO"]), ["RESPOSTA"] = dto["RESPOSTA"]?.DeepClone(),
             ["DS_OBS"] = S(req["DS_OBS"]), ["ASSINATURA"] = !string.IsNullOrEmpty(S(req["DS_IMAGEM_BASE64"])), ["data"] = Iso(DateTime.Now)
         });
+        if (S(req["DS_IMAGEM_BASE64"]) is { Length: > 0 } assinatura)   // the client's signature, served at /files/visita/{id}/assinatura.png
+            _files[$"visita/{S(v["ID_VISITA_TAKI"])}/assinatura.png"] = Convert.FromBase64String(assinatura);
         var flag = status switch { 3 => "FL_RSP_QUEST_PREVISITA", 4 => "FL_RSP_QUEST_POSVISITA", 2 => "FL_RSP_QUEST_VISITAPERDIDA", 5 => "FL_RSP_QUEST_DEFEITOPRODUTO", _ => null };
         if (flag != null) v[flag] = 1;
         Recalc(v);
@@ -738,6 +745,19 @@ public sealed class Backend
         var name = $"visita/{S(v["ID_VISITA_TAKI"])}/{S(img!["ID_STATUS"]) ?? "0"}-{Path.GetFileName(S(img["NM_ARQUIVO"]) ?? NewUuid() + ".jpg")}";
         _files[name] = bytes;
         Arr(v, "_FOTOS").Add(name);
+        return Ok(new JsonObject(), $"{name}, {bytes.Length} bytes");
+    }
+
+    /// <summary>The photo the technician takes of himself on the way to a client that asks for one; served at /files/visita/{id}/prestador.jpg.</summary>
+    Result EnviaFotoPrestador(JsonObject req)
+    {
+        var v = VisitOf(req);
+        if (v == null) return Fail("Visita não encontrada");
+        byte[] bytes;
+        try { bytes = Convert.FromBase64String(S(req["DS_IMAGEM_BASE64"]) ?? ""); } catch (FormatException) { return Fail("Imagem inválida"); }
+        if (bytes.Length == 0) return Fail("Imagem não informada");
+        var name = $"visita/{S(v["ID_VISITA_TAKI"])}/prestador.jpg";
+        _files[name] = bytes;
         return Ok(new JsonObject(), $"{name}, {bytes.Length} bytes");
     }
 

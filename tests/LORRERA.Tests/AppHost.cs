@@ -13,13 +13,21 @@ namespace LORRERA.Tests
         public const string Collection = "Android host";
 
         /// <summary>The backend stand-in, started once on a free loopback port; the app is pointed at it.</summary>
-        public static readonly string Api = LorreraBackendStub.LorreraServer.StartAsync().GetAwaiter().GetResult().BaseUrl;
+        static readonly (Microsoft.AspNetCore.Builder.WebApplication App, string BaseUrl) server = LorreraBackendStub.LorreraServer.StartAsync().GetAwaiter().GetResult();
+        public static readonly string Api = server.BaseUrl;
+
+        /// <summary>The backend stand-in's store, e.g. for the SMS token it printed (SmsToken).</summary>
+        public static LorreraBackendStub.Backend Backend => LorreraBackendStub.LorreraServer.GetBackend(server.App);
 
         /// <summary>Starts MainActivity with a new, empty data folder (LORRERA_DATA), so nothing is stored yet.</summary>
         public static void StartFresh()
         {
             Environment.SetEnvironmentVariable("LORRERA_API", Api);
             Environment.SetEnvironmentVariable("LORRERA_DATA", Directory.CreateTempSubdirectory("lorrera-").FullName);
+            // The upload queue's database is a static opened once per process: reopen it in the new folder too.
+            typeof(SyncManager).GetField("database", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            // So is JSONServices.Current, which would keep computing the home's figures for the first app's user.
+            typeof(LORRERA.Services.JSONServices).GetField("_Current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Host.Start<MainActivity>();
         }
 

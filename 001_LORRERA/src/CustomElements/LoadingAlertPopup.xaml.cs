@@ -31,12 +31,6 @@ namespace LORRERA.CustomElements
 
         private void LoadingAlertPopup_Dismissed(object sender, PopupDismissedEventArgs e)
         {
-            // Runs CloseWhen a second time when dismissed, after it may already have run when
-            // opened.
-            if (CloseWhen != null)
-            {
-                CloseWhen.Invoke();
-            }
             if (_funcCloseWhenResult != null)
             {
                 Task.FromResult(_funcCloseWhenResult).GetAwaiter().GetResult();
@@ -125,9 +119,7 @@ namespace LORRERA.CustomElements
         {
             if (CloseWhen != null)
             {
-                // Wraps the delegate without invoking it, so CloseWhen is not awaited here; only
-                // the 800 ms delay holds the popup.
-                await Task.FromResult(CloseWhen);
+                await CloseWhen();
             } else if (_funcCloseWhenResult != null) {
                 // The result is stored for GetCloseWhenResult to read after the popup closes.
                 _closeWhenResult = await _funcCloseWhenResult.Invoke();

@@ -39,11 +39,12 @@ namespace LORRERA.Services
         {
             // Throttle waits for one second of quiet, so a burst of update requests results in a
             // single fetch. The null check skips the subject's initial null value, which would
-            // otherwise trigger a fetch as soon as this service is built.
+            // otherwise trigger a fetch as soon as this service is built, and a request still
+            // pending when the user logged out, which has no provider to ask for.
             RequestVisitaSubject.Throttle(TimeSpan.FromSeconds(1)).Subscribe(item =>
             {
                 var data = ((App)Application.Current).Data;
-                if (item == null) return;
+                if (item == null || data.CurrentUser == null) return;
 
                 Log("Updating list, please wait");
                 IsUpdatingVisitasSubject.OnNext(true);

@@ -158,12 +158,13 @@ namespace LORRERA.Services
 
         /// <summary>
         /// Sends the request now, or, when offline and the config allows it, keeps it in the sync
-        /// queue to be replayed later.
+        /// queue to be replayed later; so too a photo off WiFi when photos go only on WiFi.
         /// </summary>
         async Task<RequestResult<T>> Send<T>(Request request, RequestConfig config, CacheRequestType type, VisitaPrestador visita = null) where T : BasicResponse
         {
             var json = JsonConvert.SerializeObject(request);
-            if (CurrentConnectionState == ConnectionState.Offline || (config == RequestConfig.CacheIfMobileOrOffline && CurrentConnectionState != ConnectionState.WiFi))
+            if (CurrentConnectionState == ConnectionState.Offline || (config == RequestConfig.CacheIfMobileOrOffline && CurrentConnectionState != ConnectionState.WiFi)
+                || (config == RequestConfig.ThruSyncManager && type == CacheRequestType.Photo && Settings.UploadPhotosOnlyOnWiFi && CurrentConnectionState != ConnectionState.WiFi))
             {
                 if (config == RequestConfig.OnlyOnline || config == RequestConfig.NeedsWiFi || Sync == null)
                     return new RequestResult<T> { State = RequestResultState.ConnectionError };
@@ -349,12 +350,12 @@ namespace LORRERA.Services
 
         public Task SendChecklist(VisitaPrestador visita, StatusMobile status)
         {
-            if (visita.Anexos == null || !visita.Anexos.TryGetValue(status, out var anexo) || anexo.Perguntas == null)
+            if (visita.Anexos == null || !visita.Anexos.TryGetValue(status, out var anexo) || anexo.Perguntas == null && anexo.AssinaturaBase64 == null)
                 return Task.CompletedTask;
             var request = Visita(CallID.ENVIA_CHECKLIST, visita, status);
-            request.VISITA_PRESTADOR_DTO.ID_QUESTIONARIO = anexo.Perguntas.ID_QUESTIONARIO;
-            request.VISITA_PRESTADOR_DTO.TIPO_QUESTIONARIO = anexo.Perguntas.CD_TIPO_QUESTIONARIO;
-            request.VISITA_PRESTADOR_DTO.RESPOSTA = anexo.Perguntas.LISTA_PERGUNTA?.Where(p => p.ANSWER != null).Select(p => p.ANSWER).ToList();
+            request.VISITA_PRESTADOR_DTO.ID_QUESTIONARIO = anexo.Perguntas?.ID_QUESTIONARIO;
+            request.VISITA_PRESTADOR_DTO.TIPO_QUESTIONARIO = anexo.Perguntas?.CD_TIPO_QUESTIONARIO;
+            request.VISITA_PRESTADOR_DTO.RESPOSTA = anexo.Perguntas?.LISTA_PERGUNTA?.Where(p => p.ANSWER != null).Select(p => p.ANSWER).ToList();
             request.DS_OBS = anexo.ConsideracaoFinal;
             request.DS_IMAGEM_BASE64 = anexo.AssinaturaBase64;
             return Send<BasicResponse>(request, RequestConfig.ThruSyncManager, CacheRequestType.Document, visita);

@@ -10,7 +10,7 @@ namespace LORRERA.Custom_Elements.Photos
     {
         /// <summary>
         /// Bindable so the XAML can reach it through x:Reference this; the state layout picks the
-        /// image or video view from Item.TIPO, and only the keys "image" and "video" have a view.
+        /// image or video view from Item.TIPO, and only the keys "imagem" and "video" have a view.
         /// </summary>
         public static readonly BindableProperty ItemProperty = BindableProperty.Create(nameof(Item),
             typeof(FotoAgendamento), typeof(PhotosSchedulePopup), null, BindingMode.OneWay);
