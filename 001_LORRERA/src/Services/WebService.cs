@@ -438,16 +438,15 @@ namespace LORRERA.Services
                     visita.LISTA_TIPO_TAREFAS = (await GetListTipoTarefaCached(visita.ID_VISITA_TAKI))?.LST_TIPO_TAREFA;
         }
 
-        public async Task<IList<MaterialResponse>> GetMaterialsCached() =>
-            await BlobCache.LocalMachine.GetOrFetchObject("materiais",
-                () => ExecuteRequest<DataResponse<List<MaterialResponse>>>(new Request { COD_TRANSACAO = CallID.LISTA_MATERIAIS }.OnceObservable())
-                    .Select(x => (IList<MaterialResponse>)x?.DADOS ?? new List<MaterialResponse>()),
-                DateTimeOffset.Now.AddDays(1));
+        public Task<IList<MaterialResponse>> GetMaterialsCached() => CachedList<MaterialResponse>("materiais", CallID.LISTA_MATERIAIS);
 
-        public async Task<IList<MotivoTarefa>> GetMotivoTarefasCahced() =>
-            await BlobCache.LocalMachine.GetOrFetchObject("motivos_tarefa",
-                () => ExecuteRequest<DataResponse<List<MotivoTarefa>>>(new Request { COD_TRANSACAO = CallID.LISTA_MOTIVO_TAREFA }.OnceObservable())
-                    .Select(x => (IList<MotivoTarefa>)x?.DADOS ?? new List<MotivoTarefa>()),
+        public Task<IList<MotivoTarefa>> GetMotivoTarefasCahced() => CachedList<MotivoTarefa>("motivos_tarefa", CallID.LISTA_MOTIVO_TAREFA);
+
+        /// <summary>A list the server sends in DADOS, kept in LocalMachine for a day.</summary>
+        static async Task<IList<T>> CachedList<T>(string key, CallID id) =>
+            await BlobCache.LocalMachine.GetOrFetchObject(key,
+                () => ExecuteRequest<DataResponse<List<T>>>(new Request { COD_TRANSACAO = id }.OnceObservable())
+                    .Select(x => (IList<T>)x?.DADOS ?? new List<T>()),
                 DateTimeOffset.Now.AddDays(1));
 
         Request Tarefa(CallID id, VisitaPrestador visita, Tarefa tarefa)
