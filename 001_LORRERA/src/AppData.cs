@@ -293,7 +293,7 @@ namespace LORRERA
             UploadPhotosOnlyOnWiFi = Settings.UploadPhotosOnlyOnWiFi;
 
             this.WhenAnyValue(x => x.UploadPhotosOnlyOnWiFi)
-                .Select(x => x ? "ic_check_box_outline_blank_black_24dp.png" : "ic_check_box_black_24dp.png")
+                .Select(x => x ? "ic_check_box_black_24dp.png" : "ic_check_box_outline_blank_black_24dp.png")
                 .ToProperty(this, x => x.ImageCheckboxWiFi, out _ImageCheckboxWiFi);
 
             // The sync log is shown before the sync starts. If App or the sync manager is null,

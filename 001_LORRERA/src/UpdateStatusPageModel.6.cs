@@ -263,14 +263,13 @@ namespace LORRERA
 
                             // Confirmation and UpdateVisita run only from A_CAMINHO. From
                             // DISTRIBUIDO or EM_ESPERA_NO_CLIENTE the start is applied without
-                            // asking.
+                            // asking; the start is dated on every branch.
                             if (nextStatus == StatusMobile.A_CAMINHO)
                             {
                                 if (!await ConfirmStatusChangeInteraction.Handle("Confirma o início do serviço? Você não poderá alterar esse status posteriormente."))
                                 {
                                     return Unit.Default;
                                 }
-                                anexo.Date = DateTime.Now;
                                 AnalyticsService.LogAlteracaoStatus(nextStatus, StatusMobile.SERVICO_INICIADO);
 
                                 await ShowLoadingModal(async () =>
@@ -280,6 +279,7 @@ namespace LORRERA
                             }
 
                             Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU");
+                            anexo.Date = DateTime.Now;
                             AppData.CurrentStats.ChamadoEmAndamento = Visita;
                             // Later transitions (finish or product defect) are computed from
                             // this local status.

@@ -46,9 +46,9 @@ namespace Akavache
 
     internal sealed class JsonFileBlobCache : IBlobCache
     {
+        // Newtonsoft's default object handling: a get-only member (a question's answer) is read back in place.
         internal static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings
         {
-            ObjectCreationHandling = ObjectCreationHandling.Replace,
             DateParseHandling = DateParseHandling.None,
         });
 

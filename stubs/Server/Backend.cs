@@ -107,8 +107,8 @@ public sealed class Backend
             var periodo = I(v["ID_VISITA_PERIODO"]) ?? 4;
             v["VISITA_PERIODO"] = new JsonObject { ["ID_VISITA_PERIODO"] = periodo, ["DESCRICAO"] = S(_periodos[periodo.ToString()]) };
             var day = DateTime.Today.AddDays(I(v["dayOffset"]) ?? 0);
-            var start = TimeSpan.TryParse(S(_periodoInicio[periodo.ToString()]), Inv, out var ts) ? ts : TimeSpan.FromHours(8);
-            v["DATA_CENTRAL_VISITA"] = LocalOffset(day + start);
+            // The central date is a date: the period says when in the day.
+            v["DATA_CENTRAL_VISITA"] = LocalOffset(day);
             v.Remove("dayOffset");
             v["ID_PRESTADOR"] = idPrestador;
             v["ID_VISITA_PRESTADOR"] = int.TryParse(S(v["ID_VISITA_TAKI"]), out var idv) ? idv : null;
@@ -1062,11 +1062,17 @@ public sealed class Backend
             var chamado = S(req["ticket_id"]);
             var v = _visitas.FirstOrDefault(x => S(x["ID_CHAMADO"]) == chamado);
             if (v == null) return (new JsonObject { ["success"] = false, ["error"] = "Chamado não encontrado", ["duration"] = null }, $"ticket {chamado}: not found");
+            if (req["close_ticket"]?.GetValueKind() == JsonValueKind.True)
+            {
+                // A close needs no position: the ticket keeps its last one, marked closed.
+                if (_tickets.TryGetValue(chamado, out var open)) open["closed"] = true;
+                return (new JsonObject { ["success"] = true, ["error"] = null }, $"ticket {chamado}: closed");
+            }
             double? lat = D(req["collaborator_lat"]), lng = D(req["collaborator_lng"]);
             if (lat == null || lng == null) return (new JsonObject { ["success"] = false, ["error"] = "Posição do colaborador não informada", ["duration"] = null }, $"ticket {chamado}: no position");
             _tickets[chamado] = new JsonObject
             {
-                ["collaborator_id"] = S(req["collaborator_id"]), ["lat"] = lat, ["lng"] = lng, ["at"] = Iso(DateTime.Now), ["closed"] = req["close_ticket"]?.GetValueKind() == JsonValueKind.True
+                ["collaborator_id"] = S(req["collaborator_id"]), ["lat"] = lat, ["lng"] = lng, ["at"] = Iso(DateTime.Now), ["closed"] = false
             };
             if (I(req["calculate_arrival"]) != 1)
                 return (new JsonObject { ["success"] = true, ["error"] = null }, string.Format(Inv, "ticket {0}: position {1:F5},{2:F5}", chamado, lat, lng));

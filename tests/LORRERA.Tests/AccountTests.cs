@@ -239,8 +239,11 @@ namespace LORRERA.Tests
             Menu("CONFIGURAÇÕES");
             WaitFor("Permissão de localização ativada corretamente.");
             Assert.False(Settings.UploadPhotosOnlyOnWiFi);
+            var data = ((App)Application.Current).Data;
+            Assert.Equal("ic_check_box_outline_blank_black_24dp.png", data.ImageCheckboxWiFi);   // the box beside the label
             Tap("Enviar fotos somente via Wi-Fi");
             Assert.True(Settings.UploadPhotosOnlyOnWiFi);
+            Assert.Equal("ic_check_box_black_24dp.png", data.ImageCheckboxWiFi);
             Tap("SINCRONIZAR AGORA");
             WaitFor("Sincronização encerrada.");
         }

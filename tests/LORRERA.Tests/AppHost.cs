@@ -22,8 +22,14 @@ namespace LORRERA.Tests
         /// <summary>Starts MainActivity with a new, empty data folder (LORRERA_DATA), so nothing is stored yet.</summary>
         public static void StartFresh()
         {
-            Environment.SetEnvironmentVariable("LORRERA_API", Api);
             Environment.SetEnvironmentVariable("LORRERA_DATA", Directory.CreateTempSubdirectory("lorrera-").FullName);
+            Restart();
+        }
+
+        /// <summary>Starts MainActivity again on the data the last run left, as when the phone reopens the app.</summary>
+        public static void Restart()
+        {
+            Environment.SetEnvironmentVariable("LORRERA_API", Api);
             // The upload queue's database is a static opened once per process: reopen it in the new folder too.
             typeof(SyncManager).GetField("database", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             // So is JSONServices.Current, which would keep computing the home's figures for the first app's user.

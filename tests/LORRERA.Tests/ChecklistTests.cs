@@ -17,7 +17,8 @@ namespace LORRERA.Tests
 {
     /// <summary>
     /// The visit's checklists, the client's review and signature, the sending and finish (J25-J27) and the
-    /// offline queue, on Ana's visits 5007 and 5009 and on the visits 11001 (Lucas) and 11002 (Marina).
+    /// offline queue, on Ana's visits 5007 and 5009 and on the visits 11001 (Lucas) and 11002 (Marina), both on
+    /// the way: each is started, its start checklist sent, then finished.
     /// </summary>
     [Collection(AppHost.Collection)]
     public class ChecklistTests
@@ -46,10 +47,17 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J26_ThePhotographedSignatureIsFittedTo1280AndKeptInTheVisitsAttachments()
+        public void J26_AfterARestartTheReviewKeepsTheStartAnswers_AndThePhotographedSignatureIsFittedTo1280()
         {
             LogIn("11011101122", "tec123", "Olá, Lucas!");
+            StartTheService("local-11001.png");
+            AppHost.Restart();
+            WaitFor("Olá, Lucas!");
+            Tap("ATENDIMENTO EM ANDAMENTO");
             FillTheFinishChecklist("servico-11001.png");
+            Assert.Contains("Estado da embalagem\nLacrada", Host.Screen().Replace("\r", ""));
+            Assert.Equal(new[] { "local-11001.png", "servico-11001.png" },
+                Host.Invoke(() => ((ClientReviewView)Top()).ViewModel.Fotos.Select(f => Path.GetFileName(f.ImageUri)).OrderBy(f => f)));
             Tap("Declaro que o serviço foi executado");
 
             var signature = Path.Combine(Directory.CreateTempSubdirectory("signature-").FullName, "assinatura-11001.png");
@@ -65,9 +73,10 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J27_TheDrawnSignatureAndTheChecklistsAreSent_AndFinishingClearsTheVisitInProgress()
+        public void J27_StartedAndFinishedInOneSession_TheDrawnSignatureAndTheAnsweredChecklistsAreSent_AndTheVisitInProgressCleared()
         {
             LogIn("11021102210", "tec123", "Olá, Marina!");
+            StartTheService("local-11002.png");
             var video = Path.Combine(Directory.CreateTempSubdirectory("video-").FullName, "video-11002.mp4");
             File.WriteAllBytes(video, new byte[1500 * 1024]);
             Environment.SetEnvironmentVariable("LORRERA_CAMERA_VIDEO", video);
@@ -98,6 +107,8 @@ namespace LORRERA.Tests
             Assert.DoesNotContain("ATENDIMENTO EM ANDAMENTO", Host.Screen());
             Assert.False(Host.Invoke(() => XamvvmIoC.Resolve<IStopWatch>().IsRunning()));
             WaitForServer("11002", v => (int)v["ID_STATUS_MOBILE"] == (int)StatusMobile.SERVICO_FINALIZADO && (int)v["FL_RSP_QUEST_POSVISITA"] == 1);
+            var answered = AppHost.Backend.Visit("11002");
+            Assert.Equal((1, 0, 0), ((int)answered["FL_RSP_QUEST_PREVISITA"], (int)answered["FL_RSP_QUEST_VISITAPERDIDA"], (int)answered["FL_RSP_QUEST_DEFEITOPRODUTO"]));
             Assert.NotNull(AppHost.Backend.File("visita/11002/4-servico-11002.png"));
             var signature = AppHost.Backend.File("visita/11002/assinatura.png");
             Assert.NotNull(signature);
@@ -191,10 +202,24 @@ namespace LORRERA.Tests
 
         static SyncManager Sync => ((App)Application.Current).CurrentSyncManaer;
 
-        /// <summary>From the home page: the visit in progress, "finish", its checklist answered with a photo, on to the review.</summary>
-        static void FillTheFinishChecklist(string photo, Action more = null)
+        /// <summary>From the home page: the visit on the way started, and its start checklist sent with a photo.</summary>
+        static void StartTheService(string photo)
         {
             Tap("ATENDIMENTO EM ANDAMENTO");
+            Tap("INICIAR SERVIÇO");
+            WaitFor("Confirma o início do serviço?");
+            Host.Command("Sim");
+            WaitFor("[ChecklistPage]");
+            Tap("Sim", after: "O produto está no local da instalação?");
+            Host.Command($"pick {Number("Selecione uma opção")} Lacrada");
+            AddPhoto(photo);
+            Tap("ENVIAR");
+            WaitFor("FINALIZAR SERVIÇO");
+        }
+
+        /// <summary>On the visit's status page: "finish", its checklist answered with a photo, on to the review.</summary>
+        static void FillTheFinishChecklist(string photo, Action more = null)
+        {
             Tap("FINALIZAR SERVIÇO");
             WaitFor("Confirma o término do serviço?");
             Host.Command("Sim");

@@ -143,6 +143,7 @@ namespace LORRERA.Tests
             Tap("CHEGUEI");
             Assert.DoesNotContain("em deslocamento", Host.Screen());
             Assert.Null(Data.CurrentStats.ChamadoEmAndamento);
+            Assert.True(Host.Pump(TimeSpan.FromSeconds(10), () => log.Contains("[ticket] ticket 30021: closed")), log.Text);
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace LORRERA.Tests
         public async Task J12_TheDaysVisitsInOrder_AndSavingANewStartSendsTheNewOrder()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
-            await SetStart("5004", "23:45");
+            await SetStart("5013", "23:45", Tomorrow);
             OpenIssuesFromTheActiveCount();
             Host.Command("wait 2");   // the list's own refresh of the visits
             var fetches = 0;
@@ -71,29 +71,31 @@ namespace LORRERA.Tests
             var shown = (await Visits(DateTime.Today)).Where(v => v.VisivelProTecnico()).OrderBy(v => v.NR_ORDEM_VISITA).Select(v => v.ID_CHAMADO);
             Assert.Equal(shown, Chamados());
 
-            Host.Command($"pick {Number("picker", "20005")} 23:15:00");
+            NextDay("20022");
+            Host.Command($"pick {Number("picker", "20022")} 23:15:00");
             Tap("Ordenação");
             Answer("Horário confirmado");
 
-            var saved = await Visits(DateTime.Today);
-            Assert.Equal(new[] { "5008", "5005", "5004" }, saved.Where(v => v.VisivelProTecnico()).OrderBy(v => v.NR_ORDEM_VISITA).Select(v => v.ID_VISITA_TAKI));
-            Assert.Equal("23:15", saved.Single(v => v.ID_VISITA_TAKI == "5005").HORA_INICIO);
-            Assert.True(Host.Pump(TimeSpan.FromSeconds(10), () => Chamados().SequenceEqual(new[] { "20008", "20005", "20004" })), Host.Screen());
+            var saved = await Visits(Tomorrow);
+            Assert.Equal(new[] { "5022", "5013" }, saved.Where(v => v.VisivelProTecnico()).OrderBy(v => v.NR_ORDEM_VISITA).Select(v => v.ID_VISITA_TAKI));
+            Assert.Equal("23:15", saved.Single(v => v.ID_VISITA_TAKI == "5022").HORA_INICIO);
+            Assert.True(Host.Pump(TimeSpan.FromSeconds(10), () => Chamados().SequenceEqual(new[] { "20022", "20013" })), Host.Screen());
         }
 
         [Fact]
         public async Task J12_StartsLessThan15MinutesApartAreRefused()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
-            await SetStart("5004", "23:45");
-            var before = (await Visits(DateTime.Today)).Single(v => v.ID_VISITA_TAKI == "5005").HORA_INICIO;
+            await SetStart("5013", "23:45", Tomorrow);
+            var before = (await Visits(Tomorrow)).Single(v => v.ID_VISITA_TAKI == "5022").HORA_INICIO;
             OpenIssuesFromTheActiveCount();
+            NextDay("20022");
 
-            Host.Command($"pick {Number("picker", "20005")} 23:45:00");
+            Host.Command($"pick {Number("picker", "20022")} 23:45:00");
             Tap("Ordenação");
             Answer("Horários não estão respeitando intervalo de 15 minutos.");
 
-            Assert.Equal(before, (await Visits(DateTime.Today)).Single(v => v.ID_VISITA_TAKI == "5005").HORA_INICIO);
+            Assert.Equal(before, (await Visits(Tomorrow)).Single(v => v.ID_VISITA_TAKI == "5022").HORA_INICIO);
         }
 
         [Fact]
@@ -145,11 +147,9 @@ namespace LORRERA.Tests
         [Fact]
         public async Task J13_TheRouteFromAnAddressIsPolledUntilReady()
         {
-            LogIn("11144477735", "tec123", "Olá, Bruno!");
+            LogIn("13013013028", "tec123", "Olá, Otávio!");   // Bruno's days are the J12 tests' schedules
             Tap("CHAMADOS");
-            WaitFor("20005");
-            Tap("tap: (Label)", Host.Screen().Split('\n').First(l => l.Contains("tap: (Label)")).Trim());   // the next day's arrow
-            WaitFor("20013");
+            NextDay("20023");
             Tap("roteirizar");
             WaitFor("[RoutingModal]");
             Type("Endereço", "Rua Augusta 2690");
@@ -158,8 +158,8 @@ namespace LORRERA.Tests
 
             Tap("Roteirizar");
             WaitFor("Estamos roteirizando seus chamados");
-            Assert.True(Host.Pump(TimeSpan.FromSeconds(40), () => !Host.Screen().Contains("Estamos roteirizando") && Host.Screen().Contains("20013")), Host.Screen());
-            Assert.NotNull((await Visits(DateTime.Today.AddDays(1))).Single(v => v.ID_VISITA_TAKI == "5013").HORA_INICIO);
+            Assert.True(Host.Pump(TimeSpan.FromSeconds(40), () => !Host.Screen().Contains("Estamos roteirizando") && Host.Screen().Contains("20023")), Host.Screen());
+            Assert.NotNull((await AppHost.Service.ChamadosDisponiveis("10", "1301", Tomorrow)).Single(v => v.ID_VISITA_TAKI == "5023").HORA_INICIO);
         }
 
         [Fact]
@@ -226,9 +226,19 @@ namespace LORRERA.Tests
         }
 
         /// <summary>Sets a visit's start time on the server, as a moved visit's order update does.</summary>
-        static async Task SetStart(string id, string hora)
+        /// <summary>A day wholly ahead: its list offers every start slot of its periods, whatever the hour.</summary>
+        static DateTime Tomorrow => DateTime.Today.AddDays(1);
+
+        /// <summary>The visits list's next-day arrow, then a visit of that day.</summary>
+        static void NextDay(string chamado)
         {
-            var visita = (await Visits(DateTime.Today)).Single(v => v.ID_VISITA_TAKI == id);
+            Tap("tap: (Label)", Host.Screen().Split('\n').First(l => l.Contains("tap: (Label)")).Trim());
+            WaitFor(chamado);
+        }
+
+        static async Task SetStart(string id, string hora, DateTime? day = null)
+        {
+            var visita = (await Visits(day ?? DateTime.Today)).Single(v => v.ID_VISITA_TAKI == id);
             visita.HORA_INICIO = hora;
             await AppHost.Service.UpdateOrder(new[] { visita });
         }

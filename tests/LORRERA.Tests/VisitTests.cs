@@ -24,7 +24,7 @@ namespace LORRERA.Tests
     public class VisitTests
     {
         [Fact]
-        public void J22_TheVisitOnTheWayWaitsForTheClient_WhoArrives_AndTheServiceStarts()
+        public void J22_TheVisitOnTheWayWaitsForTheClient_WhoArrives_TheServiceStartsDatedNow_AndCanFinishOnceItsChecklistIsSent()
         {
             OnServer(("5006", StatusMobile.A_CAMINHO));
             LogIn();
@@ -49,6 +49,16 @@ namespace LORRERA.Tests
             WaitFor("Confira o local antes de iniciar o serviço.");   // the start's checklist
             Assert.False(Host.Invoke(() => XamvvmIoC.Resolve<IStopWatch>().IsRunning()));
             Assert.True(Host.Invoke(() => Page().EditableTask));   // tasks and materials open once started
+
+            Tap("Sim", after: "O produto está no local da instalação?");
+            Host.Command($"pick {Number("Selecione uma opção")} Lacrada");
+            WithPhoto(Photo("local-5006.png"), () => Tap("ADICIONAR FOTO"));
+            WaitFor("(AbsoluteLayout)");
+            Tap("ENVIAR");
+            WaitForServer("5006", StatusMobile.SERVICO_INICIADO);
+            Assert.True(DateTime.Parse((string)AppHost.Backend.Visit("5006")["DATA_STATUS_MOBILE"]) > DateTime.Now.AddMinutes(-5));
+            Tap("FINALIZAR SERVIÇO");
+            WaitFor("Confirma o término do serviço?");
         }
 
         [Fact]

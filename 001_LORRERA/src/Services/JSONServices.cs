@@ -40,8 +40,9 @@ namespace LORRERA.Services
             // Throttle waits for one second of quiet, so a burst of update requests results in a
             // single fetch. The null check skips the subject's initial null value, which would
             // otherwise trigger a fetch as soon as this service is built, and a request still
-            // pending when the user logged out, which has no provider to ask for.
-            RequestVisitaSubject.Throttle(TimeSpan.FromSeconds(1)).Subscribe(item =>
+            // pending when the user logged out, which has no provider to ask for. Requests come
+            // from several threads at once; Synchronize keeps Throttle from losing all of them.
+            RequestVisitaSubject.Synchronize().Throttle(TimeSpan.FromSeconds(1)).Subscribe(item =>
             {
                 var data = ((App)Application.Current).Data;
                 if (item == null || data.CurrentUser == null) return;

@@ -348,17 +348,29 @@ namespace LORRERA.Services
 
         // Checklists, photos and videos
 
-        public Task SendChecklist(VisitaPrestador visita, StatusMobile status)
+        /// <summary>
+        /// Sends the status's attachment when it holds an answer or the signature, and marks its
+        /// questionnaire answered on the app's own copy of the visit.
+        /// </summary>
+        public async Task SendChecklist(VisitaPrestador visita, StatusMobile status)
         {
-            if (visita.Anexos == null || !visita.Anexos.TryGetValue(status, out var anexo) || anexo.Perguntas == null && anexo.AssinaturaBase64 == null)
-                return Task.CompletedTask;
+            if (visita.Anexos == null || !visita.Anexos.TryGetValue(status, out var anexo)
+                || anexo.Perguntas?.LISTA_PERGUNTA?.Any(p => !string.IsNullOrEmpty(p.ANSWER.DS_RESPOSTA)) != true && anexo.AssinaturaBase64 == null)
+                return;
             var request = Visita(CallID.ENVIA_CHECKLIST, visita, status);
             request.VISITA_PRESTADOR_DTO.ID_QUESTIONARIO = anexo.Perguntas?.ID_QUESTIONARIO;
             request.VISITA_PRESTADOR_DTO.TIPO_QUESTIONARIO = anexo.Perguntas?.CD_TIPO_QUESTIONARIO;
             request.VISITA_PRESTADOR_DTO.RESPOSTA = anexo.Perguntas?.LISTA_PERGUNTA?.Where(p => p.ANSWER != null).Select(p => p.ANSWER).ToList();
             request.DS_OBS = anexo.ConsideracaoFinal;
             request.DS_IMAGEM_BASE64 = anexo.AssinaturaBase64;
-            return Send<BasicResponse>(request, RequestConfig.ThruSyncManager, CacheRequestType.Document, visita);
+            await Send<BasicResponse>(request, RequestConfig.ThruSyncManager, CacheRequestType.Document, visita);
+            switch (status)
+            {
+                case StatusMobile.SERVICO_INICIADO: visita.FL_RSP_QUEST_PREVISITA = 1; break;
+                case StatusMobile.SERVICO_FINALIZADO: visita.FL_RSP_QUEST_POSVISITA = 1; break;
+                case StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE: visita.FL_RSP_QUEST_VISITAPERDIDA = 1; break;
+                case StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO: visita.FL_RSP_QUEST_DEFEITOPRODUTO = 1; break;
+            }
         }
 
         public async Task SendChecklists(VisitaPrestador visita)

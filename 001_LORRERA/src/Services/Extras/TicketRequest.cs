@@ -96,6 +96,17 @@ namespace LORRERA.Services.Extras
 
         internal static void CloseMap(VisitaPrestador visita)
         {
+            if (visita == null)
+                return;
+
+            // A close needs no position: the ticket, its collaborator and the close flag.
+            Send(new TicketRequest
+            {
+                TicketId = visita.ID_CHAMADO,
+                CollaboratorId = visita.ID_PRESTADOR_TECNICO,
+                CorporateId = visita.ID_CLIENTE_CORPORATIVO,
+                ShouldCloseTicket = true
+            });
         }
 
         static public async Task<int?> EstimateArrivalInMinutes(VisitaPrestador visita, Tuple<double, double> location, PrestadorTecnico currentUser)
