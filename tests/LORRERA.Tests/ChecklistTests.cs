@@ -268,11 +268,14 @@ namespace LORRERA.Tests
         /// <summary>The number of the first element on screen whose line holds <paramref name="text"/> (below the line <paramref name="after"/>).</summary>
         static string Number(string text, string after = null)
         {
-            WaitFor(text);
-            var lines = Host.Screen().Split('\n');
-            var from = after == null ? 0 : Array.FindIndex(lines, l => l.Trim() == after);
-            var line = lines.Skip(Math.Max(from, 0)).FirstOrDefault(l => l.StartsWith("[") && l.Contains(text))
-                ?? throw new Xunit.Sdk.XunitException($"no \"{text}\" on:\n{string.Join("\n", lines)}");
+            // Found on one rendering: a loading popup may cover the page between two of them.
+            string line = null, screen = null;
+            Assert.True(Host.Pump(TimeSpan.FromSeconds(30), () =>
+            {
+                var lines = (screen = Host.Screen()).Split('\n');
+                var from = after == null ? 0 : Array.FindIndex(lines, l => l.Trim() == after);
+                return (line = lines.Skip(Math.Max(from, 0)).FirstOrDefault(l => l.StartsWith("[") && l.Contains(text))) != null;
+            }), $"no \"{text}\" on:\n{screen}");
             return line.Substring(1, line.IndexOf(']') - 1);
         }
     }
