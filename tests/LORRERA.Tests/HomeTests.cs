@@ -225,7 +225,6 @@ namespace LORRERA.Tests
             WaitFor(" pin(s)");
         }
 
-        /// <summary>Sets a visit's start time on the server, as a moved visit's order update does.</summary>
         /// <summary>A day wholly ahead: its list offers every start slot of its periods, whatever the hour.</summary>
         static DateTime Tomorrow => DateTime.Today.AddDays(1);
 
@@ -236,6 +235,7 @@ namespace LORRERA.Tests
             WaitFor(chamado);
         }
 
+        /// <summary>Sets a visit's start time on the server, as a moved visit's order update does.</summary>
         static async Task SetStart(string id, string hora, DateTime? day = null)
         {
             var visita = (await Visits(day ?? DateTime.Today)).Single(v => v.ID_VISITA_TAKI == id);
