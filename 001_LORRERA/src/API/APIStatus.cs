@@ -30,6 +30,10 @@ namespace LORRERA.API {
             try {
                 var apiContainer =  JsonConvert.DeserializeObject<APIStatusContainer<T>>(content);
 
+                if (apiContainer == null) {
+                    return default;
+                }
+
                 var result = apiContainer.Data;
 
                 if (result == null) {
