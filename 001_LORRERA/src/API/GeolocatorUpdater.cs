@@ -135,15 +135,21 @@ namespace LORRERA.API
         }
 
         /// <summary>
-        /// async void, so callers cannot await it; only the listener start below is wrapped in
-        /// try/catch.
+        /// async void, so callers cannot await it; the last-known read and the listener start
+        /// below are each wrapped in try/catch.
         /// </summary>
         public async void StartCollecting()
         {
-            var last = await CrossGeolocator.Current.GetLastKnownLocationAsync();
-            if (last != null)
+            try
             {
-                this.SetPosition(last);
+                var last = await CrossGeolocator.Current.GetLastKnownLocationAsync();
+                if (last != null)
+                {
+                    this.SetPosition(last);
+                }
+            }
+            catch (Exception)
+            {
             }
 
             try
