@@ -108,7 +108,7 @@ namespace LORRERA.API
 
         private static IObservable<string> PostRequest(byte[] bytes, string address)
         {
-            using (var byteArrayConent = new System.Net.Http.ByteArrayContent(bytes))
+            var byteArrayConent = new System.Net.Http.ByteArrayContent(bytes);
             {
                 // Declares a form post, which matches the transacao= field prefix in the body.
                 byteArrayConent.Headers.Add("Content-type", "application/x-www-form-urlencoded");
@@ -116,7 +116,8 @@ namespace LORRERA.API
                     HttpMethod.Post,
                     byteArrayConent)
                                              .ReceiveString()
-                                             .ToObservable();
+                                             .ToObservable()
+                                             .Finally(byteArrayConent.Dispose);
             }
         }
 
@@ -187,6 +188,10 @@ namespace LORRERA.API
             var escapedContent = new StringBuilder();
 
             var indx = 0;
+            // The field name up to the first '=' is kept as is; the value also has form delimiters escaped.
+            var valueStart = content.IndexOf('=') + 1;
+            escapedContent.Append(Uri.EscapeUriString(content.Substring(0, valueStart)));
+            indx = valueStart;
             // Uri.EscapeUriString throws on very long input on older frameworks, so the content is
             // escaped in chunks of 10,240 characters.
             const int MaxBufferSize = 1024 * 10;
@@ -195,15 +200,20 @@ namespace LORRERA.API
             while (indx + MaxBufferSize < content.Length)
             {
                 var substring = content.Substring(indx, MaxBufferSize);
-                escapedContent.Append(Uri.EscapeUriString(substring));
+                escapedContent.Append(EscapeFormValue(substring));
                 indx += MaxBufferSize;
             }
 
             var finalSubstring = content.Substring(indx);
-            escapedContent.Append(Uri.EscapeUriString(finalSubstring));
+            escapedContent.Append(EscapeFormValue(finalSubstring));
 
             // Escaped text is ASCII, so UTF-8 yields one byte per character.
             return Encoding.UTF8.GetBytes(escapedContent.ToString());
+        }
+
+        private static string EscapeFormValue(string value)
+        {
+            return Uri.EscapeUriString(value).Replace("&", "%26").Replace("+", "%2B").Replace("=", "%3D");
         }
     }
 }
