@@ -100,7 +100,7 @@ namespace LORRERA.API
             return request.Select(bytes =>
                                   {
                                       var newRequest = new SavedRequest { Contents = bytes };
-                                      return BlobCache.LocalMachine.InsertObject("random name", newRequest, TimeSpan.FromDays(7));
+                                      return BlobCache.LocalMachine.InsertObject(Guid.NewGuid().ToString(), newRequest, TimeSpan.FromDays(7));
                                   })
                 .Select(x => default(T));
         }
