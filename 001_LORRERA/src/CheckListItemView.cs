@@ -20,9 +20,12 @@ namespace LORRERA
             set
             {
                 _Question = value;
-                Children.Clear();
 
-                Device.BeginInvokeOnMainThread(UpdateInterface);
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    Children.Clear();
+                    UpdateInterface();
+                });
             }
 
             get
