@@ -156,7 +156,7 @@ namespace LORRERA
                 popup.OpenCamera(path => { PathVideo = path;}, PathVideo);
             });
 
-            SubmitCommand = ReactiveCommand.Create<Task>(async () =>
+            SubmitCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 var stopWatch = XamvvmIoC.Resolve<IStopWatch>();
                 // Mandatory answers and at least one photo are checked again here, so an
