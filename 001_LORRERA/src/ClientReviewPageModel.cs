@@ -133,7 +133,7 @@ namespace LORRERA
                                     file.CopyTo(memoryStream);
                                     b = memoryStream.ToArray();
                                 }
-                                DependencyService.Get<LORRERA.Services.IImageService>().ResizeImage(b, 800f, 600f);
+                                b = DependencyService.Get<LORRERA.Services.IImageService>().ResizeImage(b, 800f, 600f);
 
                                 DependencyService.Get<LORRERA.Services.IMediaService>().SaveImageInGallery(b, $"{imgId}_{Visita.ID_CHAMADO}.jpg");
                                 // The index only advances after a successful save, so a photo that
