@@ -224,7 +224,7 @@ namespace LORRERA.CustomElements
                     WidthRequest = 22,
                     VerticalOptions = LayoutOptions.Center,
                     HorizontalOptions = LayoutOptions.Center,
-                    Source = ImageResources.resource_namespace + HeaderIcon
+                    Source = ImageSource.FromResource(ImageResources.resource_namespace + HeaderIcon)
                 };
 
                 actionButton.Content = new StackLayout() {
@@ -312,7 +312,7 @@ namespace LORRERA.CustomElements
                     WidthRequest = 24,
                     VerticalOptions = LayoutOptions.Center,
                     HorizontalOptions = LayoutOptions.Start,
-                    Source = ImageResources.resource_namespace + "imagem_local.png",
+                    Source = ImageSource.FromResource(ImageResources.resource_namespace + "imagem_local.png"),
                     Margin = new Thickness(16, 0, Device.OnPlatform(10, 0, 0), 0)
                 };
 
@@ -356,15 +356,15 @@ namespace LORRERA.CustomElements
                 switch (ExtensionHelper.currentTipoBarra)
                 {
                     case 1:
-                    headerIconLabel.Source = ImageResources.resource_namespace + "imagem_bar.png";
+                    headerIconLabel.Source = ImageSource.FromResource(ImageResources.resource_namespace + "imagem_bar.png");
                     break;
 
                     case 3:
-                    headerIconLabel.Source = ImageResources.resource_namespace + "imagem_restaurante.png";
+                    headerIconLabel.Source = ImageSource.FromResource(ImageResources.resource_namespace + "imagem_restaurante.png");
                     break;
 
                     default:
-                    headerIconLabel.Source = ImageResources.resource_namespace + "imagem_local.png";
+                    headerIconLabel.Source = ImageSource.FromResource(ImageResources.resource_namespace + "imagem_local.png");
                     break;
                 }
 
@@ -509,7 +509,7 @@ namespace LORRERA.CustomElements
                     HeightRequest = 16,
                     WidthRequest = 16,
                     VerticalOptions = LayoutOptions.Center,
-                    Source = ImageResources.resource_namespace + HeaderIcon
+                    Source = ImageSource.FromResource(ImageResources.resource_namespace + HeaderIcon)
                 };
 
                 headerStack.Children.Add(label);
