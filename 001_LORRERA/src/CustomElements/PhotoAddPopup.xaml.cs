@@ -21,7 +21,8 @@ namespace LORRERA.CustomElements
             set { SetValue(AddCommandProperty, value); }
         }
 
-        public static readonly BindableProperty TarefaImagemOrientacaoProperty = BindableProperty.Create("TarefaImagemOrientacao", typeof(TarefaImagemOrientacao), typeof(PhotoAddPopup));
+        public static readonly BindableProperty TarefaImagemOrientacaoProperty = BindableProperty.Create("TarefaImagemOrientacao", typeof(TarefaImagemOrientacao), typeof(PhotoAddPopup),
+            propertyChanged: (bindable, oldValue, newValue) => ((PhotoAddPopup)bindable).Required.IsVisible = ((TarefaImagemOrientacao)newValue).FL_OBRIGATORIO);
 
 
         public TarefaImagemOrientacao TarefaImagemOrientacao
@@ -30,7 +31,7 @@ namespace LORRERA.CustomElements
             set
             {
                 // Only assignments in code run this setter; a binding calls SetValue directly and
-                // leaves Required unchanged. A null value throws here.
+                // Required is then updated by the property-changed callback. A null value throws here.
                 this.Required.IsVisible = value.FL_OBRIGATORIO;
                 SetValue(TarefaImagemOrientacaoProperty, value);
             }
