@@ -60,6 +60,7 @@ namespace LORRERA.CustomElements
             // rebuilt.
             MainGrid.BatchBegin();
             MainGrid.Children.Clear();
+            MainGrid.RowDefinitions.Clear();
 
             var counter = 0;
             foreach (var photo in photos)
@@ -173,7 +174,16 @@ namespace LORRERA.CustomElements
             // before the user picks a photo and any failure is reported from inside this callback.
             Device.BeginInvokeOnMainThread(async () =>
             {
-                var file = await LorreraMediaPicker.GetPhotoAsync();
+                string file;
+                try
+                {
+                    file = await LorreraMediaPicker.GetPhotoAsync();
+                }
+                catch
+                {
+                    await Page.DisplayAlert("Adicionar foto", "Ocorreu um erro ao incluir a foto", "OK");
+                    return;
+                }
                 if (file != null)
                 {
                     try
