@@ -24,7 +24,7 @@ namespace LORRERA.CustomElements
             // units gives 3.
             var density = (float)(info.Size.Width / ((VisualElement)Application.Current.MainPage).Width);
 
-            var title = Title;
+            var title = Title ?? string.Empty;
 
             var textPaint = new SKPaint
             {
