@@ -17,7 +17,7 @@ namespace LORRERA.CustomElements {
 	/// - End service
 	/// </summary>
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	public class UpdateStatusComponent : Xamarin.Forms.ContentView, INotifyPropertyChanged
+	public partial class UpdateStatusComponent : Xamarin.Forms.ContentView, INotifyPropertyChanged
 	{
 		/// <summary>
 		/// Builds the status buttons in code; each group's visibility is bound to StatusState
