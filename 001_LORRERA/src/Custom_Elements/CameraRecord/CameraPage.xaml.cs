@@ -33,7 +33,7 @@ namespace LORRERA.Custom_Elements.CameraRecord
 
         public void SetVideo(string VideoPath)
         {
-            Task.Run(() =>
+            MainThread.BeginInvokeOnMainThread(() =>
             {
                 _newFile = VideoPath;
                 // A null or empty path leaves the page in recording mode.
@@ -57,22 +57,23 @@ namespace LORRERA.Custom_Elements.CameraRecord
         /// <summary>
         /// Counts down from 15 and stops recording when it passes zero. The label shows 15, 14 … 0
         /// a second apart, so Shutter is first called about 17 s after the start. The loop keeps
-        /// running until MediaCaptured or a second tap cancels the token.
+        /// running until the countdown passes zero, MediaCaptured or a second tap cancels the token.
         /// </summary>
         async Task Ticking()
         {
+            var token = _token;
             tick = 15;
             Counter.Text = tick.ToString();
 
             await Task.Run(async () =>
             {
-                while (!_token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     await Task.Delay(INTERVAL_LIMIT);
 
                     // Re-check after the delay so a stop during the wait does not update the
                     // counter or press the shutter again.
-                    if (_token.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                         continue;
 
                     // Label and camera calls have to run on the UI thread.
@@ -81,6 +82,9 @@ namespace LORRERA.Custom_Elements.CameraRecord
 
                         if (tick < 0)
                         {
+                            if (token.IsCancellationRequested)
+                                return;
+                            token.Cancel();
                             cameraView.Shutter();
                             Counter.IsVisible = false;
                         }
@@ -92,9 +96,10 @@ namespace LORRERA.Custom_Elements.CameraRecord
                         }
                     });
                 }
-            }, _token.Token);
-            // A null token is how TapGestureRecognizer_Gravar tells that no recording is running.
-            _token = null;
+            }, token.Token);
+            // A null or cancelled token is how TapGestureRecognizer_Gravar tells that no recording is running.
+            if (_token == token)
+                _token = null;
         }
 
         void ZoomSlider_ValueChanged(object sender, ValueChangedEventArgs e)
@@ -181,9 +186,9 @@ namespace LORRERA.Custom_Elements.CameraRecord
             doCameraThings.FormattedText = "Parar";
             previewVideo.Source = null;
 
-            // No token means idle, so start the countdown; otherwise this tap stops early. In both
-            // cases Shutter toggles the recording.
-            if (_token == null)
+            // No token or a cancelled one means idle, so start the countdown; otherwise this tap
+            // stops early. In both cases Shutter toggles the recording.
+            if (_token == null || _token.IsCancellationRequested)
             {
                 _token = new CancellationTokenSource();
                 Ticking();
