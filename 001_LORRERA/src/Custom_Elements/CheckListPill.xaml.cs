@@ -24,8 +24,17 @@ namespace LORRERA.Custom_Elements
         typeof(bool),
         typeof(CheckListPill),
         null,
-        defaultBindingMode: BindingMode.TwoWay
+        defaultBindingMode: BindingMode.TwoWay,
+        propertyChanged: OnSelectedChanged
         );
+
+        private static void OnSelectedChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            var pill = (CheckListPill)bindable;
+            bool value = (bool)newValue;
+            pill.BackgroundColor = value ? Color.Black : Color.White;
+            pill.Label.TextColor = value ? Color.White : Color.Black;
+        }
 
         public static readonly BindableProperty SelectPillProperty = BindableProperty.Create(
         "SelectPill",
@@ -45,7 +54,7 @@ namespace LORRERA.Custom_Elements
         {
             get => (bool)GetValue(SelectedProperty);
             // A selected pill is black with white text and an unselected one is white with black
-            // text. Colours change only when this setter runs.
+            // text. Colours change whenever the property value changes.
             set
             {
                 SetValue(SelectedProperty, value);
