@@ -50,6 +50,8 @@ namespace LORRERA.Custom_Elements.Photos
 
             ChooseUsefulCommand = ReactiveUI.ReactiveCommand.CreateFromTask<string>(async useful =>
             {
+                try
+                {
                 IsBusy = true;
 
                 // Any parameter other than "1" counts as "no"; the XAML buttons pass "1" and "0".
@@ -73,6 +75,15 @@ namespace LORRERA.Custom_Elements.Photos
                 this.Step1.IsVisible = false;
                 
                 IsBusy = false;
+                }
+                catch (Exception)
+                {
+                    // The question stays on screen so the answer can be tried again.
+                }
+                finally
+                {
+                    IsBusy = false;
+                }
             });
 
             SendCommentCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
@@ -83,8 +94,17 @@ namespace LORRERA.Custom_Elements.Photos
                 // Enviar is never posted.
                 Item.COMENTARIO = this.Comment.Text;
 
-                if (SaveCommand != null)
-                    await SaveCommand.ExecuteAsync(Item);
+                try
+                {
+                    if (SaveCommand != null)
+                        await SaveCommand.ExecuteAsync(Item);
+                }
+                catch (Exception)
+                {
+                    // The comment stays on screen so it can be sent again.
+                    IsBusy = false;
+                    return;
+                }
 
                 StepNotUseful.IsVisible = false;
                 StepFinal.IsVisible = true;
