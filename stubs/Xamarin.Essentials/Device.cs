@@ -61,23 +61,17 @@ namespace Xamarin.Essentials
         public static Task<string> GetTextAsync() => Task.FromResult(text);
     }
 
-    public class ShareFile
-    {
-        public ShareFile(string fullPath) { FullPath = fullPath; }
-        internal string FullPath { get; }
-    }
-
-    public class ShareFileRequest
+    public class ShareTextRequest
     {
         public string Title { get; set; }
-        public ShareFile File { get; set; }
+        public string Uri { get; set; }
     }
 
     public static class Share
     {
-        public static Task RequestAsync(ShareFileRequest request)
+        public static Task RequestAsync(ShareTextRequest request)
         {
-            Console.WriteLine($"[share] {request?.Title}: {request?.File?.FullPath}");
+            Console.WriteLine($"[share] {request?.Title}: {request?.Uri}");
             return Task.CompletedTask;
         }
     }

@@ -22,11 +22,11 @@ namespace LORRERA.Custom_Elements.Photos
         {
             this.ShareCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () =>
             {
-                ShareFileRequest request = new ShareFileRequest();
+                ShareTextRequest request = new ShareTextRequest();
                 request.Title = "Download";
                 // Item must be set before the command runs, or reading PUBLIC_URL throws inside
                 // the command.
-                request.File = new ShareFile(this.Item.PUBLIC_URL);
+                request.Uri = this.Item.PUBLIC_URL;
 
                 await Share.RequestAsync(request);
             });
