@@ -139,9 +139,9 @@ namespace LORRERA.Custom_Elements.Routing
                 try
                 {
                     // The last known location is cached and may be null when none is stored;
-                    // reading Latitude from null throws, and the catch below turns that into the
-                    // permission message.
-                    var position = await CrossGeolocator.Current.GetLastKnownLocationAsync();
+                    // a fresh position is then requested, and failures are caught below.
+                    var position = await CrossGeolocator.Current.GetLastKnownLocationAsync()
+                        ?? await CrossGeolocator.Current.GetPositionAsync();
                     await SetPositionGoToStep2(
                         new LocationDTO
                         {
