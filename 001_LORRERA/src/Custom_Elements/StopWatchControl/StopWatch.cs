@@ -36,6 +36,7 @@ namespace LORRERA.Custom_Elements.StopWatchControl
         {
             _isRunning = true;
 
+            _token?.Cancel();
             _token = new CancellationTokenSource();
             _tick = 0;
 
@@ -50,6 +51,7 @@ namespace LORRERA.Custom_Elements.StopWatchControl
         {
             _isRunning = true;
 
+            _token?.Cancel();
             _token = new CancellationTokenSource();
 
             var diff = DateTime.Now.Ticks - ticks;
@@ -73,16 +75,17 @@ namespace LORRERA.Custom_Elements.StopWatchControl
         /// </summary>
         private async Task Ticking()
         {
+            var token = _token.Token;
             await Task.Run(async () =>
             {
-                while (!_token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     // Waits a full second between ticks, so each CounterChanged adds exactly one
                     // second to the label.
                     await Task.Delay(INTERVAL_LIMIT);
                    
                     // Avoid to run event when it was cancelled
-                    if (!_token.IsCancellationRequested)
+                    if (!token.IsCancellationRequested)
                     {
                         // Leaves the loop once the time limit is reached, so CounterEndedTime is
                         // raised only once per run.
@@ -91,7 +94,7 @@ namespace LORRERA.Custom_Elements.StopWatchControl
                     }
                 }
 
-            }, _token.Token);
+            }, token);
         }
 
         private bool HandleChangedEndedEvent(bool add = false)
