@@ -67,7 +67,11 @@ namespace LORRERA
 			}
 		}
 
-		object IViewFor.ViewModel { get; set; }
+		object IViewFor.ViewModel
+		{
+			get => ViewModel;
+			set => ViewModel = (DistributePageModel)value;
+		}
 
 		void Handle_ItemSelected(object sender, SelectedItemChangedEventArgs e)
 		{
