@@ -147,7 +147,7 @@ namespace LORRERA {
             this.WhenAnyValue(x => x.Date)
                 .Subscribe(date => {
                     // Update UI synchronously
-                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() => AllItems = new List<VisitaPrestador>());
+                    AllItems = new List<VisitaPrestador>();
                 });
 
             var ordem = new List<string> { "MANHÃ", "COMERCIAL", "TARDE", "NOITE" };
