@@ -195,7 +195,7 @@ namespace LORRERA
             SchedulePicker.SelectedItem = horaInicio;
         }
 
-        public DraggableCell(VisitaPrestador v)
+        public DraggableCell(VisitaPrestador v) : this()
         {
             ViewModel = v;
         }
@@ -215,7 +215,7 @@ namespace LORRERA
 
         public bool EditMode
         {
-            get => !Handle.IsVisible;
+            get => Handle.IsVisible;
             set
             {
                 Handle.IsVisible = value;
