@@ -75,14 +75,14 @@ namespace LORRERA
             });
 
             // Copies the task into the editable fields and runs again when ReasonList arrives.
-            // First throws if the task's reason id is missing from the list. The subscription is
+            // SelectedReason becomes null if the task's reason id is missing from the list. The subscription is
             // disposed in FinishCommand so later changes to Task do not overwrite the edits.
             var initObservavle = this.WhenAnyValue(x => x.Task.ID_TAREFA_STATUS, x => x.Task.ID_TAREFA_MOTIVO, x => x.Task.QUANTIDADE, x => x.Task.MOTIVO, x => x.ReasonList).Subscribe((tuple) =>
             {
                 Status = tuple.Item1;
                 if (tuple.Item5 != null)
                 {
-                    SelectedReason = tuple.Item2.HasValue ? tuple.Item5.First(x => x.ID_TAREFA_MOTIVO == tuple.Item2.Value) : null;
+                    SelectedReason = tuple.Item2.HasValue ? tuple.Item5.FirstOrDefault(x => x.ID_TAREFA_MOTIVO == tuple.Item2.Value) : null;
                 }
                 Quantity = tuple.Item3;
                 Reason = tuple.Item4;
@@ -117,11 +117,11 @@ namespace LORRERA
                     task.ID_TAREFA_MOTIVO = SelectedReason == null ? (int?)null : SelectedReason.ID_TAREFA_MOTIVO;
                     task.MOTIVO = Reason;
                     task.QUANTIDADE = Quantity;
+                    var saveFailed = false;
                     try
                     {
                         // An error inside the call shows an alert and yields an empty Tarefa, not
-                        // null. That empty object is then copied into Task and the page still
-                        // closes.
+                        // null. That empty object is then discarded and the page stays open.
                         var response = await this.ShowLoadingModal<Tarefa>(async () =>
                         {
                             try
@@ -130,6 +130,7 @@ namespace LORRERA
                             }
                             catch (Exception ex)
                             {
+                                saveFailed = true;
                                 await page.DisplayAlert("Problemas ao salvar tarefa", ex.Message, "Ok");
                             }
                             finally
@@ -138,6 +139,11 @@ namespace LORRERA
                             }
                             return new Tarefa();
                         });
+
+                        if (saveFailed)
+                        {
+                            return;
+                        }
 
                         // A null response falls back to the edited clone.
                         Task.Copy(response != null ? response : task);
