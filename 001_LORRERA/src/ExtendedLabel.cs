@@ -8,7 +8,7 @@ namespace LORRERA
         #region Fields
 
         /// <summary>
-        /// Captured once, in the constructor; re-enabling restores this value.
+        /// Captured each time the label is disabled; re-enabling restores this value.
         /// </summary>
         Style normalStyle;
 
@@ -57,6 +57,10 @@ namespace LORRERA
                 // With no DisabledStyle set, toggling IsEnabled leaves Style untouched.
                 if (this.DisabledStyle != null)
                 {
+                    if (!this.IsEnabled)
+                    {
+                        this.normalStyle = this.Style;
+                    }
                     this.Style = this.IsEnabled ? this.normalStyle : this.DisabledStyle;
                 }
             }
