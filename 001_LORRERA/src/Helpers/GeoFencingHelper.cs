@@ -29,9 +29,9 @@ namespace LORRERA.Helpers
             {
                 if (await webService.SaiuGeolocalizacaoVisita(currentVisita, appData.CurrentUser))
                 {
-                    // Sets TECNICO_NO_LOCAL on the stats object, which may be a different instance
+                    // Sets TECNICO_SAIU_DO_LOCAL on the stats object, which may be a different instance
                     // from currentVisita after the swap above.
-                    appData.CurrentStats.ChamadoEmAndamento.TECNICO_NO_LOCAL = currentVisita.TECNICO_SAIU_DO_LOCAL = true;
+                    appData.CurrentStats.ChamadoEmAndamento.TECNICO_SAIU_DO_LOCAL = currentVisita.TECNICO_SAIU_DO_LOCAL = true;
 
                     // Caching runs only after the server accepts the event, so a failed call
                     // leaves the cache unchanged.
