@@ -195,9 +195,8 @@ namespace LORRERA
 
         private void CalculatePositions(IEnumerable<Grouping<string, Services.Responses.VisitaPrestador>> list)
         {
-            // Only StackLayout children of MainContainer are scanned. Cells added straight to
-            // MainContainer by BuildMainList are not reached here.
-            var stacks = MainContainer.Children.OfType<StackLayout>();
+            // MainContainer itself is scanned, since BuildMainList adds its cells straight to it.
+            var stacks = new[] { MainContainer };
             var command = new Command(() => SendNewOrder());
             foreach (var stack in stacks)
             {
