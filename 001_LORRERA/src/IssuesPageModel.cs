@@ -740,6 +740,8 @@ namespace LORRERA
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
+                            if (Date != date)
+                                return;
                             AllItems = result?.ToList() ?? new List<VisitaPrestador>();
                             // The loaded list is also published through AppData for other screens.
                             AppData.AllItems = AllItems;
@@ -748,6 +750,7 @@ namespace LORRERA
                 }
                 catch
                 {
+                    Device.BeginInvokeOnMainThread(() => IsBusy = false);
                 }
             }).ConfigureAwait(false);
 
