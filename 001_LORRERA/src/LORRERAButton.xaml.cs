@@ -27,7 +27,16 @@ namespace LORRERA
             set => SetValue(ButtonDisabledStyleProperty, value);
         }
 
-        public static readonly BindableProperty OnTapCommandProperty = BindableProperty.Create(nameof(OnTapCommand), typeof(ICommand), typeof(LORRERAButton), default(ICommand), BindingMode.OneWay, propertyChanged: (obj, oldValue, newValue) => { });
+        public static readonly BindableProperty OnTapCommandProperty = BindableProperty.Create(nameof(OnTapCommand), typeof(ICommand), typeof(LORRERAButton), default(ICommand), BindingMode.OneWay, propertyChanged: (obj, oldValue, newValue) =>
+        {
+            // Detach from the old command first, so its CanExecuteChanged no longer toggles
+            // this control or holds a reference to it.
+            var button = (LORRERAButton)obj;
+            if (oldValue is ICommand oldCommand)
+                oldCommand.CanExecuteChanged -= button.HandleEventHandler;
+            if (newValue is ICommand newCommand)
+                newCommand.CanExecuteChanged += button.HandleEventHandler;
+        });
         public ICommand OnTapCommand
         {
             get
@@ -36,13 +45,7 @@ namespace LORRERA
             }
             set
             {
-                // Detach from the old command first, so its CanExecuteChanged no longer toggles
-                // this control or holds a reference to it.
-                if (OnTapCommand != null)
-                    OnTapCommand.CanExecuteChanged -= HandleEventHandler;
                 SetValue(OnTapCommandProperty, value);
-                if (value != null)
-                    value.CanExecuteChanged += HandleEventHandler;
             }
         }
 
@@ -53,10 +56,10 @@ namespace LORRERA
         private void HandleEventHandler(object sender, EventArgs e)
         {
             var icommand = sender as ICommand;
-            IsEnabled = icommand.CanExecute(OnTapCommandProperty);
+            IsEnabled = icommand.CanExecute(OnTapParameters);
             // The label is set as well, because the style switch below reads ButtonLabel.IsEnabled
             // rather than the control's own flag.
-            ButtonLabel.IsEnabled = icommand.CanExecute(OnTapCommandProperty);
+            ButtonLabel.IsEnabled = icommand.CanExecute(OnTapParameters);
         }
 
         public static readonly BindableProperty OnTapParametersProperty = BindableProperty.Create(nameof(OnTapParameters), typeof(object), typeof(LORRERAButton), default(object), BindingMode.OneWay, propertyChanged: (obj, oldValue, newValue) => { });
