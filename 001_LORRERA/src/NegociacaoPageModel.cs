@@ -215,7 +215,7 @@ namespace LORRERA
             {
                 // A null or empty mileage parses as invalid and is rejected; a comma is turned
                 // into a dot so "12,5" is read as 12.5 regardless of device culture.
-                qtdkm = float.Parse((QtdKm ?? "").Replace(",", "."));
+                qtdkm = float.Parse((QtdKm ?? "").Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (FormatException)
             {
@@ -240,7 +240,7 @@ namespace LORRERA
             { 
                 try
                 {
-                    qtdpedagio = float.Parse(Pedagio.Replace(",", "."));
+                    qtdpedagio = float.Parse(Pedagio.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch (FormatException)
                 {
@@ -269,6 +269,8 @@ namespace LORRERA
             ServerMessage = "";
             HasResults = false;
             IsQueryingServer = true;
+            try
+            {
 
             var result = await Service.EstimarPedagio(prestador, visita, QtdKm.Replace(",", "."), (Pedagio ?? "").Replace(",", "."));
 
@@ -299,6 +301,12 @@ namespace LORRERA
             var str = string.Format("KM: {0:F0}\nPedágio: {1:F2}", result.VALIDA_PEDAGIO.finalKm, result.VALIDA_PEDAGIO.finalToll);
             ServerMessage = str + "\n\n" + regras;
             return Unit.Default;
+            }
+            catch
+            {
+                IsQueryingServer = false;
+                throw;
+            }
         }
     }
 }
