@@ -38,6 +38,7 @@ namespace LORRERA
                 await control.FadeTo(0, 250);
                 // Message is cleared only after the fade-out so the text stays visible while
                 // fading. Resetting it also lets the same text trigger the banner again next time.
+                control.lblMessage.Text = string.Empty;
                 control.Message = string.Empty;
                 control.IsVisible = false;
             }
