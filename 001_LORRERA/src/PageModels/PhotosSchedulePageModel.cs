@@ -77,23 +77,28 @@ namespace LORRERA.PageModels
                 if (x.Item1 != null && x.Item2 != null)
                 {
                     // Not awaited; the title is set right away while the list is still loading.
-                    Load();
+                    Load().ContinueWith(t => System.Diagnostics.Debug.WriteLine(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
                     PageTitle = $"Chamado {x.Item2}";
                 }
             });
         }
 
         /// <summary>
-        /// Leaves IsBusy true if the service call throws, since it is not reset in a finally.
+        /// Resets IsBusy in a finally, so it is cleared even if the service call throws.
         /// </summary>
         public async Task Load ()
         {
             IsBusy = true;
 
-            if (ID_VISITA_TAKI != null)
-                LST_IMAGENS_AGENDAMENTO =  (await Service.GetListaFotosAgendamento(ID_VISITA_TAKI));
-
-            IsBusy = false;
+            try
+            {
+                if (ID_VISITA_TAKI != null)
+                    LST_IMAGENS_AGENDAMENTO =  (await Service.GetListaFotosAgendamento(ID_VISITA_TAKI));
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
     }
 }
