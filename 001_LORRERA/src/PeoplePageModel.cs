@@ -131,7 +131,7 @@ namespace LORRERA
 
             // IsBusy mirrors the service's update state. When it drops to false, the list below is
             // rebuilt from the latest stats.
-            JSONServices.Current.IsUpdatingVisitasObservable.Subscribe(x => IsBusy = x);
+            JSONServices.Current.IsUpdatingVisitasObservable.ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => IsBusy = x);
 
             this.WhenAnyValue(x => x.IsBusy)
                 .SubscribeOn(RxApp.MainThreadScheduler)
@@ -164,7 +164,7 @@ namespace LORRERA
                 sortedList.Sort((PrestadorTecnico x, PrestadorTecnico y) => string.Compare(x.NM_PRESTADOR_TECNICO, y.NM_PRESTADOR_TECNICO, StringComparison.OrdinalIgnoreCase));
                 return sortedList;
             })
-            .SubscribeOn(RxApp.MainThreadScheduler)
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(async list =>
             {
                 ListaTecnicos = await list;
