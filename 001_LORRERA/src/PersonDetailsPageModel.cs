@@ -207,6 +207,10 @@ namespace LORRERA
                     }).ConfigureAwait(false);
                 }
             }
+            catch (Exception)
+            {
+                // A failed load leaves the current list as it is; the user can refresh to try again.
+            }
             finally
             {
                 Device.BeginInvokeOnMainThread(() =>
