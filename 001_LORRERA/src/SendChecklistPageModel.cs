@@ -61,12 +61,19 @@ namespace LORRERA
             }, this.WhenAnyValue(x => x.CanFinish));
 
             // Setting a non-null Visita starts the checklist upload right away; the handler is
-            // async void, so an upload exception isn't caught here.
+            // async void, so an upload exception is caught and logged here.
             this.WhenAnyValue(x => x.Visita).Subscribe(async(visita) =>
             {
                 if (visita != null)
                 {
-                    await DoUpdate();
+                    try
+                    {
+                        await DoUpdate();
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Debug.WriteLine(ex);
+                    }
                 }
             });
         }
@@ -74,20 +81,32 @@ namespace LORRERA
         private async Task DoUpdate()
         {
             // On iOS the upload runs without the loading modal and uses only IsBusy. Elsewhere the
-            // modal wraps it. In both cases, if the upload throws, IsBusy stays true.
+            // modal wraps it. In both cases, IsBusy is reset even if the upload throws.
             if (Device.RuntimePlatform == Device.iOS)
             {
                 IsBusy = true;
-                await Service.SendChecklists(Visita);
-                IsBusy = false;
+                try
+                {
+                    await Service.SendChecklists(Visita);
+                }
+                finally
+                {
+                    IsBusy = false;
+                }
             }
             else
             {
                 await ShowLoadingModal(async () =>
                 {
                     IsBusy = true;
-                    await Service.SendChecklists(Visita);
-                    IsBusy = false;
+                    try
+                    {
+                        await Service.SendChecklists(Visita);
+                    }
+                    finally
+                    {
+                        IsBusy = false;
+                    }
                 }); ;
             }
         }
