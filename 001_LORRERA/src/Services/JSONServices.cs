@@ -168,7 +168,7 @@ namespace LORRERA.Services
                 COD_TRANSACAO = WebService.CallID.LOGIN_TECNICO,
                 DS_LOGIN = CPF,
                 DS_SENHA = senha
-            }.OnceObservable());
+            }.OnceObservable()).Replay();
 
             webRequest.Select(x => x.ACCESS_TOKEN).Subscribe((token) =>
             {
@@ -180,6 +180,8 @@ namespace LORRERA.Services
                 var future = DateTime.Now.AddSeconds(token.ExpiresIn);
                 Settings.OAuthToken = Tuple.Create(token.AccessToken, future);
             });
+
+            webRequest.Connect();
 
             return webRequest.Select(response => response.TECNICO);
         }
@@ -854,11 +856,11 @@ namespace LORRERA.Services
             while (index + 10240 < content.Length)
             {
                 var firstSubstr = content.Substring(index, 10240);
-                builder.Append(Uri.EscapeUriString(firstSubstr));
+                builder.Append(Uri.EscapeUriString(firstSubstr).Replace("+", "%2B").Replace("&", "%26"));
                 index += 10240;
             }
             var remainingSubstr = content.Substring(index);
-            builder.Append(Uri.EscapeUriString(remainingSubstr));
+            builder.Append(Uri.EscapeUriString(remainingSubstr).Replace("+", "%2B").Replace("&", "%26"));
 
             var bytes = Encoding.UTF8.GetBytes(builder.ToString());
 
@@ -896,14 +898,14 @@ namespace LORRERA.Services
                         }
 
                         var token = await GetOrRefreshOAuthToken();
-                        // The shared HttpClient's default headers are cleared on every call, so
-                        // only the current bearer token is sent.
-                        _httpClient.DefaultRequestHeaders.Clear();
-                        _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                        // The bearer token is set on this request only, so only the current
+                        // bearer token is sent.
+                        var message = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS.ToString()) { Content = form };
+                        message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                         var requestContent = await form.ReadAsStringAsync();
 
-                        var response = await _httpClient.PostAsync(BASE_ADDRESS, form);
+                        var response = await _httpClient.SendAsync(message);
 						if (response.StatusCode == System.Net.HttpStatusCode.Forbidden
 							|| response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
 						{
