@@ -93,6 +93,17 @@ namespace LORRERA.Tests
         }
 
         [Fact]
+        public void TheReviewTotalSumsTheCdfValueOfTheTasksNotRefused()
+        {
+            VisitaPrestador.Tarefa Task(int status) => new VisitaPrestador.Tarefa
+            {
+                ID_TAREFA_STATUS = status, QUANTIDADE = 2, TIPO_TAREFA = new VisitaPrestador.TipoTarefa { VALOR_SERVICO = 45m, VALOR_CDF = 30m }
+            };
+            var visita = new VisitaPrestador { LISTA_TAREFAS = { Task(2), Task(3) } };
+            Assert.Equal(60m, visita.VALOR_TOTAL_TAREFAS_CDF);
+        }
+
+        [Fact]
         public void ServerFlagsReadInAnyOfTheirForms()
         {
             int Ativo(string json) => JsonConvert.DeserializeObject<VisitaPrestador.TipoTarefa>("{\"ATIVO\":" + json + "}").ATIVO;

@@ -170,12 +170,12 @@ namespace LORRERA.Services.Responses
 		}
 
 		/// <summary>
-		/// Sums the service value of every task whose status is not 3. A null list and an empty
+		/// Sums the CDF value of every task whose status is not 3. A null list and an empty
 		/// list both give zero.
 		/// </summary>
 		public decimal VALOR_TOTAL_TAREFAS_CDF => LISTA_TAREFAS != null ? LISTA_TAREFAS.Sum(tarefa =>
 		{
-			return tarefa.ID_TAREFA_STATUS != 3 ? tarefa.VALOR_SERVICO : decimal.Zero;
+			return tarefa.ID_TAREFA_STATUS != 3 ? tarefa.VALOR_CDF : decimal.Zero;
 		}) : decimal.Zero;
 
 
