@@ -324,7 +324,7 @@ namespace LORRERA
 
         async Task<Unit> UpdateListaTecnicos(Unit a)
         {
-            return await Task.Run(() =>
+            return await Device.InvokeOnMainThreadAsync(() =>
             {
                 var stats = this.AppData.CurrentStats;
                 List<PrestadorTecnico> tecnicos = null;
