@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
@@ -17,6 +18,7 @@ namespace LORRERA
     {
         List<Label> dayLabels;
         List<Label> badgeLabels;
+        CompositeDisposable activationDisposables;
 
         public StartPage()
         {
@@ -27,10 +29,11 @@ namespace LORRERA
             dayLabels = new List<Label>() { Day1, Day2, Day3, Day4, Day5 };
             badgeLabels = new List<Label>() { BadgeDay1, BadgeDay2, BadgeDay3, BadgeDay4, BadgeDay5 };
 
-            // Setup runs on each activation, so the handlers and subscriptions in Configure are
-            // registered again every time the page becomes active.
-            this.WhenActivated(_ =>
+            // Setup runs on each activation; the handlers and subscriptions in Configure are
+            // disposed when the page is deactivated.
+            this.WhenActivated(disposables =>
             {
+                activationDisposables = disposables;
                 Configure();               
             });
         }
@@ -44,13 +47,13 @@ namespace LORRERA
             {
                 await DisplayAlert("Início", arg.Input, "OK");
                 arg.SetOutput(System.Reactive.Unit.Default);
-            });
+            }).DisposeWith(activationDisposables);
 
             ViewModel.ConnectionErrorInteraction.RegisterHandler(async arg =>
             {
                 await DisplayAlert("Início", arg.Input, "OK");
                 arg.SetOutput(System.Reactive.Unit.Default);
-            });
+            }).DisposeWith(activationDisposables);
 
             // An empty or null list is ignored, so the labels keep their last values instead of
             // being cleared.
@@ -78,7 +81,7 @@ namespace LORRERA
                     else
                         NumeroChamados.Text = $"{totalChamados} chamados a distribuir";
                 });
-            });
+            }).DisposeWith(activationDisposables);
 
             // The delay gives the page time to appear before the geolocation start and the survey
             // alert, which both need a visible page.
