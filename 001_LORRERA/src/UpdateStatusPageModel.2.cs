@@ -378,7 +378,7 @@ namespace LORRERA
                 if (found.LST_TIPO_TAREFA_ORIENTACAO != null) {
                     // Drops the old orientation entries for this task type before adding the
                     // current ones so they are not listed twice.
-                    var oldVideos = Visita.LISTA_TAREFAS_IMAGENS_ORIENTACAO
+                    var oldVideos = (Visita.LISTA_TAREFAS_IMAGENS_ORIENTACAO ??= new List<VisitaPrestador.TarefaImagemOrientacao>())
                         .Where(x => x.ID_TIPO_TAREFA == found.ID_TIPO_TAREFA)
                         .ToList();
                     foreach(var video in oldVideos) {
@@ -432,8 +432,9 @@ namespace LORRERA
 
                 try {
                     var response = await Service.AddMaterial(Visita, created);
-                    // LISTA_MATERIAIS is not created here when null, unlike the orientation list
+                    // LISTA_MATERIAIS is created here when null, like the orientation list
                     // above.
+                    Visita.LISTA_MATERIAIS ??= new System.Collections.ObjectModel.ObservableCollection<VisitaPrestador.Material>();
                     Visita.LISTA_MATERIAIS.Add(response ?? created);
                 }
                 catch (Exception ex) {
