@@ -592,8 +592,8 @@ namespace LORRERA
                 }
                 #endregion
                 // Accept failures are only logged, so the flow still resets, refreshes and opens
-                // the status switch below. Any status other than DISTRIBUIDO first queues the
-                // generic checklist.
+                // the status switch below. Any status other than DISTRIBUIDO without its own
+                // checklist below first queues the generic checklist.
                 if (status == StatusMobile.DISTRIBUIDO)
                 {
                     try
@@ -611,7 +611,9 @@ namespace LORRERA
                         Logger.E(e);
                     }
                 }
-                else
+                else if (status != StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE
+                    && status != StatusMobile.SERVICO_INICIADO
+                    && status != StatusMobile.VISITA_CANCELADA_BLOQUEADA_LEAD_TIME)
                 {
                     ShowChecklistCommand.Execute(new ChecklistViewModel()
                     {
@@ -696,12 +698,12 @@ namespace LORRERA
                         await PushModal<StatusChangeViewModel>(() =>
                         {
                             var currentPage = new Xamarin.Forms.ContentPage();
-                            // The current page is read asynchronously on the main thread, so the
-                            // view model may receive the placeholder page made just above.
-                            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                            // The current page is read on the main thread before the view model
+                            // is built.
+                            MainThread.InvokeOnMainThreadAsync(() =>
                             {
                                 currentPage = GetCurrentPage() as Xamarin.Forms.ContentPage;
-                            });
+                            }).GetAwaiter().GetResult();
 
                             string csvData = "";
                             // Because of operator precedence, the replacement-service flag alone
