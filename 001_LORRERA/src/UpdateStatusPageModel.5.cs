@@ -77,11 +77,11 @@ namespace LORRERA
 
             await dev.ShowLoadingModal(async () => {
 
-                // Visits other than the current one that share the client's CPFCNPJ and the same
-                // address fields (CEP, number, complement, coordinates) are grouped, and only
-                // groups with more than one member are kept. The current visit is excluded, so it
-                // never appears in the result.
+                // Visits that share the client's CPFCNPJ and the same address fields (CEP, number,
+                // complement, coordinates) are grouped, and only the group holding the current
+                // visit is kept when it has more than one member. The current visit is included.
                 var allVisitsGroup = dev.AppData.AllItems?.Where(x => x.ID_VISITA_TAKI != dev.Visita.ID_VISITA_TAKI)
+                    ?.Concat(new[] { dev.Visita })
                     ?.GroupBy(group => new
                     {
                         group.CHAMADO.CPFCNPJ,
@@ -91,12 +91,11 @@ namespace LORRERA
                         group.ENDERECO_VISITA.NR_LATITUDE,
                         group.ENDERECO_VISITA.NR_LONGITUDE
                     })
-                    ?.Where(group => group.Count() > 1)
+                    ?.Where(group => group.Count() > 1 && group.Any(x => x.ID_VISITA_TAKI == dev.Visita.ID_VISITA_TAKI))
                     ?.SelectMany(group => group.ToList())?.ToList();
 
-                // When other matching visits exist, the status update below goes only to them; the
-                // current visit gets no UpdateStatusMobile call in this branch. Checklist and
-                // photos are still sent for the current visit.
+                // When other matching visits exist, the status update below goes to them and to the
+                // current visit. Checklist and photos are still sent for the current visit.
                 if (allVisitsGroup != null && allVisitsGroup.Count > 0)
                 {
                     await Task.WhenAll(new Task[]
