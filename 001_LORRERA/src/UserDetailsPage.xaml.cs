@@ -46,7 +46,7 @@ namespace LORRERA {
                     .Where(x => !string.IsNullOrEmpty(x))
                     .Subscribe(DisplayMessage);
 
-                if (ViewModel.AppData.CurrentUser != null)
+                if (ViewModel.AppData.CurrentUser != null && !string.IsNullOrEmpty(ViewModel.AppData.CurrentUser.PERFIL_BUCKET_AWS))
                 {
                     PrestadorTecnico user = ViewModel.AppData.CurrentUser;
                     // Caching is turned off so that a photo replaced on the server is fetched
