@@ -179,6 +179,8 @@ namespace LORRERA
                 CPF = DorvoLio.Utils.Utils.ToCPF(obj.NR_CPF);
                 Name = obj.NM_PRESTADOR_TECNICO;
                 CEP = DorvoLio.Utils.Utils.ToCEP(obj.NR_CEP);
+                Address = obj.DS_ENDERECO;
+                Neighborhood = obj.DS_BAIRRO;
                 Number = obj.NR_ENDERECO;
                 AddressExtra = obj.DS_COMPLEMENTO;
                 PhonePrefix = obj.NR_DDD_CELULAR;
@@ -398,7 +400,7 @@ namespace LORRERA
                 // When the server is offline, only an alert is shown and nothing is sent.
                 if (Service.IsProxiedServerOffline)
                 {
-                    await (this.GetCurrentPage() as ContentPage).DisplayAlert("Aviso", ServerOfflineMessage, "OK");
+                    Device.BeginInvokeOnMainThread(async () => await (this.GetCurrentPage() as ContentPage).DisplayAlert("Aviso", ServerOfflineMessage, "OK"));
                 }
                 else if (IsUpdate)
                     await UpdateTecnico();
@@ -406,9 +408,15 @@ namespace LORRERA
                     await InsertTecnico();
             }).ContinueWith(task =>
             {
+                var erro = task.Exception;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     IsBusy = false;
+                    if (erro != null)
+                    {
+                        StatusText = " ";
+                        ServerMessage = "Não foi possível concluir a operação. Tente novamente.";
+                    }
                 });
             });
         }
