@@ -126,10 +126,10 @@ namespace LORRERA
             .Subscribe(tuple => 
             {
                 Status = GetStatusName(tuple.Item1);
-                // The previous SelectedReason stays until the reason list has loaded; First throws
+                // The previous SelectedReason stays until the reason list has loaded; it becomes null
                 // if the task's reason id is absent from the list.
                 if(tuple.Item5 != null)
-                    SelectedReason = tuple.Item2 != null ? tuple.Item5.First(x => x.ID_TAREFA_MOTIVO == tuple.Item2.Value) : null;
+                    SelectedReason = tuple.Item2 != null ? tuple.Item5.FirstOrDefault(x => x.ID_TAREFA_MOTIVO == tuple.Item2.Value) : null;
                 Quantity = tuple.Item3;
                 Reason = tuple.Item4;
                 // Status 3 means not executed here, and reason id 12 is the one that shows the
