@@ -55,9 +55,11 @@ namespace LORRERA
                 if (visitaDetailview != null)
                 {
                     // Horario must parse as a TimeSpan, e.g. "08:30" gives 8h30m. Text that does
-                    // not parse throws here. Setting time.Time raises Time, which writes "08:30"
+                    // not parse is ignored. Setting time.Time raises Time, which writes "08:30"
                     // back to Horario; the equal value stops the loop.
-                    visitaDetailview.time.Time = TimeSpan.Parse(newValue.ToString());
+                    TimeSpan parsed;
+                    if (TimeSpan.TryParse(newValue.ToString(), out parsed))
+                        visitaDetailview.time.Time = parsed;
                 }
             }
 
