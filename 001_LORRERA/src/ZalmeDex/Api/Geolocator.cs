@@ -44,11 +44,11 @@ namespace LORRERA.ZalmeDex.Api
         public ReactiveCommand<Unit, Unit> StopCommand { get; }
 
         /// <summary>
-        /// A new Interaction is built on every read, so a handler registered through this property
-        /// is not the instance that Start later handles.
+        /// One Interaction instance is kept, so a handler registered through this property
+        /// is the instance that Start later handles.
         /// </summary>
-        public Interaction<Unit, Unit> RequestPermissionInteraction => new Interaction<Unit, Unit>();
-        public Interaction<Unit, Unit> NotEnoughPermissionsInteraction => new Interaction<Unit, Unit>();
+        public Interaction<Unit, Unit> RequestPermissionInteraction { get; } = new Interaction<Unit, Unit>();
+        public Interaction<Unit, Unit> NotEnoughPermissionsInteraction { get; } = new Interaction<Unit, Unit>();
         private Position _lastPosition;
 
         public Geolocator()
@@ -160,8 +160,10 @@ namespace LORRERA.ZalmeDex.Api
                 // ignored
             }
 
-            // Handlers are added on every start and never removed in Stop, so repeated starts
-            // subscribe them again.
+            // Handlers are removed before being added, so repeated starts keep a single
+            // subscription.
+            CrossGeolocator.Current.PositionChanged -= Current_PositionChanged;
+            CrossGeolocator.Current.PositionError -= Current_PositionError;
             CrossGeolocator.Current.PositionChanged += Current_PositionChanged;
             CrossGeolocator.Current.PositionError += Current_PositionError;
         }
