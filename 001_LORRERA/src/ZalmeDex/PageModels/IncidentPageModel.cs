@@ -187,7 +187,7 @@ namespace LORRERA.ZalmeDex.PageModels
             // 1h30min".
             await JSONServices.Current
                 .EnviarEstimativaTempo(SelectedIncident, "Tempo estimado: " + MinutesText);
-            _needToCloseMap = false;
+            _needToCloseMap = true;
         }
 
         private async Task StopTrip()
