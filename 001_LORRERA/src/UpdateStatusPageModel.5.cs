@@ -18,31 +18,28 @@ namespace LORRERA
 {
     public partial class UpdateStatusPageModel : LORRERAPageModel
     {
-        // These helpers were written against a `dev` receiver; it is this page model.
-        private UpdateStatusPageModel dev => this;
-
         private async Task CheckIfDeslocamentoEvaluate()
         {
             // The remote estimate is requested once; the flag is then cleared, and the returned
             // time, when there is one, becomes Minutes, which SetStatus sends with A_CAMINHO.
-            if (dev.NeedRemoteEstimate)
+            if (NeedRemoteEstimate)
             {
-                dev.Minutes = await dev.EstimateTime() ?? dev.Minutes;
-                dev.NeedRemoteEstimate = false;
+                Minutes = await EstimateTime() ?? Minutes;
+                NeedRemoteEstimate = false;
             }
         }
 
         private async Task ChangeStatusACaminho(int? estimatedTime)
         {
-            await dev.ChangeStatusToACaminho(estimatedTime ?? -1);
-            await CacheManager.CacheChamado(dev.Visita);
+            await ChangeStatusToACaminho(estimatedTime ?? -1);
+            await CacheManager.CacheChamado(Visita);
         }
 
         private async Task CacheAndSendPhoto(string photo)
         {
             // The photo is cached before sending, so a copy exists even if the upload fails.
             await CacheManager.CacheFile(photo);
-            await dev.Service.EnviarFoto(dev.Visita, photo, false);
+            await Service.EnviarFoto(Visita, photo, false);
         }
 
         /// <summary>
@@ -65,23 +62,23 @@ namespace LORRERA
 
         private async Task NaoLocalizarChecklist(LORRERA.API.Models.AnexoVisita anexo, Func<Task> doJustBeforeGoingBack = null)
         {
-            dev.CurrentNotFoundChecklist = null;
+            CurrentNotFoundChecklist = null;
             // This timestamp is used as the event date for every status update sent below.
             anexo.Date = DateTime.Now;
 
-            dev.CurrentStatus = dev.Visita.ID_STATUS_MOBILE;
-            dev.AppData.DateEventHappened(dev.Visita.Date);
+            CurrentStatus = Visita.ID_STATUS_MOBILE;
+            AppData.DateEventHappened(Visita.Date);
 
 
-            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{dev.Visita.ID_CHAMADO}][ID-VISITA:{dev.Visita.ID_VISITA_TAKI}] CLICK DESTINATARIO AUSENTE -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
+            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK DESTINATARIO AUSENTE -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
 
-            await dev.ShowLoadingModal(async () => {
+            await ShowLoadingModal(async () => {
 
                 // Visits that share the client's CPFCNPJ and the same address fields (CEP, number,
                 // complement, coordinates) are grouped, and only the group holding the current
                 // visit is kept when it has more than one member. The current visit is included.
-                var allVisitsGroup = dev.AppData.AllItems?.Where(x => x.ID_VISITA_TAKI != dev.Visita.ID_VISITA_TAKI)
-                    ?.Concat(new[] { dev.Visita })
+                var allVisitsGroup = AppData.AllItems?.Where(x => x.ID_VISITA_TAKI != Visita.ID_VISITA_TAKI)
+                    ?.Concat(new[] { Visita })
                     ?.GroupBy(group => new
                     {
                         group.CHAMADO.CPFCNPJ,
@@ -91,7 +88,7 @@ namespace LORRERA
                         group.ENDERECO_VISITA.NR_LATITUDE,
                         group.ENDERECO_VISITA.NR_LONGITUDE
                     })
-                    ?.Where(group => group.Count() > 1 && group.Any(x => x.ID_VISITA_TAKI == dev.Visita.ID_VISITA_TAKI))
+                    ?.Where(group => group.Count() > 1 && group.Any(x => x.ID_VISITA_TAKI == Visita.ID_VISITA_TAKI))
                     ?.SelectMany(group => group.ToList())?.ToList();
 
                 // When other matching visits exist, the status update below goes to them and to the
@@ -100,15 +97,15 @@ namespace LORRERA
                 {
                     await Task.WhenAll(new Task[]
                     {
-                        dev.Service.SendChecklist(dev.Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
-                        dev.Service.SendPhotos(dev.Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE)
+                        Service.SendChecklist(Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
+                        Service.SendPhotos(Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE)
                     });
 
                     List<Task> listAllTasks = new List<Task>();
 
                     foreach (VisitaPrestador itemForUpdateStatus in allVisitsGroup)
                     {
-                        listAllTasks.Add(dev.Service.UpdateStatusMobile(itemForUpdateStatus, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE, anexo.Date, RequestConfig.ThruSyncManager));
+                        listAllTasks.Add(Service.UpdateStatusMobile(itemForUpdateStatus, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE, anexo.Date, RequestConfig.ThruSyncManager));
                     }
 
                     // One status update runs per grouped visit, all in parallel, sharing the same
@@ -116,7 +113,7 @@ namespace LORRERA
                     // skipped.
                     await Task.WhenAll(listAllTasks);
 
-                    await CacheManager.CacheChamado(dev.Visita);
+                    await CacheManager.CacheChamado(Visita);
                 }
                 else
                 {
@@ -124,39 +121,39 @@ namespace LORRERA
                     // for the current visit alone.
                     await Task.WhenAll(new Task[]
                     {
-                        dev.Service.SendChecklist(dev.Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
-                        dev.Service.SendPhotos(dev.Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
-                        dev.Service.UpdateStatusMobile(dev.Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE, anexo.Date, RequestConfig.ThruSyncManager)
+                        Service.SendChecklist(Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
+                        Service.SendPhotos(Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE),
+                        Service.UpdateStatusMobile(Visita, StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE, anexo.Date, RequestConfig.ThruSyncManager)
                     });
 
-                    await CacheManager.CacheChamado(dev.Visita);
+                    await CacheManager.CacheChamado(Visita);
                 }
 
             });
             // This runs only after the loading modal's awaited work has returned, and it clears
             // the in-progress call whichever branch was taken.
-            dev.AppData.CurrentStats.ChamadoEmAndamento = null;
+            AppData.CurrentStats.ChamadoEmAndamento = null;
         }
 
         private async Task ServicoIniciado(LORRERA.API.Models.AnexoVisita anexo, Func<Task> doJustBeforeGoingBack = null)
         {
-            dev.CurrentNotFoundChecklist = null;
-            dev.CurrentStatus = dev.Visita.ID_STATUS_MOBILE;
-            dev.AppData.DateEventHappened(dev.Visita.Date);
+            CurrentNotFoundChecklist = null;
+            CurrentStatus = Visita.ID_STATUS_MOBILE;
+            AppData.DateEventHappened(Visita.Date);
 
 
-            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{dev.Visita.ID_CHAMADO}][ID-VISITA:{dev.Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
+            Logger.I("ALTERACAOSTATUS", $"[ID-CHAMADO:{Visita.ID_CHAMADO}][ID-VISITA:{Visita.ID_VISITA_TAKI}] CLICK SERVICO INICIADO -> ACEITOU -> ENVIADO PRO CHECKLIST -> FINALIZADO CHECKLIST");
 
-            await dev.ShowLoadingModal(async () => {
+            await ShowLoadingModal(async () => {
 
                 await Task.WhenAll(new Task[]
                 {
-                    dev.Service.SendChecklist(dev.Visita, StatusMobile.SERVICO_INICIADO),
-                    dev.Service.SendPhotos(dev.Visita, StatusMobile.SERVICO_INICIADO),
-                    dev.Service.UpdateStatusMobile(dev.Visita, StatusMobile.SERVICO_INICIADO, anexo.Date, RequestConfig.ThruSyncManager)
+                    Service.SendChecklist(Visita, StatusMobile.SERVICO_INICIADO),
+                    Service.SendPhotos(Visita, StatusMobile.SERVICO_INICIADO),
+                    Service.UpdateStatusMobile(Visita, StatusMobile.SERVICO_INICIADO, anexo.Date, RequestConfig.ThruSyncManager)
                 });
 
-                await CacheManager.CacheChamado(dev.Visita);
+                await CacheManager.CacheChamado(Visita);
 
             });
         }
