@@ -7,7 +7,7 @@ using XFCurvedCornersLabelControl;
 namespace LORRERA
 {
     /// <summary>
-    /// Loader of the "LORRERABasePageTemplate" control template (App.2.xaml.cs), in the shape of
+    /// Loader of the "LORRERABasePageTemplate" control template (App.Resources.cs), in the shape of
     /// a XamlC template loader. Each call builds a new tree: header, page title, the page content
     /// (a ContentPresenter), tab bar, quick bar, and the side menu with its settings box.
     ///
