@@ -14,12 +14,12 @@ using Xunit;
 
 namespace LORRERA.Tests
 {
-    /// <summary>Account and session (J1–J10), driven on the screen as a user would.</summary>
+    /// <summary>Account and session, driven on the screen as a user would.</summary>
     [Collection(AppHost.Collection)]
     public class AccountTests
     {
         [Fact]
-        public void J1_CpfLeadsToLoginSignUpOrConfirmation_AndABadOneIsRefused()
+        public void CpfLeadsToLoginSignUpOrConfirmation_AndABadOneIsRefused()
         {
             Start();
             Tap("ENTRAR");
@@ -36,7 +36,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J2_PasswordReachesHome_AndTheNextStartLogsInByItself_OnlineAndOffline()
+        public void PasswordReachesHome_AndTheNextStartLogsInByItself_OnlineAndOffline()
         {
             Start();
             Identify("11144477735", "[LoginPage]");
@@ -67,7 +67,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J2_AdminGetsFourTabs_AndProfile3TheIncidentPage()
+        public void AdminGetsFourTabs_AndProfile3TheIncidentPage()
         {
             LogIn("52998224725", "admin123", "Olá, Ana!");
             Assert.Contains("DISTRIBUIR", Host.Screen());
@@ -81,7 +81,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J3_SignUpFillsTheAddressFromTheCep_TakesThePhoto_AndGoesToTheSmsStep()
+        public async Task SignUpFillsTheAddressFromTheCep_TakesThePhoto_AndGoesToTheSmsStep()
         {
             Start();
             Identify("75494058409", "[UserDetailsPage]");
@@ -108,7 +108,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J4_TheSmsTokenConfirms_AndAWrongOneIsRefused()
+        public async Task TheSmsTokenConfirms_AndAWrongOneIsRefused()
         {
             Start();
             Identify("09588708885", "[FirstAccessPage]");
@@ -126,7 +126,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J5_ForgotPasswordSetsANewOneWithTheSmsToken()
+        public void ForgotPasswordSetsANewOneWithTheSmsToken()
         {
             Start();
             Identify("84177014605", "[LoginPage]");
@@ -148,7 +148,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J5_PasswordChangedFromTheMenu_IsTheOneTheNextStartLogsInWith()
+        public void PasswordChangedFromTheMenu_IsTheOneTheNextStartLogsInWith()
         {
             LogIn("19474773823", "iara123", "Olá, Iara!");
             Menu("ALTERAR SENHA");
@@ -165,7 +165,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J6_ProfileDataAndPhotoAreSavedFromTheMenu()
+        public async Task ProfileDataAndPhotoAreSavedFromTheMenu()
         {
             LogIn("65947716984", "joao123", "Olá, João!");
             Menu("EDITAR DADOS");
@@ -183,7 +183,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J7_LogoutClearsTheCredentials_AndTheNextStartAsksForTheCpf()
+        public void LogoutClearsTheCredentials_AndTheNextStartAsksForTheCpf()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             Menu("SAIR");
@@ -198,7 +198,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J8_AccountRemovalIsRequestedFromThePopup()
+        public void AccountRemovalIsRequestedFromThePopup()
         {
             LogIn("71776982053", "karina123", "Olá, Karina!");
             Menu("CONFIGURAÇÕES");
@@ -209,19 +209,19 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J9_EnvironmentSwitchIsRefusedWhileUploadsWait_ElseClearsCachesAndFlips()
+        public async Task EnvironmentSwitchIsRefusedWhileUploadsWait_ElseClearsCachesAndFlips()
         {
             Start();
             Assert.True(Host.Pump(TimeSpan.FromSeconds(10), () => ((App)Application.Current).CurrentSyncManaer != null));
             var sync = Host.Invoke(() => ((App)Application.Current).CurrentSyncManaer);
-            var visita = new VisitaPrestador { ID_VISITA_TAKI = "J9", ID_CHAMADO = "J9" };
+            var visita = new VisitaPrestador { ID_VISITA_TAKI = "queued", ID_CHAMADO = "queued" };
             await sync.CacheRequest("{}", CacheRequestType.StatusUpdate, visita);
             Tap("(StackLayout)");
             WaitFor("Existe(m) chamado(s) que necessitam de upload.");
             Host.Command("OK");
             Assert.False(Settings.UseDevEnvironment);
 
-            await SyncManager.Database.DeleteItemAsync(await SyncManager.Database.GetItemByVisitaIDAsync("J9"));
+            await SyncManager.Database.DeleteItemAsync(await SyncManager.Database.GetItemByVisitaIDAsync("queued"));
             await sync.TotalItemToUpload();
             await BlobCache.LocalMachine.InsertObject("materiais", "cached");
             Tap("(StackLayout)");
@@ -233,7 +233,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J10_SettingsKeepWiFiOnlyUpload_ForceSync_AndShowTheLocationPermission()
+        public void SettingsKeepWiFiOnlyUpload_ForceSync_AndShowTheLocationPermission()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             Menu("CONFIGURAÇÕES");

@@ -16,7 +16,7 @@ using Xunit;
 namespace LORRERA.Tests
 {
     /// <summary>
-    /// The visit's checklists, the client's review and signature, the sending and finish (J25-J27) and the
+    /// The visit's checklists, the client's review and signature, the sending and finish and the
     /// offline queue, on Ana's visits 5007 and 5009 and on the visits 11001 (Lucas) and 11002 (Marina), both on
     /// the way: each is started, its start checklist sent, then finished.
     /// </summary>
@@ -24,7 +24,7 @@ namespace LORRERA.Tests
     public class ChecklistTests
     {
         [Fact]
-        public void J25_TheStartChecklistRefusesAnEmptyRequiredAnswer_ThenGoesWithItsPhoto()
+        public void TheStartChecklistRefusesAnEmptyRequiredAnswer_ThenGoesWithItsPhoto()
         {
             LogIn("52998224725", "admin123", "Olá, Ana!");
             Tap("ATENDIMENTO EM ANDAMENTO");
@@ -47,7 +47,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J26_AfterARestartTheReviewKeepsTheStartAnswers_AndThePhotographedSignatureIsFittedTo1280()
+        public void AfterARestartTheReviewKeepsTheStartAnswers_AndThePhotographedSignatureIsFittedTo1280()
         {
             LogIn("11011101122", "tec123", "Olá, Lucas!");
             StartTheService("local-11001.png");
@@ -73,7 +73,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J27_StartedAndFinishedInOneSession_TheDrawnSignatureAndTheAnsweredChecklistsAreSent_AndTheVisitInProgressCleared()
+        public void StartedAndFinishedInOneSession_TheDrawnSignatureAndTheAnsweredChecklistsAreSent_AndTheVisitInProgressCleared()
         {
             LogIn("11021102210", "tec123", "Olá, Marina!");
             StartTheService("local-11002.png");

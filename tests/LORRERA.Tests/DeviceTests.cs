@@ -12,8 +12,8 @@ using Xunit;
 namespace LORRERA.Tests
 {
     /// <summary>
-    /// Location tracking, scheduling photos, notifications, the single-ticket trip, contact and the virtual badge
-    /// (J28–J33), driven on the screen. What the server and the device stand-ins saw is read from their console lines.
+    /// Location tracking, scheduling photos, notifications, the single-ticket trip, contact and the virtual badge,
+    /// driven on the screen. What the server and the device stand-ins saw is read from their console lines.
     /// </summary>
     [Collection(AppHost.Collection)]
     public class DeviceTests
@@ -22,7 +22,7 @@ namespace LORRERA.Tests
         const string AtVisitInProgress = "gps -23.5874 -46.6576", AtNextVisit = "gps -23.6100 -46.6670";
 
         [Fact]
-        public void J28_EachPositionIsSent_AndLeavingOneVisitAndReachingTheNextSendTheEvents()
+        public void EachPositionIsSent_AndLeavingOneVisitAndReachingTheNextSendTheEvents()
         {
             using var log = new ConsoleLog();
             LogIn("12012012094", "tec123", "Olá, Fábio!", AtVisitInProgress);
@@ -41,7 +41,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J28_WithoutTheLocationPermissionTheWarningShows()
+        public void WithoutTheLocationPermissionTheWarningShows()
         {
             Environment.SetEnvironmentVariable("LORRERA_DENY_LOCATION", "1");
             try
@@ -59,7 +59,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J29_TheClientsPhotosAreRatedCommentedAndShared()
+        public async Task TheClientsPhotosAreRatedCommentedAndShared()
         {
             using var log = new ConsoleLog();
             LogIn("12012012094", "tec123", "Olá, Fábio!", AtVisitInProgress);
@@ -91,7 +91,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J30_TheListCountsTheUnread_MarksOneRead_AndEachOpensItsPage()
+        public void TheListCountsTheUnread_MarksOneRead_AndEachOpensItsPage()
         {
             using var log = new ConsoleLog();
             LogIn("11144477735", "tec123", "Olá, Bruno!");
@@ -118,7 +118,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J31_TheTicketIsFound_TheTripStartsWithTheEstimateAndIsTracked_ThenCloses()
+        public void TheTicketIsFound_TheTripStartsWithTheEstimateAndIsTracked_ThenCloses()
         {
             using var log = new ConsoleLog();
             LogIn("27680315000", "zalme123", "[IncidentPage]");
@@ -147,7 +147,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J32_TheContactPopupOpensTheChatOrCallsTheCentral()
+        public void TheContactPopupOpensTheChatOrCallsTheCentral()
         {
             using var log = new ConsoleLog();
             LogIn("11144477735", "tec123", "Olá, Bruno!");
@@ -167,7 +167,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J33_TheBadgeShowsTheTechnicianAndHisPhoto()
+        public async Task TheBadgeShowsTheTechnicianAndHisPhoto()
         {
             LogIn("12012012094", "tec123", "Olá, Fábio!", AtVisitInProgress);
             Tap("(button_my_card)");

@@ -11,12 +11,12 @@ using Xunit;
 
 namespace LORRERA.Tests
 {
-    /// <summary>Distribution (J16–J21), the admin Ana's, driven on the screen as she would.</summary>
+    /// <summary>Distribution, the admin Ana's, driven on the screen as she would.</summary>
     [Collection(AppHost.Collection)]
     public class DistributionTests
     {
         [Fact]
-        public void J16_TheDaysVisitsShowInTheirCells_GroupedByPeriod_AndTheTabBadgesCountThem()
+        public void TheDaysVisitsShowInTheirCells_GroupedByPeriod_AndTheTabBadgesCountThem()
         {
             OpenDistribute(0, "CHAMADO: 20002");
 
@@ -35,7 +35,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J17_AVisitGoesToTheChosenTechnician_NotWithoutOne_AndTheAlertStaysHiddenOnceAsked()
+        public void AVisitGoesToTheChosenTechnician_NotWithoutOne_AndTheAlertStaysHiddenOnceAsked()
         {
             OpenDistribute(1, "CHAMADO: 20010");
             Tap("button Aceitar", after: "CHAMADO: 20010");
@@ -64,7 +64,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J18_TheNegotiationListsTheExtras_EstimatesTheToll_AndAcceptsWithConditions()
+        public void TheNegotiationListsTheExtras_EstimatesTheToll_AndAcceptsWithConditions()
         {
             var negociacao = Negotiate(2, "20014", "35", "12,50");
             Assert.Equal(new[] { "Estacionamento", "Ajudante", "Escada extensível" },
@@ -81,7 +81,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J18_RefusingTheConditionsRejectsTheVisit()
+        public void RefusingTheConditionsRejectsTheVisit()
         {
             Negotiate(3, "20017", "20", "");
             Tap("button RECUSAR");
@@ -90,7 +90,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J19_ARejectionBlocksNewVisitsUntilTheDateChosen_AndTheMenuUnblocks()
+        public void ARejectionBlocksNewVisitsUntilTheDateChosen_AndTheMenuUnblocks()
         {
             try
             {
@@ -117,7 +117,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J20_PeopleListsTheActiveTechniciansWithTheirLoadOfTheDay()
+        public void PeopleListsTheActiveTechniciansWithTheirLoadOfTheDay()
         {
             LogInAna();
             Tap("TÉCNICOS");
@@ -127,7 +127,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J21_OneTechniciansVisits_CallHim_AndRedistributeOneToAnother()
+        public async Task OneTechniciansVisits_CallHim_AndRedistributeOneToAnother()
         {
             LogInAna();
             // Diego's visit in the seed is another job's: this one is given to him here first.

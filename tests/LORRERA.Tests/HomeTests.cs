@@ -14,14 +14,14 @@ using Xunit;
 
 namespace LORRERA.Tests
 {
-    /// <summary>Home, the day's visits, route and map (J11–J15), driven on the screen as a user would.</summary>
+    /// <summary>Home, the day's visits, route and map, driven on the screen as a user would.</summary>
     [Collection(AppHost.Collection)]
     public class HomeTests
     {
         static readonly CultureInfo PtBr = new CultureInfo("pt-BR");
 
         [Fact]
-        public async Task J11_HomeCountsTheDays_AndOpensTheVisitInProgressAndDistributeAtTheDayTapped()
+        public async Task HomeCountsTheDays_AndOpensTheVisitInProgressAndDistributeAtTheDayTapped()
         {
             LogIn("52998224725", "admin123", "Olá, Ana!");
             WaitFor("a distribuir");
@@ -59,7 +59,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J12_TheDaysVisitsInOrder_AndSavingANewStartSendsTheNewOrder()
+        public async Task TheDaysVisitsInOrder_AndSavingANewStartSendsTheNewOrder()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             await SetStart("5013", "23:45", Tomorrow);
@@ -83,7 +83,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J12_StartsLessThan15MinutesApartAreRefused()
+        public async Task StartsLessThan15MinutesApartAreRefused()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             await SetStart("5013", "23:45", Tomorrow);
@@ -99,7 +99,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J12_ReprogramShiftsTheDistributedStartsByTheMinutesChosen()
+        public async Task ReprogramShiftsTheDistributedStartsByTheMinutesChosen()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             await SetStart("5004", "14:00");
@@ -117,7 +117,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J12_AVisitOpensItsStatusPage_WhereTheAddressIsCopiedNavigatedToAndTheCentralCalled()
+        public void AVisitOpensItsStatusPage_WhereTheAddressIsCopiedNavigatedToAndTheCentralCalled()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             OpenIssuesFromTheActiveCount();
@@ -145,9 +145,9 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J13_TheRouteFromAnAddressIsPolledUntilReady()
+        public async Task TheRouteFromAnAddressIsPolledUntilReady()
         {
-            LogIn("13013013028", "tec123", "Olá, Otávio!");   // Bruno's days are the J12 tests' schedules
+            LogIn("13013013028", "tec123", "Olá, Otávio!");   // Bruno's days hold the start-time tests' schedules
             Tap("CHAMADOS");
             NextDay("20023");
             Tap("roteirizar");
@@ -163,7 +163,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J14_TheDaysActiveVisitsArePinsOnTheMap_AndAPinOpensItsVisit()
+        public async Task TheDaysActiveVisitsArePinsOnTheMap_AndAPinOpensItsVisit()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             OpenMap();
@@ -177,7 +177,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public async Task J15_TheReadOnlyVisitShowsItsChecklist_AndStartGoesBack()
+        public async Task TheReadOnlyVisitShowsItsChecklist_AndStartGoesBack()
         {
             LogIn("11144477735", "tec123", "Olá, Bruno!");
             OpenMap();

@@ -15,7 +15,7 @@ using Xunit;
 namespace LORRERA.Tests
 {
     /// <summary>
-    /// A visit on site (J22-J24): its status, its tasks and its materials, on Carla's visits of today: 5006 (on
+    /// A visit on site: its status, its tasks and its materials, on Carla's visits of today: 5006 (on
     /// the way), 5131 and 5132 (service started, with tasks), 5133 (distributed), 5134 (distributed, corporate
     /// client 156) and 5135. Each test first puts these visits in the statuses it starts from, since the visit
     /// in progress is the first of them on the way, waiting or started.
@@ -24,7 +24,7 @@ namespace LORRERA.Tests
     public class VisitTests
     {
         [Fact]
-        public void J22_TheVisitOnTheWayWaitsForTheClient_WhoArrives_TheServiceStartsDatedNow_AndCanFinishOnceItsChecklistIsSent()
+        public void TheVisitOnTheWayWaitsForTheClient_WhoArrives_TheServiceStartsDatedNow_AndCanFinishOnceItsChecklistIsSent()
         {
             OnServer(("5006", StatusMobile.A_CAMINHO));
             LogIn();
@@ -62,7 +62,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J22_GoingOnTheWay_TakesTheArrivalEstimateFromThePosition()
+        public void GoingOnTheWay_TakesTheArrivalEstimateFromThePosition()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_FINALIZADO),
                 ("5134", StatusMobile.SERVICO_FINALIZADO), ("5135", StatusMobile.SERVICO_FINALIZADO), ("5133", StatusMobile.DISTRIBUIDO));
@@ -77,7 +77,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J22_TheClientThatAsksForIt_GetsTheTechniciansPhotoOnTheWay()
+        public void TheClientThatAsksForIt_GetsTheTechniciansPhotoOnTheWay()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_FINALIZADO),
                 ("5133", StatusMobile.SERVICO_FINALIZADO), ("5135", StatusMobile.SERVICO_FINALIZADO), ("5134", StatusMobile.DISTRIBUIDO));
@@ -97,7 +97,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J22_AClientWhoDoesNotComeInFifteenMinutes_MakesTheVisitLost()
+        public void AClientWhoDoesNotComeInFifteenMinutes_MakesTheVisitLost()
         {
             OnServer(("5006", StatusMobile.EM_ESPERA_NO_CLIENTE));
             AppHost.StartFresh();
@@ -112,7 +112,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J23_ATaskIsAddedAndDoneWithThePhotoItsTypeAsksFor_AndAnotherRemoved()
+        public void ATaskIsAddedAndDoneWithThePhotoItsTypeAsksFor_AndAnotherRemoved()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_INICIADO));
             LogIn();
@@ -147,7 +147,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J23_FinishingAVisitWithTasks_AsksWhetherTheyAreDone_ThenItsChecklistFollows()
+        public void FinishingAVisitWithTasks_AsksWhetherTheyAreDone_ThenItsChecklistFollows()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_INICIADO));
             LogIn();
@@ -167,7 +167,7 @@ namespace LORRERA.Tests
         }
 
         [Fact]
-        public void J24_AMaterialIsAdded_ItsQuantityChanged_AndRemoved()
+        public void AMaterialIsAdded_ItsQuantityChanged_AndRemoved()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_INICIADO));
             LogIn();
