@@ -903,14 +903,10 @@ namespace LORRERA.Services
                         var message = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS.ToString()) { Content = form };
                         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                        var requestContent = await form.ReadAsStringAsync();
-
                         var response = await _httpClient.SendAsync(message);
 						if (response.StatusCode == System.Net.HttpStatusCode.Forbidden
 							|| response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
 						{
-							var request = await form.ReadAsStringAsync();
-							var responseContent = await response.Content.ReadAsStringAsync();
 							result = await response.Content.ReadAsStringAsync();
 							// Both tokens are cleared so that the next call logs in again. The
 							// exception is caught by the catch below, which shows the token alert
@@ -919,10 +915,6 @@ namespace LORRERA.Services
 							Settings.OAuthToken = Settings.InvalidToken;
 							throw new TokenCanceledException();
 						}
-
-						var requestContent2 = await form.ReadAsStringAsync();
-
-                        var requestText = await response.Content.ReadAsStringAsync();
 
                         result = await response.Content.ReadAsStringAsync();
 
