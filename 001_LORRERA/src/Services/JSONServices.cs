@@ -840,33 +840,6 @@ namespace LORRERA.Services
             return $"transacao={requestText}";
         }
 
-        /// <summary>
-        /// Converts a string into a x-www-form-urlencoded byte array
-        /// 
-        /// This has to be done by hand because the built-in conversion either
-        /// doesn't do large strings, or doesn't do x-www-form-urlencoded
-        /// </summary>
-        /// <param name="content"></param>
-        static byte[] StringToURLEncoded(string content)
-        {
-            var builder = new StringBuilder();
-            var index = 0;
-            // The payload is escaped in blocks of 10240 characters. For example, 25000 characters
-            // become two full blocks and a remaining 4560.
-            while (index + 10240 < content.Length)
-            {
-                var firstSubstr = content.Substring(index, 10240);
-                builder.Append(Uri.EscapeUriString(firstSubstr).Replace("+", "%2B").Replace("&", "%26"));
-                index += 10240;
-            }
-            var remainingSubstr = content.Substring(index);
-            builder.Append(Uri.EscapeUriString(remainingSubstr).Replace("+", "%2B").Replace("&", "%26"));
-
-            var bytes = Encoding.UTF8.GetBytes(builder.ToString());
-
-            return bytes;
-        }
-
         public static async Task<string> GetOrRefreshOAuthToken()
         {
             // A token flagged as invalid is replaced by logging into the API again before it is
@@ -970,7 +943,7 @@ namespace LORRERA.Services
             var result = request
                 .Select(logger.SetRequest) // for logging
                 .Select(RequestToString)
-                .Select(StringToURLEncoded)
+                .Select(RequestHelpers.ToUrlEncodedString)
                 .SelectMany(x => DoRequestAsync(x).ToObservable())
                 .Select(Deserialize<T>)
                 .Do(_ => logger.StopTimerAndLog()) // stop timer
