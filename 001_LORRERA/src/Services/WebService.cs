@@ -364,13 +364,7 @@ namespace LORRERA.Services
             request.DS_OBS = anexo.ConsideracaoFinal;
             request.DS_IMAGEM_BASE64 = anexo.AssinaturaBase64;
             await Send<BasicResponse>(request, RequestConfig.ThruSyncManager, CacheRequestType.Document, visita);
-            switch (status)
-            {
-                case StatusMobile.SERVICO_INICIADO: visita.FL_RSP_QUEST_PREVISITA = 1; break;
-                case StatusMobile.SERVICO_FINALIZADO: visita.FL_RSP_QUEST_POSVISITA = 1; break;
-                case StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE: visita.FL_RSP_QUEST_VISITAPERDIDA = 1; break;
-                case StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO: visita.FL_RSP_QUEST_DEFEITOPRODUTO = 1; break;
-            }
+            visita.MarcarQuestionarioRespondido(status);
         }
 
         public async Task SendChecklists(VisitaPrestador visita)

@@ -688,6 +688,21 @@ namespace LORRERA.Services.Responses
 		}
 
 		/// <summary>
+		/// Marks the status's questionnaire answered, the flag QuestionarioRespondido reads; other
+		/// statuses have none.
+		/// </summary>
+		public void MarcarQuestionarioRespondido(StatusMobile status)
+		{
+			switch (status)
+			{
+				case StatusMobile.SERVICO_INICIADO: FL_RSP_QUEST_PREVISITA = 1; break;
+				case StatusMobile.SERVICO_FINALIZADO: FL_RSP_QUEST_POSVISITA = 1; break;
+				case StatusMobile.VISITA_PERDIDA_DEFEITO_PRODUTO: FL_RSP_QUEST_DEFEITOPRODUTO = 1; break;
+				case StatusMobile.VISITA_PERDIDA_DESTINATARIO_AUSENTE: FL_RSP_QUEST_VISITAPERDIDA = 1; break;
+			}
+		}
+
+		/// <summary>
 		/// This is the calendar date as seen in the central date's own offset, not converted to
 		/// local time.
 		/// </summary>
