@@ -202,6 +202,7 @@ namespace LORRERA.Tests
         {
             LogIn("71776982053", "karina123", "Olá, Karina!");
             Menu("CONFIGURAÇÕES");
+            WaitFor("SOLICITAR REMOÇÃO DO USUÁRIO");   // the settings open once the command's two-second lock has passed
             Tap("SOLICITAR REMOÇÃO DO USUÁRIO");
             WaitFor("[RemoveUserPopup]");
             Tap("PEDIR PARA REMOVER");
