@@ -68,15 +68,20 @@ namespace LORRERA
 			set { AppSettings.AddOrUpdateValue<bool>(ContinueWithoutInternetConnKey, value); }
 		}
 
+		/// <summary>
+		/// Kept in the device's secure storage; a password an older version left in the
+		/// preferences is still read, and removed at the next set.
+		/// </summary>
 		public static string Password
 		{ 
 			get
 			{ 
-				return AppSettings.GetValueOrDefault<string>(PasswordKey, PasswordDefault);
+				return Xamarin.Essentials.SecureStorage.GetAsync(PasswordKey).Result ?? AppSettings.GetValueOrDefault<string>(PasswordKey, PasswordDefault);
 			}
 			set
 			{
-				AppSettings.AddOrUpdateValue<string>(PasswordKey, value);
+				Xamarin.Essentials.SecureStorage.SetAsync(PasswordKey, value).Wait();
+				AppSettings.AddOrUpdateValue<string>(PasswordKey, null);
 			}
 		}
 

@@ -48,6 +48,7 @@ namespace LORRERA.Tests
             AtHome("Olá, Bruno!");
             Assert.Contains("CHAMADOS", Host.Screen());
             Assert.DoesNotContain("DISTRIBUIR", Host.Screen());
+            Assert.DoesNotContain("tec123", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("LORRERA_DATA"), "settings.json")));
 
             Host.Start<MainActivity>();
             AtHome("Olá, Bruno!");
