@@ -82,10 +82,10 @@ namespace LORRERA.API
                 return SaveRequest<T>(observable);
             }
 
-            // Posts to an empty address. On any error it saves the request when allowed, otherwise
+            // Posts to the API address. On any error it saves the request when allowed, otherwise
             // it yields default(T).
             return observable
-                .Post("")
+                .Post(BASE_ADDRESS.ToString())
                 .Decode<T>()
                 .Catch<T, Exception>(_ =>
                     saveOnFailure ? SaveRequest<T>(observable) : Observable.Return(default(T)));
