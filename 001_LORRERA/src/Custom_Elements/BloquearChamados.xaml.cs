@@ -108,18 +108,23 @@ namespace LORRERA.Custom_Elements
                 {
                     this.Opacity = .5;
                     Picker.IsEnabled = Checkbox.IsEnabled = false;
-                    // With the box checked but no date picked, no request is sent.
-                    if (IsSelected && Selected != null)
+                    try
                     {
-                        await Service.MarcarPrestadorAutente(User.ID_PRESTADOR, Selected, User.PrestadorAusenteUUID);
+                        // With the box checked but no date picked, no request is sent.
+                        if (IsSelected && Selected != null)
+                        {
+                            await Service.MarcarPrestadorAutente(User.ID_PRESTADOR, Selected, User.PrestadorAusenteUUID);
+                        }
+                        else if(IsSelected == false)
+                        {
+                            await Service.DesmarcarPrestadorAutente(User.ID_PRESTADOR);
+                        }
                     }
-                    else if(IsSelected == false)
+                    finally
                     {
-                        await Service.DesmarcarPrestadorAutente(User.ID_PRESTADOR);
+                        Picker.IsEnabled = Checkbox.IsEnabled = true;
+                        this.Opacity = 1;
                     }
-
-                    Picker.IsEnabled = Checkbox.IsEnabled = true;
-                    this.Opacity = 1;
                 }
             });
 
@@ -170,9 +175,15 @@ namespace LORRERA.Custom_Elements
             {
                 this.Opacity = .5;
                 Picker.IsEnabled = Checkbox.IsEnabled = false;
-                await Service.GetPrestadorAutente(User.ID_PRESTADOR);
-                Picker.IsEnabled = Checkbox.IsEnabled = true;
-                this.Opacity = 1;
+                try
+                {
+                    await Service.GetPrestadorAutente(User.ID_PRESTADOR);
+                }
+                finally
+                {
+                    Picker.IsEnabled = Checkbox.IsEnabled = true;
+                    this.Opacity = 1;
+                }
             }
         }
     }
