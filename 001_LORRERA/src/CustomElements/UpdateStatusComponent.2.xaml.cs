@@ -32,7 +32,11 @@ namespace LORRERA.CustomElements {
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;
-		public ICommand SetStatus { get; set; }
+		public ICommand SetStatus
+		{
+			get { return (ICommand)GetValue(SetStatusProperty); }
+			set { SetValue(SetStatusProperty, value); }
+		}
 
 		private void InitializeComponent()
 		{
