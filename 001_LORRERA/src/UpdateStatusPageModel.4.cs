@@ -94,7 +94,7 @@ namespace LORRERA
             await ShowLoadingModal(async () =>
             {
                await Service.UpdateStatusMobile(Visita,
-                  StatusMobile.SERVICO_INICIADO,
+                  StatusMobile.A_CAMINHO,
                   anexoNextStatus.Date,
                   RequestConfig.ThruSyncManager);
 
