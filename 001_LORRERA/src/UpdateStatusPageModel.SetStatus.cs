@@ -67,10 +67,6 @@ namespace LORRERA
                         //Do nothing
                     }
 
-                    // This visit is recorded as in progress before the checks below run, so it
-                    // stays recorded even when the change is then rejected.
-                    AppData.CurrentStats.ChamadoEmAndamento = Visita;
-
                     // Allowed transitions from the current status. Any status not listed here
                     // leaves only what the attachment checks added.
                     switch (nextStatus)
@@ -130,6 +126,10 @@ namespace LORRERA
                         await InvalidStatusInteraction.Handle("Você tem tarefas pendentes. Finalize as tarefas antes de alterar o status.");
                         return Unit.Default;
                     }
+
+                    // This visit is recorded as in progress once the change has passed the checks
+                    // above, so a rejected change leaves the visit in progress as it was.
+                    AppData.CurrentStats.ChamadoEmAndamento = Visita;
 
                     // The attachment for the target status. Its Date is stamped when the change is
                     // confirmed.

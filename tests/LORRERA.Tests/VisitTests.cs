@@ -77,6 +77,24 @@ namespace LORRERA.Tests
         }
 
         [Fact]
+        public void ARefusedChangeLeavesNoVisitInProgress()
+        {
+            OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_FINALIZADO),
+                ("5135", StatusMobile.SERVICO_FINALIZADO), ("5133", StatusMobile.DISTRIBUIDO), ("5134", StatusMobile.DISTRIBUIDO));
+            LogIn();
+            Tap("CHAMADOS");
+            Tap("MAIS DETALHES", after: "20134");
+            Host.Invoke(() => Page().SetStatusCommand.Execute("servico-finalizado"));
+            WaitFor("Essa alteração de status é inválida!");
+            Host.Command("OK");
+            Host.Command("back");
+
+            Tap("MAIS DETALHES", after: "20133");
+            Tap("A CAMINHO");
+            WaitForServer("5133", StatusMobile.A_CAMINHO);
+        }
+
+        [Fact]
         public void TheClientThatAsksForIt_GetsTheTechniciansPhotoOnTheWay()
         {
             OnServer(("5006", StatusMobile.SERVICO_FINALIZADO), ("5131", StatusMobile.SERVICO_FINALIZADO), ("5132", StatusMobile.SERVICO_FINALIZADO),
