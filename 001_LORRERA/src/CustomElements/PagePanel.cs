@@ -556,6 +556,9 @@ namespace LORRERA.CustomElements
                 VerticalOptions = LayoutOptions.Fill
             };
 
+            // Before the panel is laid out its Width is -1, so both widths follow its size.
+            SizeChanged += (sender, e) => gradientLayout.WidthRequest = rowSpaceLayout.WidthRequest = this.Width * 3d;
+
             topBackgroundLayout.Children.Add(gradientLayout);
             topBackgroundLayout.Children.Add(rowSpaceLayout);
 
