@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reactive.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Akavache;
 using Android.Terminal;
@@ -33,6 +35,25 @@ namespace LORRERA.Tests
             Identify("38492017759", "[UserDetailsPage]");
             Host.Command("back");
             Identify("45823901615", "[FirstAccessPage]");
+            Host.Command("back");
+
+            // With the server out of reach, the request is tried again and the failure shown.
+            var httpClient = typeof(JSONServices).GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Static);
+            var reachable = httpClient.GetValue(null);
+            httpClient.SetValue(null, new HttpClient(new Unreachable()));
+            try
+            {
+                Identify("11144477735", "Ocorreu um erro");
+                Host.Command("OK");
+                Host.Command("wait 3");   // the last try, two seconds on, fails too: let it end before the client is put back
+            }
+            finally { httpClient.SetValue(null, reachable); }
+        }
+
+        sealed class Unreachable : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken) =>
+                throw new HttpRequestException("Connection refused");
         }
 
         [Fact]

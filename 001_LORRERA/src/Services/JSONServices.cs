@@ -853,7 +853,9 @@ namespace LORRERA.Services
 
         static private async Task<string> DoRequestAsync(byte[] bytes)
         {
-            return await _retryPolicy.ExecuteAsync(async () =>
+            // A failure the retries do not get past also ends as "{}", which callers take as an
+            // empty answer.
+            return (await _retryPolicy.ExecuteAndCaptureAsync(async () =>
             {
                 var content = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 
@@ -908,9 +910,10 @@ namespace LORRERA.Services
                     }
                     catch (Exception ex)
                     {
-                        // Exceptions raised inside this try are turned into "{}" after an alert is
-                        // shown, so they do not trigger a retry. Deserialize then receives an
-                        // empty object.
+                        // A timeout or a refused token is turned into "{}" after its alert is
+                        // shown, so it does not trigger a retry, and Deserialize then receives an
+                        // empty object. Any other failure, such as a refused connection, goes to the
+                        // retry policy.
                         if (ex is TaskCanceledException)
                         {
                             LORRERA.Helpers.TimeoutAlert.GetInstance().ShowDialog();
@@ -920,12 +923,16 @@ namespace LORRERA.Services
                             Settings.Token = string.Empty;
                             LORRERA.Helpers.TokenAlert.GetInstance().ShowDialog();
                         }
+                        else
+                        {
+                            throw;
+                        }
 						result = @"{}";
                     }
                 }
 
                 return result;
-            });
+            })).Result ?? @"{}";
         }
 
         static T Deserialize<T>(string content)
